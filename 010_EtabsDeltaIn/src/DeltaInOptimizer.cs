@@ -44,8 +44,8 @@ namespace EtabsDeltaIn
             string tables = Directory.Exists(Path.Combine(bundleDir, "tables"))
                 ? Path.Combine(bundleDir, "tables")
                 : bundleDir;
-            if (!File.Exists(Path.Combine(tables, "Story Definitions.csv")) &&
-                !File.Exists(Path.Combine(tables, "Frame Assignments - Section Properties.csv")))
+            if (!File.Exists(Path.Combine(tables, "Story_Definitions.csv")) &&
+                !File.Exists(Path.Combine(tables, "Frame_Assignments___Section_Properties.csv")))
                 return baseline;
 
             try

@@ -88,26 +88,26 @@ namespace EtabsDeltaIn
             sb.AppendLine("    <div class=\"kpi\">");
             sb.AppendLine("      <div class=\"kpi-label\">Baseline Cost (INR)</div>");
             sb.AppendLine("      <div class=\"kpi-val\">" + FmtInr(b.TotalCostInr) + "</div>");
-            sb.AppendLine(string.Format("      <div class=\"kpi-sub\" style=\"color:#64748b;\">{0} &bull; {1:0.0} m&sup3; / {2:0.1} MT</div>", FmtLakhs(b.TotalCostInr), b.ConcreteVolumeM3, b.RebarMassTonnes));
+            sb.AppendLine(string.Format("      <div class=\"kpi-sub\" style=\"color:#64748b;\">{0} &bull; {1:0.0} m&sup3; / {2:0.0} MT</div>", FmtLakhs(b.TotalCostInr), b.ConcreteVolumeM3, b.RebarMassTonnes));
             sb.AppendLine("    </div>");
             sb.AppendLine("    <div class=\"kpi\">");
             sb.AppendLine("      <div class=\"kpi-label\">Optimized Cost (INR)</div>");
             sb.AppendLine("      <div class=\"kpi-val\">" + FmtInr(c.TotalCostInr) + "</div>");
-            sb.AppendLine(string.Format("      <div class=\"kpi-sub\" style=\"color:#64748b;\">{0} &bull; {1:0.0} m&sup3; / {2:0.1} MT</div>", FmtLakhs(c.TotalCostInr), c.ConcreteVolumeM3, c.RebarMassTonnes));
+            sb.AppendLine(string.Format("      <div class=\"kpi-sub\" style=\"color:#64748b;\">{0} &bull; {1:0.0} m&sup3; / {2:0.0} MT</div>", FmtLakhs(c.TotalCostInr), c.ConcreteVolumeM3, c.RebarMassTonnes));
             sb.AppendLine("    </div>");
             sb.AppendLine("    <div class=\"kpi\">");
             sb.AppendLine("      <div class=\"kpi-label\">Net Savings (INR)</div>");
             sb.AppendLine("      <div class=\"kpi-val\">" + FmtInr(res.SavingsInr) + "</div>");
             // SavingsPercent is printed as it is, followed by a % sign, so it must already be a
             // percentage, not a fraction.
-            sb.AppendLine(string.Format("      <div class=\"kpi-sub\">{0:0.1}% reduction ({1})</div>", res.SavingsPercent, FmtLakhs(res.SavingsInr)));
+            sb.AppendLine(string.Format("      <div class=\"kpi-sub\">{0:0.0}% reduction ({1})</div>", res.SavingsPercent, FmtLakhs(res.SavingsInr)));
             sb.AppendLine("    </div>");
             sb.AppendLine("    <div class=\"kpi\">");
             sb.AppendLine("      <div class=\"kpi-label\">Steel Intensity (kg/sq.ft)</div>");
-            sb.AppendLine(string.Format("      <div class=\"kpi-val\">{0:0.2} kg/sq.ft</div>", c.SteelIntensityKgPerSqFt));
+            sb.AppendLine(string.Format("      <div class=\"kpi-val\">{0:0.00} kg/sq.ft</div>", c.SteelIntensityKgPerSqFt));
             // The D/C shown under the steel intensity is the optimized maximum, not the baseline
             // one.
-            sb.AppendLine(string.Format("      <div class=\"kpi-sub\">From {0:0.2} kg/sq.ft (D/C={1:0.00})</div>", b.SteelIntensityKgPerSqFt, c.MaxDcRatio));
+            sb.AppendLine(string.Format("      <div class=\"kpi-sub\">From {0:0.00} kg/sq.ft (D/C={1:0.00})</div>", b.SteelIntensityKgPerSqFt, c.MaxDcRatio));
             sb.AppendLine("    </div>");
             sb.AppendLine("  </div>");
 
@@ -116,7 +116,7 @@ namespace EtabsDeltaIn
             sb.AppendLine("  <table>");
             sb.AppendLine("    <thead><tr><th>Parameter</th><th>BIS Clause</th><th class=\"num\">Baseline</th><th class=\"num\">Optimized</th></tr></thead>");
             sb.AppendLine("    <tbody>");
-            sb.AppendLine(string.Format("      <tr><td>Seismic Zone / Z / I / R</td><td>IS 1893 Tables 3, 8, 9</td><td class=\"num\">{0} / {1:0.00} / {2:0.1} / {3:0.1}</td><td class=\"num\">{4} / {5:0.00} / {6:0.1} / {7:0.1}</td></tr>",
+            sb.AppendLine(string.Format("      <tr><td>Seismic Zone / Z / I / R</td><td>IS 1893 Tables 3, 8, 9</td><td class=\"num\">{0} / {1:0.00} / {2:0.0} / {3:0.0}</td><td class=\"num\">{4} / {5:0.00} / {6:0.0} / {7:0.0}</td></tr>",
                 seisBase.SeismicZone, seisBase.ZoneFactorZ, seisBase.ImportanceI, seisBase.ResponseReductionR,
                 seisOpt.SeismicZone, seisOpt.ZoneFactorZ, seisOpt.ImportanceI, seisOpt.ResponseReductionR));
             sb.AppendLine(string.Format("      <tr><td>Fundamental Period Ta (design)</td><td>IS 1893 Cl. 7.6.2 &amp; 7.7.3</td><td class=\"num\">{0:0.000} s</td><td class=\"num\">{1:0.000} s</td></tr>",
@@ -161,7 +161,7 @@ namespace EtabsDeltaIn
             sb.AppendLine(string.Format("      <tr><td>Serviceability Bearing Pressure (SBC)</td><td>IS 1904 / IS 6403</td><td class=\"num\">{0:0.0} kPa</td><td class=\"num\">{1:0.0} kPa</td><td class=\"num\">{2:0.00}</td></tr>", fnd.SlsBearingKpa, fnd.SlsBearingLimitKpa, fnd.SlsBearingDc));
             // The 25.0 mm limit is fixed text here. The D/C in the last cell is taken from
             // SlsSettlementDc, not worked out from the two numbers shown.
-            sb.AppendLine(string.Format("      <tr><td>Estimated Settlement</td><td>IS 1904</td><td class=\"num\">{0:0.1} mm</td><td class=\"num\">25.0 mm</td><td class=\"num\">{1:0.00}</td></tr>", fnd.EstimatedSettlementMm, fnd.SlsSettlementDc));
+            sb.AppendLine(string.Format("      <tr><td>Estimated Settlement</td><td>IS 1904</td><td class=\"num\">{0:0.0} mm</td><td class=\"num\">25.0 mm</td><td class=\"num\">{1:0.00}</td></tr>", fnd.EstimatedSettlementMm, fnd.SlsSettlementDc));
             sb.AppendLine(string.Format("      <tr><td>Seismic Bearing Pressure (Table 1 SBC)</td><td>IS 1893 Table 1</td><td class=\"num\">{0:0.0} kPa</td><td class=\"num\">{1:0.0} kPa</td><td class=\"num\">{2:0.00}</td></tr>", fnd.SeismicBearingKpa, fnd.SeismicBearingLimitKpa, fnd.SeismicBearingDc));
             sb.AppendLine(string.Format("      <tr><td>Two-Way Punching Shear</td><td>IS 456 Cl. 31.6.3.1</td><td class=\"num\">{0:0.00} MPa</td><td class=\"num\">{1:0.00} MPa</td><td class=\"num\">{2:0.00}</td></tr>", fnd.PunchingStressMpa, fnd.PunchingCapacityMpa, fnd.PunchingDc));
             sb.AppendLine(string.Format("      <tr><td>Nominal Bottom Cover</td><td>IS 456 Table 16</td><td class=\"num\">{0:0} mm</td><td class=\"num\">&ge; 50 mm</td><td class=\"num\">OK</td></tr>", fnd.BottomCoverMm));

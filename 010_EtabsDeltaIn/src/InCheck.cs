@@ -254,7 +254,7 @@ namespace EtabsDeltaIn
                 Capacity = mc,
                 DcRatio = worst,
                 Passed = passed,
-                Summary = string.Format("Column {0} ({1:0}x{2:0}, M{3:0}, {4}-T{5}, rho={6:0.2}%): PMM D/C={7:0.00}, Pu/(Ag*fck)={8:0.00}<=0.40, Mc={9:0} kN-m.",
+                Summary = string.Format("Column {0} ({1:0}x{2:0}, M{3:0}, {4}-T{5}, rho={6:0.00}%): PMM D/C={7:0.00}, Pu/(Ag*fck)={8:0.00}<=0.40, Mc={9:0} kN-m.",
                     inp.Name, inp.WidthMm, inp.DepthMm, inp.FckMpa, inp.BarCount, inp.BarDiaMm, rho * 100.0, pmmDc, axialRatio, mc)
             };
         }
@@ -331,7 +331,7 @@ namespace EtabsDeltaIn
                 Capacity = mbPos,
                 DcRatio = worst,
                 Passed = passed,
-                Summary = string.Format("Beam {0} ({1:0}x{2:0}, M{3:0}, rho={4:0.2}%): Mu_cap={5:0} kN-m (D/C={6:0.00}), Vu_cap={7:0} kN (D/C={8:0.00}).",
+                Summary = string.Format("Beam {0} ({1:0}x{2:0}, M{3:0}, rho={4:0.00}%): Mu_cap={5:0} kN-m (D/C={6:0.00}), Vu_cap={7:0} kN (D/C={8:0.00}).",
                     inp.Name, inp.WidthMm, inp.DepthMm, inp.FckMpa, rho * 100.0, mbPos, demMomentDc, vcap, demShearDc)
             };
         }
@@ -357,7 +357,7 @@ namespace EtabsDeltaIn
                 Capacity = sumColMomentKnm,
                 DcRatio = dc,
                 Passed = passed,
-                Summary = string.Format("SCWB {0}: Sum(Mc)={1:0} kN-m vs 1.4*Sum(Mb)={2:0} kN-m (ratio={3:0.2} >= 1.40, D/C={4:0.00}).",
+                Summary = string.Format("SCWB {0}: Sum(Mc)={1:0} kN-m vs 1.4*Sum(Mb)={2:0} kN-m (ratio={3:0.00} >= 1.40, D/C={4:0.00}).",
                     jointName, sumColMomentKnm, reqCol, ratio, dc)
             };
         }
@@ -381,7 +381,7 @@ namespace EtabsDeltaIn
                 Capacity = vjCap,
                 DcRatio = dc,
                 Passed = dc <= 1.0,
-                Summary = string.Format("Joint {0} (confined={1} faces, lim={2:0.2} MPa): Vj={3:0} kN <= Vj_cap={4:0} kN (D/C={5:0.00}).",
+                Summary = string.Format("Joint {0} (confined={1} faces, lim={2:0.00} MPa): Vj={3:0} kN <= Vj_cap={4:0} kN (D/C={5:0.00}).",
                     inp.Name, inp.ConfinedFaces, vjLim, vj, vjCap, dc)
             };
         }
@@ -489,7 +489,7 @@ namespace EtabsDeltaIn
                 Capacity = beLimit,
                 DcRatio = dc,
                 Passed = sigmaC <= beLimit && (!beNeeded || w.HasBoundaryConfinement),
-                Summary = string.Format("Wall boundary {0}: sigma_c={1:0.2} MPa vs 0.20*fck={2:0.2} MPa (BE {3}, D/C={4:0.00}).",
+                Summary = string.Format("Wall boundary {0}: sigma_c={1:0.00} MPa vs 0.20*fck={2:0.00} MPa (BE {3}, D/C={4:0.00}).",
                     w.Name, sigmaC, beThreshold, beNeeded ? "required & confined" : "not required", dc)
             };
         }
@@ -510,7 +510,7 @@ namespace EtabsDeltaIn
                     Capacity = 50.0,
                     DcRatio = heightM / 50.0,
                     Passed = true,
-                    Summary = string.Format("Height {0:0.1} m <= 50 m (IS 16700:2023 tall-building triggers N/A).", heightM)
+                    Summary = string.Format("Height {0:0.0} m <= 50 m (IS 16700:2023 tall-building triggers N/A).", heightM)
                 };
             }
 
@@ -528,7 +528,7 @@ namespace EtabsDeltaIn
                 Capacity = 0.20,
                 DcRatio = dc,
                 Passed = passed,
-                Summary = string.Format("Tall building ({0:0.1} m > 50 m): P-Delta theta={1:0.000}<=0.20, Wind top drift={2:0.0000}<=0.0020 (H/500).",
+                Summary = string.Format("Tall building ({0:0.0} m > 50 m): P-Delta theta={1:0.000}<=0.20, Wind top drift={2:0.0000}<=0.0020 (H/500).",
                     heightM, pDeltaTheta, windTopDriftRatio)
             };
         }

@@ -268,7 +268,7 @@ namespace EtabsDeltaIn
             Assert(Math.Abs(seismic.DriftLimitRatio - 0.004) < 1e-6, "IS 1893:2016 Cl. 7.11.1 0.004h drift limit");
             Assert(seismic.BaseShearKn >= seismic.BaseShearMinKn - 1e-6, "IS 1893:2016 Table 7 Vb >= Vb_min");
             Assert(seismic.RequiresDynamicRsa && seismic.DuctileDetailingMandatory, "IS 1893 Cl. 7.7.1 RSA & IS 13920 mandatory in Zone IV");
-            Assert(Math.Abs(0d) < 1e-6 && Math.Abs(0d) < 1e-6, "IS 456 Cl. 36.4.2 gamma_mc=1.5, gamma_ms=1.15");
+            Assert(Math.Abs(Etabs.Plugins.In.InConcrete.GammaMc - 1.5) < 1e-6 && Math.Abs(Etabs.Plugins.In.InRebar.GammaMs - 1.15) < 1e-6, "IS 456 Cl. 36.4.2 gamma_mc=1.5, gamma_ms=1.15");
             // For fck 30 MPa: 5000 * sqrt(30) ≈ 5000 * 5.477 ≈ 27,386 MPa.
             Assert(Math.Abs(Etabs.Plugins.In.InConcrete.EcMpa(30d) - 5000d * Math.Sqrt(30d)) < 1e-6, "IS 456 Cl. 6.2.3.1 Ec = 5000*sqrt(fck)");
             // For a 16 mm bar: 16^2 / 162 = 256 / 162 ≈ 1.580 kg/m.

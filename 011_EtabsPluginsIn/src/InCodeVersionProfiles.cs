@@ -224,7 +224,7 @@ namespace Etabs.Plugins.In
                 return InMunicipalJurisdiction.National_NBC;
 
             var upper = raw.Trim().ToUpperInvariant();
-            if (upper.Contains("BMC") || upper.Contains("MUMBAI") || upper.Contains("DCPR")) return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
+            if (upper.Contains("BMC") || upper.Contains("MUMBAI") || (upper.Contains("DCPR") && !upper.Contains("UDCPR"))) return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
             if (upper.Contains("UDCPR") || upper.Contains("MAHARASHTRA") || upper.Contains("PUNE")) return InMunicipalJurisdiction.Maharashtra_UDCPR;
             if (upper.Contains("DELHI") || upper.Contains("MCD") || upper.Contains("UBBL") || upper.Contains("NCR")) return InMunicipalJurisdiction.Delhi_MCD_UBBL;
             if (upper.Contains("GUJARAT") || upper.Contains("GDCR") || upper.Contains("AHMEDABAD") || upper.Contains("SURAT")) return InMunicipalJurisdiction.Gujarat_GDCR;
