@@ -9,7 +9,7 @@ namespace EtabsSolver {
       // The ends are matched with a 1e-9 tolerance. A station past every sub-element falls back to
       // the last one.
       var e=list.FirstOrDefault(x=>station>=x.S0-1e-9 && station<=x.S1+1e-9)??list.Last();
-      var fi=EndForces(e,u,c,false), fiFe=EndForces(e,u,null,true), fix=EndForces(e,u,null,false);
+      double[] fi=EndForces(e,u,c,false), fiFe=EndForces(e,u,null,true), fix=EndForces(e,u,null,false);
       double dwy=fiFe[1]-fix[1], dNz=fiFe[2]-fix[2];
       // d is measured from the end of the rigid zone and clamped to the flexible length, so
       // stations inside a rigid offset read the flexible-end values.

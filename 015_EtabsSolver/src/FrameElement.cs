@@ -224,6 +224,16 @@ namespace EtabsSolver
             return g;
         }
 
+        /// <summary>Global stiffness, plus the geometric stiffness of axial force n when n is not 0.</summary>
+        public double[,] StiffnessGlobal(double n)
+        {
+            var g = GlobalK(T());
+            if (n == 0) return g;
+            var kg = GeometricK(n);
+            for (int i = 0; i < 12; i++) for (int j = 0; j < 12; j++) g[i, j] += kg[i, j];
+            return g;
+        }
+
         /// <summary>P-Delta geometric stiffness for axial force n, global.</summary>
         public double[,] GeometricK(double n)
         {

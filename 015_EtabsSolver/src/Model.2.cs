@@ -213,6 +213,8 @@ namespace EtabsSolver
     }
 
     // ---- frame geometry + assigned releases/offsets/loads ----
+    public static class LoadKind { public const int Point = 1; }   // SpanLoad.Kind: 1 point, 0 distributed
+
     public class SpanLoad
     {
         public string Pattern; public int Kind;

@@ -14,6 +14,7 @@ namespace EtabsSolver
         public double[] Spring;      // joint spring (distrib.) K1..K6, may be null
         public string Diaphragm;     // joint diaphragm assignment
         public int Index;
+        public bool Restrained { get { return Restraint.Any(r => r); } }   // any restraint set
     }
 
     public class Material

@@ -105,7 +105,7 @@ public static class Program
         if (args.Length > 1 && args[0] == "design")
             return Design.Engine.DesignCommand(Path.GetFullPath(args[1]), args);
         // Exit code 2 signals a usage error.
-        if (args.Length < 2 || args[0] != "run") { Console.WriteLine("etabssolver run <dumpdir> [--nopdelta] [--swclear] [--tag t]"); return 2; }
+        if (args.Length < 2 || args[0] != "run") { Console.WriteLine("etabssolver run <dumpdir> [--nopdelta] [--swfull] [--tag t]"); return 2; }
         var root = Path.GetFullPath(args[1]);
         var opt = new SolverOptions();
         string tag = "base";

@@ -25,6 +25,38 @@ namespace EtabsSolver.Design {
         public readonly Dictionary<string, int> SeismicDir = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         public double RhoNowX, RhoNowY, RhoInputX, RhoInputY; // design system rho read back / typed
 
+        // Read the combinations from ETABS's tables: "Load Combination Definitions" (Name and Type on the
+        // first row of each combination only, so they are filled down; Load Name is a load case or another
+        // combination, SF its factor) and the design combinations of "Concrete Frame Design Load Combination
+        // Data" (the strength ones). Without that table every combination is a design combination.
+        public static Combos Read(Tables t) {
+            var cb = new Combos();
+            var def = t["Load Combination Definitions"];
+            foreach (var r in def.FilledRows("Name", "Type")) {
+                string name = def.S(r, "Name"), load = def.S(r, "Load Name");
+                if (name.Length == 0) continue;
+                Combo c;
+                if (!cb.All.TryGetValue(name, out c)) cb.All[name] = c = new Combo { Name = name, Type = def.S(r, "Type") };
+                // A row without a load name only names the combination.
+                if (load.Length > 0) c.Items.Add(new KeyValuePair<string, double>(load, def.D(r, "SF", 1.0)));
+            }
+            var dc = t["Concrete Frame Design Load Combination Data"];
+            string nameCol = new[] { "Combo Name", "ComboName", "Combo" }.FirstOrDefault(dc.Has), typeCol = new[] { "Combo Type", "ComboType" }.FirstOrDefault(dc.Has);
+            if (nameCol != null)
+                foreach (var r in dc.FilledRows(typeCol ?? nameCol)) {
+                    string n = dc.S(r, nameCol);
+                    // Deflection or service combinations do not size the members.
+                    if (typeCol != null && !dc.S(r, typeCol).Equals("Strength", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (cb.All.ContainsKey(n) && !cb.Design.Contains(n, StringComparer.OrdinalIgnoreCase)) cb.Design.Add(cb.All[n].Name);
+                }
+            if (dc.Rows.Count == 0) cb.Design.AddRange(cb.All.Keys);
+            // ETABS's pattern live load factor: the positive moment of a live case is at least this part of its
+            // simple-span moment; 0.75, ETABS's default, when the preferences don't give it.
+            var pref = t["Concrete Frame Design Preferences - ACI 318-14"];
+            cb.PatternLive = pref.Rows.Count > 0 ? pref.D(pref.Rows[0], "Pattern Live Load Factor", 0.75) : 0.75;
+            return cb;
+        }
+
         // Combination items as originally read, before any rho scaling.
         private readonly Dictionary<Combo, List<KeyValuePair<string, double>>> _input = new Dictionary<Combo, List<KeyValuePair<string, double>>>();
 

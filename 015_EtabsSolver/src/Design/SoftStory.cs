@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EtabsSolver.Core;
 using EtabsSolver.Design;
 
 namespace EtabsSolver.Design

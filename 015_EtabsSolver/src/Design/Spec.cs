@@ -57,7 +57,7 @@ namespace EtabsSolver.Design
         public void BeamRhoForFy(DesignModel dm)
         {
             if (!BeamRhoFyOn || dm == null) return;
-            var secs = BeamRhoFyUsed ? dm.Beam.Values : dm.BeamBase.Values;
+            IEnumerable<BeamSec> secs = BeamRhoFyUsed ? dm.Beam.Values : dm.BeamBase.Values;
             if (!secs.Any()) return;
             double fy = secs.Max(b => b.Fy);
             if (fy <= 0) return;

@@ -15,7 +15,6 @@ using System.Text.RegularExpressions;
 //   shearwall50 — phase 1 model (frames hinged, columns on walls and walls
 //     weakened, the other columns ×0.001), seismic cases scaled, then per pier
 //     the uniform reinforcement ρ 0.25 … 4 % and V ÷ (0.75 · 0.83√f′c · Acv)
-using EtabsSolver.Checks;
 
 namespace EtabsSolver.Design {
     public partial class WallControls {
@@ -27,7 +26,7 @@ namespace EtabsSolver.Design {
         private readonly DesignModel Dm;
         private readonly SolverOptions Base;
         public double Seconds;
-        public Checks.Checks Last25; // checks of the last wall25 run
+        public Checks Last25; // checks of the last wall25 run
         public string LastWall50;    // human line of the last Check50()
         public string PDeltaNote;    // P-Delta note of the last wall50 analysis
         public int Analyses50;       // no-P-Delta reruns of the 50 % model
@@ -302,7 +301,7 @@ namespace EtabsSolver.Design {
                     note.Add(c.Name + " ×" + f.ToString(d ? "0.000" : "0e0", C));
                 }
             }
-            var chk = Checks.Checks.Run(an2, scaled, Cb, Dm, S);
+            var chk = Checks.Run(an2, scaled, Cb, Dm, S);
             var roles = BeamRoles.FromModel(M);
             // a beam in a wall pier stiffens the wall and is not part of the 2800 check;
             // marked beams are left out too

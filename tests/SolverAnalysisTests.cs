@@ -1,0 +1,234 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using EtabsSolver;
+using Xunit;
+
+namespace Tests
+{
+    // Console output is captured, so these run apart from the other classes.
+    [CollectionDefinition("solver analysis", DisableParallelization = true)]
+    public class SolverAnalysisCollection { }
+
+    [Collection("solver analysis")]
+    public class SolverAnalysisTests
+    {
+        static readonly CultureInfo C = CultureInfo.InvariantCulture;
+
+        static int Run(out string text, params string[] args)
+        {
+            var o = Console.Out; var w = new StringWriter();
+            Console.SetOut(w);
+            try { return EtabsSolver.Program.Main(args); } finally { Console.SetOut(o); text = w.ToString(); }
+        }
+
+        static double[][] Matrix(string text) =>
+            text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(',').Select(v => double.Parse(v, C)).ToArray()).ToArray();
+
+        [Fact]
+        public void Selftest_ShellsMatchClosedFormsOnFinerMeshes()
+        {
+            Assert.Equal(0, Run(out var text, "selftest"));
+            // wall 4×12 and plate 8×8: "(±x.x %)" against beam theory / Kirchhoff
+            var lines = text.Split('\n').Where(l => l.StartsWith("shell wall 4×12") || l.StartsWith("plate 8×8")).ToList();
+            Assert.Equal(4, lines.Count);
+            foreach (var l in lines)
+                Assert.True(Math.Abs(double.Parse(Regex.Match(l, @"\(-?([+-]?[0-9.]+) %\)").Groups[1].Value, C)) < 3, l);
+            Assert.Contains("steel frame+brace", text);
+        }
+
+        [Fact]
+        public void Kelem_PrintsSymmetric24x24()
+        {
+            Assert.Equal(0, Run(out var text, "kelem", "3", "2", "0.2", "3e7", "0.2", "Shell-Thick", "0.7/0.7/1/0.5"));
+            var k = Matrix(text);
+            Assert.Equal(24, k.Length);
+            for (int i = 0; i < 24; i++)
+            {
+                Assert.Equal(24, k[i].Length);
+                Assert.True(k[i][i] >= 0);
+                for (int j = 0; j < 24; j++) Assert.True(Math.Abs(k[i][j] - k[j][i]) <= 1e-9 * Math.Abs(k[i][i] + k[j][j]) + 1e-6);
+            }
+        }
+
+        [Fact]
+        public void Kpoly_TriangleFoldsTo18Columns()
+        {
+            Assert.Equal(0, Run(out var text, "kpoly", "0,0:2,0:0,3"));
+            var k = Matrix(text);
+            Assert.Equal(18, k.Length);
+            // the element lies in X-Z: a rigid X translation gives no force
+            for (int i = 0; i < 18; i++) Assert.True(Math.Abs(k[0][i] + k[6][i] + k[12][i]) < 1e-6 * k[0][0]);
+        }
+
+        [Fact]
+        public void Forces_OnExample_PrintsEndForcesPerCase()
+        {
+            Assert.Equal(0, Run(out var text, "forces", ModelDir.Model, "C1", "Dead,EQX"));
+            Assert.Contains("Story1 I=1(0) J=11(3.2)", text);
+            Assert.Matches(@"Dead: P -\d+\.\d V2", text);
+            Assert.Contains("EQX: P", text);
+        }
+
+        [Fact]
+        public void Run_OnModelCopy_WritesReportAndBalancedReactions()
+        {
+            var dir = ModelDir.CopyModel("solver-run");
+            Assert.Equal(0, Run(out var text, "run", dir, "--shells", "--tag", "t"));
+            var outDir = Path.Combine(dir, "out-t");
+            Assert.Contains("P-delta on", File.ReadAllText(Path.Combine(outDir, "report.md")));
+            Assert.Contains("shell elements", text);
+            foreach (var c in new[] { "Dead", "EQX" })
+            {
+                var rows = File.ReadAllLines(Path.Combine(outDir, "reactions-" + c + ".csv")).Skip(1).Select(l => l.Split(',')).ToList();
+                var applied = rows.Single(r => r[0] == "applied");
+                for (int d = 1; d <= 3; d++)
+                    Assert.Equal(-double.Parse(applied[d], C), rows.Where(r => r[0] != "applied").Sum(r => double.Parse(r[d], C)), 1);
+            }
+        }
+
+        [Fact]
+        public void UsageError_ExitsTwo()
+        {
+            Assert.Equal(2, Run(out var text, "bogus", "x"));
+            Assert.Contains("--swfull", text);
+            Assert.Equal(2, Run(out _, "run"));
+        }
+
+        [Fact]
+        public void ShellStiffness_SymmetricAndFreeUnderRigidMotion()
+        {
+            foreach (var modeling in new[] { "Shell-Thin", "Shell-Thick", "Membrane" })
+                foreach (int nn in new[] { 3, 4 })
+                {
+                    // a skew plane through four points
+                    double[][] p = { new[] { 0.1, 0.2 }, new[] { 2.3, -0.1 }, new[] { 2.0, 1.9 }, new[] { -0.2, 1.5 } };
+                    var s = new ShellElement { Nodes = nn };
+                    for (int k = 0; k < 4; k++) { var c = p[Math.Min(k, nn - 1)]; s.N[k] = new Joint { Name = "" + k, X = c[0], Y = 0.3 * c[1], Z = c[1] }; }
+                    Assert.True(s.Build(new Material { E = 3e7, Nu = 0.2, G = 1.25e7 }, 0.25, modeling, new double[] { 0.7, 0.8, 0.9, 0.5, 0.6, 0.7, 1, 1, 1, 1 }));
+                    if (nn == 4) s.AddFrameEdgeSprings(new[] { true, false, false, true });
+                    double mx = 0;
+                    for (int i = 0; i < 24; i++) for (int j = 0; j < 24; j++) mx = Math.Max(mx, Math.Abs(s.K[i, j]));
+                    for (int i = 0; i < 24; i++) for (int j = 0; j < 24; j++) Assert.True(Math.Abs(s.K[i, j] - s.K[j, i]) < 1e-12 * mx);
+                    for (int m = 0; m < 6; m++)
+                    {
+                        // unit translation m < 3, or unit rotation about a point off the element
+                        var u = new double[24];
+                        for (int k = 0; k < 4; k++)
+                        {
+                            double[] r = { s.N[k].X - 1, s.N[k].Y - 0.5, s.N[k].Z - 0.2 }, w = new double[3];
+                            if (m < 3) u[6 * k + m] = 1; else w[m - 3] = 1;
+                            u[6 * k] += w[1] * r[2] - w[2] * r[1]; u[6 * k + 1] += w[2] * r[0] - w[0] * r[2]; u[6 * k + 2] += w[0] * r[1] - w[1] * r[0];
+                            for (int d = 0; d < 3; d++) u[6 * k + 3 + d] = w[d];
+                        }
+                        Assert.True(s.NodalForces(u).Max(Math.Abs) < 1e-10 * mx, modeling + " " + nn + " mode " + m);
+                        Assert.True(s.StressAlong(u, new[] { 0.0, 0, 1 }).Max(Math.Abs) < 1e-6);
+                    }
+                }
+        }
+
+        // a one-storey model: Base at 0 and S1 at h
+        static StructuralModel Storey(double h, out FrameSection col)
+        {
+            var m = new StructuralModel();
+            m.Stories.Add(new Story { Name = "Base", Elev = 0, Index = 0 });
+            m.Stories.Add(new Story { Name = "S1", Elev = h, Height = h, Index = 1 });
+            m.Materials["C"] = new Material { Name = "C", E = 30e6, G = 12.5e6, Nu = 0.2, UnitMass = 2.5 };
+            col = new FrameSection { Name = "C", Mat = "C", A = 0.24, I33 = 0.0072, I22 = 0.0032, J = 5e-3, As2 = 0.2, As3 = 0.2, Depth = 0.6, Width = 0.4 };
+            m.Sections[col.Name] = col;
+            return m;
+        }
+
+        static Joint Add(StructuralModel m, string n, double x, double z)
+        {
+            var j = new Joint { Name = n, X = x, Z = z, Story = z == 0 ? "Base" : "S1", Index = m.JointList.Count };
+            if (z == 0) for (int i = 0; i < 6; i++) j.Restraint[i] = true;
+            m.Joints[n] = j; m.JointList.Add(j); return j;
+        }
+
+        static double Displacement(Analysis an, Joint j, int dof, double f)
+        {
+            var v = new double[an.NEq];
+            foreach (var tm in an.Expr[6 * j.Index + dof]) v[tm.Eq] += f;
+            an.K.Solve(v);
+            return an.JointDisp(v, j)[dof];
+        }
+
+        [Fact]
+        public void CantileverAndPortal_MatchClosedForms()
+        {
+            double h = 3, E = 30e6, G = 12.5e6;
+            var m = Storey(h, out var sec);
+            var a = Add(m, "1", 0, 0); var b = Add(m, "2", 0, h);
+            m.Frames.Add(new Frame { Name = "C", I = a, J = b, Sec = sec, IsColumn = true });
+            var an = new Analysis(m, new SolverOptions { PDelta = false }); an.Prepare();
+            // X bends about the strong axis: PL³/3EI + PL/GAs
+            Assert.Equal(h * h * h / (3 * E * sec.I33) + h / (G * sec.As2), Displacement(an, b, 0, 1), 12);
+
+            // portal with axially and shear-rigid members: K = 24EI/h³·(6R+1)/(6R+4), R = Ib·h/(Ic·L)
+            var p = Storey(h, out var c);
+            c.A = c.As2 = c.As3 = 1e4;
+            var bm = new FrameSection { Name = "B", Mat = "C", A = 1e4, I33 = 0.003125, I22 = 0.001125, J = 2e-3, As2 = 1e4, As3 = 1e4, Depth = 0.5, Width = 0.3 };
+            p.Sections["B"] = bm;
+            var j1 = Add(p, "1", 0, 0); var j2 = Add(p, "2", 0, h); var j3 = Add(p, "3", 6, 0); var j4 = Add(p, "4", 6, h);
+            p.Frames.Add(new Frame { Name = "C1", I = j1, J = j2, Sec = c, IsColumn = true });
+            p.Frames.Add(new Frame { Name = "C2", I = j3, J = j4, Sec = c, IsColumn = true });
+            p.Frames.Add(new Frame { Name = "B1", I = j2, J = j4, Sec = bm });
+            var ap = new Analysis(p, new SolverOptions { PDelta = false }); ap.Prepare();
+            double R = bm.I33 * h / (c.I33 * 6), K = 24 * E * c.I33 / (h * h * h) * (6 * R + 1) / (6 * R + 4);
+            Assert.Equal(100 / K, Displacement(ap, j2, 0, 100), 6);
+        }
+
+        [Fact]
+        public void PlateAndTriangles_MatchKirchhoff()
+        {
+            // simply supported square plate under uniform pressure, 6×6 cells, quads and triangles
+            foreach (bool tri in new[] { false, true })
+            {
+                int n = 6; double a = 4, t = 0.2, q = 10, E = 30e6, nu = 0.2;
+                var m = Storey(3, out _);
+                var J = new Joint[n + 1, n + 1];
+                for (int i = 0; i <= n; i++) for (int j = 0; j <= n; j++)
+                    {
+                        var jt = J[i, j] = Add(m, i + "_" + j, a * i / n, 3);
+                        jt.Y = a * j / n;
+                        jt.Restraint[0] = jt.Restraint[1] = jt.Restraint[5] = true;
+                        jt.Restraint[2] = i == 0 || j == 0 || i == n || j == n;
+                    }
+                var ar = new Area { Name = "S", Story = "S1", Kind = "Floor", Mesh = new(),
+                    Prop = new AreaProp { Name = "S", Modeling = "Shell-Thin", Mat = "C", Thickness = t } };
+                ar.Points.AddRange(new[] { J[0, 0], J[n, 0], J[n, n], J[0, n] });
+                for (int i = 0; i < n; i++) for (int j = 0; j < n; j++)
+                        if (!tri) ar.Mesh.Add(new[] { J[i, j], J[i + 1, j], J[i + 1, j + 1], J[i, j + 1] });
+                        else { ar.Mesh.Add(new[] { J[i, j], J[i + 1, j], J[i + 1, j + 1] }); ar.Mesh.Add(new[] { J[i, j], J[i + 1, j + 1], J[i, j + 1] }); }
+                m.Areas.Add(ar);
+                var an = new Analysis(m, new SolverOptions { PDelta = false, Shells = true }); an.Prepare();
+                var f = new double[an.NEq];
+                foreach (var s in an.Shells) for (int k = 0; k < s.Nodes; k++) foreach (var tm in an.Expr[6 * s.N[k].Index + 2]) f[tm.Eq] -= q * s.Area2D / s.Nodes;
+                an.K.Solve(f);
+                double D = E * t * t * t / (12 * (1 - nu * nu)), wk = 0.00406 * q * Math.Pow(a, 4) / D;
+                Assert.InRange(-an.JointDisp(f, J[n / 2, n / 2])[2] / wk, 0.97, 1.03);
+            }
+        }
+
+        [Fact]
+        public void Modal_CantileverWithSelfMass_GivesClosedFormPeriods()
+        {
+            // the column's self mass goes half to each end; the top half swings on the tip flexibility
+            double h = 3, E = 30e6, G = 12.5e6;
+            var m = Storey(h, out var sec);
+            m.MassFromSelf = true;
+            var a = Add(m, "1", 0, 0); var b = Add(m, "2", 0, h);
+            m.Frames.Add(new Frame { Name = "C", I = a, J = b, Sec = sec, IsColumn = true });
+            var an = new Analysis(m, new SolverOptions { PDelta = false }); an.Prepare();
+            an.ModalFromModel();
+            double mass = 2.5 * sec.A * h / 2;
+            Func<double, double> T = I => 2 * Math.PI * Math.Sqrt(mass * (h * h * h / (3 * E * I) + h / (G * 0.2)));
+            Assert.Equal(2, an.Periods.Length);
+            Assert.Equal(T(sec.I22), an.Periods[0], 9);
+            Assert.Equal(T(sec.I33), an.Periods[1], 9);
+        }
+    }
+}
