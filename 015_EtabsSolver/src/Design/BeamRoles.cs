@@ -66,7 +66,6 @@ namespace EtabsSolver.Design
             foreach (var f in beams.Concat(nullInWall))
                 byFrame[f] = new Beam { Name = f.Name, InWall = inWall.Contains(f) || nullInWall.Contains(f), Marked = MarkerSection(f) };
             r.Beams.AddRange(byFrame.Values);
-            if (nullInWall.Count > 0) r.Notes.Add(nullInWall.Count + " in-wall beams are null lines (no stiffness).");
 
             var sup = BeamSupports.Of(m);
             foreach (var f in beams)
@@ -84,7 +83,7 @@ namespace EtabsSolver.Design
                 string what = f.Label + "/" + f.Story + " (" + s.Span.ToString("0.00", C) + " m)";
                 // a column at the root, or a back span going on past it, takes the cantilever's moment
                 if (root.ColumnsBelow.Count > 0 || root.SupportBeams.Count == 0) continue;
-                if (root.Continuous) { r.Notes.Add("cantilever " + what + " is balanced by its back span: no equilibrium torsion."); continue; }
+                if (root.Continuous) { r.Notes.Add("cantilever " + what + " is balanced by its back span: no equilibrium torsion"); continue; }
                 // the whole line of each supporting beam twists, from the root out to its own supports
                 var carried = new List<Frame>();
                 foreach (var g in root.SupportBeams)
