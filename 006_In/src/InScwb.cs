@@ -101,11 +101,11 @@ public class InScwb : IControl
                 string status = cStatus   != null ? tbl.Get(i, cStatus).Trim()   : "";
                 string errMsg = cErrMsg   != null ? tbl.Get(i, cErrMsg).Trim()   : "";
 
-                double majRatio; bool hasMaj = cMajRatio != null && TryParseRatio(tbl.Get(i, cMajRatio), out majRatio);
+                double majRatio = 0; bool hasMaj = cMajRatio != null && TryParseRatio(tbl.Get(i, cMajRatio), out majRatio);
                 // A missing or unparsable ratio is stored as 0 so it can never raise the governing
                 // value.
                 if (!hasMaj) majRatio = 0;
-                double minRatio; bool hasMin = cMinRatio != null && TryParseRatio(tbl.Get(i, cMinRatio), out minRatio);
+                double minRatio = 0; bool hasMin = cMinRatio != null && TryParseRatio(tbl.Get(i, cMinRatio), out minRatio);
                 if (!hasMin) minRatio = 0;
 
                 bool isEvaluated = hasMaj || hasMin;
@@ -200,6 +200,7 @@ public class InScwb : IControl
             res.Set("inScwbEvaluated", evaluated);
             res.Set("inScwbPass", passed);
             res.Set("inScwbFail", failed);
+            res.Set("inScwbMinRatio", Math.Round(minMcMb, 4));
             res.Set("inScwbMaxRatio", Math.Round(maxGov, 4));
             return res;
         }

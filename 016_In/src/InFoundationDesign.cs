@@ -83,7 +83,7 @@ public class InFoundationDesign : IControl
             double seisMult = InFoundation.SbcSeismicMultiplier(soil, isLiq);
             double sbcSeisKpa = sbcKpa * seisMult;
 
-            int cvrNom = InConcrete.NominalCoverMm(exposure, isPileCap ? InMemberType.PileCap : InMemberType.Foundation);
+            int cvrNom = InConcrete.NominalCoverMm(exposure, isPileCap ? InMemberType.PileCap : InMemberType.Footing);
             double minPileSpacing = InFoundation.MinPileSpacingMm(pileDiaMm, endBearingOnRock);
 
             // 2. Load support joint reactions
@@ -222,6 +222,7 @@ public class InFoundationDesign : IControl
             res.Set("inFoundationTotalPiles", totalPilesCount);
             res.Set("inFoundationMaxUtil", Math.Round(maxUtil, 3));
             res.Set("inFoundationPass", ok);
+            res.Set("inFoundationFailCount", failCount);
             res.Set("Status", ok ? "pass" : "fail");
 
             return res;

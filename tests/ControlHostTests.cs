@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Etabs.Sdk;
+using ETABSv1;
+using Xunit;
+using Host = Etabs.Sdk.Host.Program;
+
+namespace Tests
+{
+    public class ControlHostTests
+    {
+        [Fact]
+        public void HostRunsAControlOnTheExample()
+        {
+            string outDir = ModelDir.Scratch("host-fnd");
+            int rc = Host.Main(new[] { ModelDir.Model, "InFoundationDesign", "--out", outDir, "SbcKpa=200" });
+            Assert.Equal(0, rc);
+            // the footing schedule handed on to SAFE holds the example's ten base joints
+            string json = File.ReadAllText(Path.Combine(outDir, "safe-in-handoff.json"));
+            Assert.Equal(10, json.Split("\"joint\"").Length - 1);
+            Assert.Contains("\"joint\": \"5\", \"x_m\": 5.000, \"y_m\": 5.000", json);
+        }
+
+        [Fact]
+        public void HostExitCodes()
+        {
+            // a failed check gives 1, an unknown control or no control a usage error 2
+            Assert.Equal(1, Host.Main(new[] { ModelDir.Model, "InRetainingWall" }));
+            Assert.Equal(2, Host.Main(new[] { ModelDir.Model, "InNoSuchControl" }));
+            Assert.Equal(2, Host.Main(new[] { ModelDir.Model }));
+        }
+
+        class Producer : IControl
+        {
+            public ControlResult Run(ControlContext ctx)
+            {
+                var r = ControlResult.Ok("set");
+                r.Set("inHeightM", 9.6);
+                r.Set("inPass", true);
+                r.Set("inZone", "ZoneIII");
+                return r;
+            }
+        }
+
+        class Reader : IControl
+        {
+            public ControlResult Run(ControlContext ctx)
+            {
+                var r = ControlResult.Ok(string.Join(";", ctx.InputNumber("inHeightM", 0), ctx.Input("inPass") is bool,
+                    ctx.InputText("inZone", ""), ctx.HasInput("inMissing"), ctx.InputNumber("inZone", -1), ctx.GetNumber("FckMpa", 0)));
+                r.Set("inHeightM", 12.0);
+                return r;
+            }
+        }
+
+        [Fact]
+        public void InputsPassFromOneControlToTheNext()
+        {
+            var session = EtabsSession.Open(ModelDir.Model);
+            var settings = new Dictionary<string, string> { { "FckMpa", "25" } };
+            var results = Host.Run(session, new IControl[] { new Reader(), new Producer(), new Reader(), new Reader() },
+                ModelDir.Model, "", settings, TextWriter.Null);
+            // the first control sees no inputs; later ones see the values set before them, the last
+            // value set under a key winning; every one sees the settings
+            Assert.Equal("0;False;;False;-1;25", results[0].Message);
+            Assert.Equal("9.6;True;ZoneIII;False;-1;25", results[2].Message);
+            Assert.Equal("12;True;ZoneIII;False;-1;25", results[3].Message);
+        }
+
+        [Fact]
+        public void SettingsFallBackToTheControlsDefault()
+        {
+            var ctx = new ControlContext(null, "", "", new Dictionary<string, string>
+            {
+                { "FckMpa", "M30" }, { "SbcKpa", " 180 " }, { "PhiDeg", "" }, { "ProjectName", "" },
+                { "IsLiquefiable", "yes" }, { "EndBearingOnRock", "maybe" }
+            }, null);
+            Assert.Equal(30.0, ctx.GetNumber("FckMpa", 30.0));      // text that is not a number
+            Assert.Equal(180.0, ctx.GetNumber("sbckpa", 200.0));    // keys ignore case
+            Assert.Equal(30.0, ctx.GetNumber("PhiDeg", 30.0));      // blank
+            Assert.Equal(4.0, ctx.GetNumber("RetainedHeightM", 4.0)); // not given
+            Assert.Equal("", ctx.GetText("ProjectName", "Project"));  // given blank stays blank
+            Assert.Equal("Project", ctx.GetText("CityName", "Project"));
+            Assert.True(ctx.GetBool("IsLiquefiable", false));
+            Assert.True(ctx.GetBool("EndBearingOnRock", true));
+            Assert.False(ctx.GetBool("EndBearingOnRock", false));
+        }
+
+        [Fact]
+        public void AMissingTableFailsTheReadAndTheControlSaysSo()
+        {
+            var session = EtabsSession.Open(ModelDir.Model);
+            Assert.Throws<InvalidOperationException>(() => session.GetTable("Concrete Joint Design Summary - Indian IS 456-2000"));
+
+            string model = ModelDir.CopyModel("no-joints");
+            File.Delete(Path.Combine(model, "tables", "Concrete_Joint_Design_Summary___IS_456_2000.csv"));
+            var r = Host.Run(EtabsSession.Open(model), new IControl[] { new InScwb() }, model, "", null, TextWriter.Null)[0];
+            Assert.False(r.IsOk);
+            Assert.StartsWith("Concrete Joint Design Summary table not found or empty.", r.Message);
+        }
+
+        [Fact]
+        public void TablesComeInThePresentUnits()
+        {
+            var session = EtabsSession.Open(ModelDir.Model);
+            var sap = session.SapModel;
+            Assert.Equal(eUnits.kN_m_C, sap.GetPresentUnits());
+            var kn = session.GetTable("Joint Reactions");
+            Assert.Equal(0, sap.SetPresentUnits(eUnits.N_mm_C));
+            var n = session.GetTable("Joint Reactions");
+            int row = Enumerable.Range(0, kn.RowCount).First(i => kn.Get(i, "UniqueName") == "1" && kn.Get(i, "OutputCase") == "Dead");
+            Assert.Equal(288.0, kn.GetNumber(row, "FZ"), 6);            // kN
+            Assert.Equal(288000.0, n.GetNumber(row, "FZ"), 6);          // N
+            Assert.Equal(17.28e6, n.GetNumber(row, "MX"), 3);           // kN-m -> N-mm
+            Assert.Equal("Dead", n.Get(row, "OutputCase"));             // text as it is
+            // a stress, and a length on a field of another table
+            var mat = session.GetTable("Material Properties - Concrete Data");
+            Assert.Equal(30.0, mat.GetNumber(1, "Fc"), 9);              // kN/m2 -> N/mm2
+            Assert.Equal(9600.0, session.GetTable("Story Definitions").GetNumber(0, "Elevation"), 9);
+        }
+    }
+}
