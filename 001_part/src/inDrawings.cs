@@ -222,14 +222,14 @@ public class InDrawings : IControl
         // to the city name, then to "National".
         string municipalRaw = ctx.GetText("MunicipalProfile", "Auto (from memory)");
         if (string.IsNullOrWhiteSpace(municipalRaw) || municipalRaw.StartsWith("Auto", StringComparison.OrdinalIgnoreCase))
-            municipalRaw = ctx.InputText("inMunicipal", ctx.GetText("CityName", "National"));
+            municipalRaw = ctx.InputText("inMunicipalProfile", ctx.GetText("CityName", "National"));
         
         var jurisdiction = InMunicipalProfile.Parse(municipalRaw);
         var municipal = InMunicipalProfile.Get(jurisdiction);
 
         string zoneRaw = ctx.GetText("SeismicZone", "Auto (from memory)");
         if (string.IsNullOrWhiteSpace(zoneRaw) || zoneRaw.StartsWith("Auto", StringComparison.OrdinalIgnoreCase))
-            zoneRaw = ctx.InputText("inZone", "Zone III");
+            zoneRaw = ctx.InputText("inSeismicZone", "Zone III");
         
         var zone = InSeismic.ParseZone(zoneRaw);
         double zoneZ = InSeismic.ZoneFactorZ(zone);
@@ -238,7 +238,7 @@ public class InDrawings : IControl
         var exposure = InConcrete.ParseExposure(ctx.GetText("ExposureClass", ctx.InputText("inExposure", "Moderate")));
         // A positive run input beats the stored setting, which defaults to 30. The result is
         // clamped between the exposure's minimum grade and 80. For example, 90 becomes 80.
-        double fckMpa = ctx.InputNumber("inFckMpa", 0.0);
+        double fckMpa = ctx.InputNumber("inPrimaryFck", 0.0);
         if (fckMpa <= 0) fckMpa = ctx.GetNumber("FckMpa", 30.0);
         fckMpa = Math.Max((double)InConcrete.MinGradeForExposure(exposure), Math.Min(80.0, fckMpa));
 
@@ -276,7 +276,7 @@ public class InDrawings : IControl
             FyMpa = fyMpa,
             SteelGradeLabel = steelLabel,
 
-            SbcKpa = Math.Max(50.0, ctx.GetNumber("SbcKpa", ctx.InputNumber("inSbcKpa", 200.0))),
+            SbcKpa = Math.Max(50.0, ctx.GetNumber("SbcKpa", ctx.InputNumber("inFoundationSbcKpa", 200.0))),
             PileDiaMm = Math.Max(300.0, ctx.GetNumber("PileDiaMm", 600.0)),
             PileCapacityKn = Math.Max(200.0, ctx.GetNumber("PileCapacityKn", 1200.0)),
             BuiltUpAreaSqFt = Math.Max(0.0, ctx.GetNumber("BuiltUpAreaSqFt", ctx.InputNumber("inBuiltUpAreaSqFt", 0.0))),

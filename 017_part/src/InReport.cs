@@ -256,7 +256,7 @@ public class InReport : IControl {
         // A blank value or one starting with "Auto" defers to the upstream municipal input, which
         // itself falls back to the city name.
         if (string.IsNullOrWhiteSpace(mp) || mp.StartsWith("Auto", StringComparison.OrdinalIgnoreCase))
-            mp = ctx.InputText("inMunicipal", d.CityName);
+            mp = ctx.InputText("inMunicipalProfile", d.CityName);
         d.Jurisdiction  = InMunicipalProfile.Parse(mp);
         d.Municipal     = InMunicipalProfile.Get(d.Jurisdiction);
         d.CodeProfile   = InCodeVersionProfile.Get(InCodeVersion.IS_1893_2016);
@@ -273,18 +273,18 @@ public class InReport : IControl {
 
         // Upstream pipeline inputs take precedence over the user settings for zone, soil, SFRS and
         // exposure. The opposite holds for SBC and built-up area.
-        string zStr = NonEmpty(ctx.InputText("inZone", ""), ctx.GetText("SeismicZone", "Zone III (Z=0.16)"));
+        string zStr = NonEmpty(ctx.InputText("inSeismicZone", ""), ctx.GetText("SeismicZone", "Zone III (Z=0.16)"));
         d.Zone    = InSeismic.ParseZone(zStr);
         d.ZoneZ   = InSeismic.ZoneFactorZ(d.Zone);
 
-        string soilStr  = NonEmpty(ctx.InputText("inSoil", ""), ctx.GetText("SoilType", "Type II (Medium)"));
+        string soilStr  = NonEmpty(ctx.InputText("inSoilType", ""), ctx.GetText("SoilType", "Type II (Medium)"));
         d.Soil    = InSeismic.ParseSoil(soilStr);
 
         string sfrsStr  = NonEmpty(ctx.InputText("inSfrs", ""), ctx.GetText("SfrsType", "Dual System (SMRF + Ductile Shear Wall, R=5.0)"));
         d.Sfrs    = InSeismic.ParseSfrs(sfrsStr);
         d.RFactor = InSeismic.ResponseReductionR(d.Sfrs);
 
-        d.WindVbMs   = ctx.InputNumber("inVb", 0);
+        d.WindVbMs   = ctx.InputNumber("inWindVbMs", 0);
         // A zero or negative upstream value is treated as "not supplied" and falls back to the
         // setting. The same rule applies to k4 at 266 and height at 286.
         if (d.WindVbMs <= 0) d.WindVbMs = ctx.GetNumber("WindVbMs", 44.0);
@@ -309,9 +309,9 @@ public class InReport : IControl {
                        d.SteelGrade.IndexOf("415", StringComparison.OrdinalIgnoreCase) >= 0 ? 415.0 : 500.0;
 
         d.GeotechRef    = NonEmpty(ctx.GetText("GeotechRef", ""), "Per Project Geotechnical Investigation Report");
-        // The SbcKpa setting wins over the upstream inSbcKpa input. The result is floored at 50
-        // kPa.
-        d.SbcKpa        = Math.Max(50.0, ctx.GetNumber("SbcKpa", ctx.InputNumber("inSbcKpa", 200)));
+        // The SbcKpa setting wins over the upstream inFoundationSbcKpa input. The result is floored
+        // at 50 kPa.
+        d.SbcKpa        = Math.Max(50.0, ctx.GetNumber("SbcKpa", ctx.InputNumber("inFoundationSbcKpa", 200)));
         d.SbcSeismicMultiplier = InFoundation.SbcSeismicMultiplier(d.Soil, d.Soil == InSoilType.TypeIII_Soft);
         d.FoundationSystem     = NonEmpty(ctx.GetText("FoundationSystem", ""), "Isolated / Combined Footings (IS 1904)");
         // Plan dimensions feed the empirical period Ta, so they are floored at 3 m to keep Ta
@@ -323,13 +323,13 @@ public class InReport : IControl {
         if (d.HeightM <= 0) d.HeightM = d.Model.TotalHeightM;
         d.IsTallBuilding = d.HeightM > 50.0;
 
-        InPeriodFormula formula = (d.Sfrs == InSfrsType.MRF || d.Sfrs == InSfrsType.SMRF) ? InPeriodFormula.ConcreteMoment : InPeriodFormula.ConcreteMoment ; // Default concrete path
+        InPeriodFormula formula = (d.Sfrs == InSfrsType.OMRF || d.Sfrs == InSfrsType.SMRF) ? InPeriodFormula.BareRCFrame : InPeriodFormula.BareRCFrame ; // Default concrete path
         // When no height is known, fixed periods are substituted. Sa/g and Ah are still computed,
         // but they are not tied to the building.
         d.TaX = d.HeightM > 0 ? InSeismic.EmpiricalPeriodTa(d.HeightM, d.BaseDimXM, formula) : 0.65;
         d.TaY = d.HeightM > 0 ? InSeismic.EmpiricalPeriodTa(d.HeightM, d.BaseDimYM, formula) : 0.75;
-        d.SaByGX = InSeismic.SpectralAccelerationSaByG(d.TaX, d.Soil, isRocky: false);
-        d.SaByGY = InSeismic.SpectralAccelerationSaByG(d.TaY, d.Soil, isRocky: false);
+        d.SaByGX = InSeismic.SpectralAccelerationSaByG(d.TaX, d.Soil, isResponseSpectrum: false);
+        d.SaByGY = InSeismic.SpectralAccelerationSaByG(d.TaY, d.Soil, isResponseSpectrum: false);
         d.AhX    = InSeismic.HorizontalSeismicCoeffAh(d.Zone, d.ImportanceI, d.RFactor, d.SaByGX);
         d.AhY    = InSeismic.HorizontalSeismicCoeffAh(d.Zone, d.ImportanceI, d.RFactor, d.SaByGY);
 
@@ -404,11 +404,11 @@ public class InReport : IControl {
         }
 
         // 3. Irregularities
-        if (ctx.HasInput("inIrregFailCount") || ctx.HasInput("inSoftStorey")) {
+        if (ctx.HasInput("inIrregFailCount") || ctx.HasInput("inHasSoftStorey")) {
             // Counts arrive as numbers and are rounded to the nearest integer before use, so 0.4
             // counts as zero flags.
             int irregCount = (int)Math.Round(ctx.InputNumber("inIrregFailCount", 0));
-            bool softStorey = ParseBool(ctx.Input("inSoftStorey"), false);
+            bool softStorey = ParseBool(ctx.Input("inHasSoftStorey"), false);
             d.Compliance.Add(new ComplianceItem {
                 Module = "Irregularities", CheckName = "Plan & Vertical Irregularities + Stilt/Soft Storey Check",
                 Clause = "IS 1893:2016 Table 5 & Table 6", GoverningValue = string.Format(Inv, "{0} flags | Soft Storey: {1}", irregCount, softStorey ? "YES (2.5x mag.)" : "NO"),
@@ -419,11 +419,13 @@ public class InReport : IControl {
         }
 
         // 4. Storey Drift
-        if (ctx.HasInput("inMaxSeismicDrift") || ctx.HasInput("inMaxWindDrift")) {
-            double eqDrift = ctx.InputNumber("inMaxSeismicDrift", 0);
-            double wlDrift = ctx.InputNumber("inMaxWindDrift", 0);
-            // IS 1893: EQ limit = 0.004, Wind limit typically H/500
-            bool eqOk = eqDrift <= 0.004;
+        if (ctx.HasInput("inDriftPass")) {
+            // The drift check stores its maxima per direction; the larger of X and Y governs.
+            double eqDrift = Math.Max(ctx.InputNumber("inMaxSeismicDriftX", 0), ctx.InputNumber("inMaxSeismicDriftY", 0));
+            double wlDrift = Math.Max(ctx.InputNumber("inMaxWindDriftX", 0), ctx.InputNumber("inMaxWindDriftY", 0));
+            // IS 1893: EQ limit = 0.004, Wind limit typically H/500. The drift check's own verdict
+            // (which also covers the H/500 top sway) fails the row too.
+            bool eqOk = eqDrift <= 0.004 && ParseBool(ctx.Input("inDriftPass"), true);
             // A zero wind drift counts as "not supplied" and passes. A zero seismic drift also
             // passes because it is below 0.004.
             bool wlOk = wlDrift <= 0 || wlDrift <= 0.002; // H/500 = 0.002 standard
@@ -437,8 +439,8 @@ public class InReport : IControl {
         }
 
         // 5. Tall Building IS 16700
-        if (ctx.HasInput("inMaxPDeltaTheta") || ctx.HasInput("inWindAccelMs2")) {
-            double thetaMax = ctx.InputNumber("inMaxPDeltaTheta", 0);
+        if (ctx.HasInput("inTallMaxTheta") || ctx.HasInput("inWindAccelMs2")) {
+            double thetaMax = ctx.InputNumber("inTallMaxTheta", 0);
             double aPeak    = ctx.InputNumber("inWindAccelMs2", 0);
             // The comfort acceleration limit depends on IsResidential, so the occupancy text alone
             // switches it between 0.18 and 0.25 m/s².
@@ -459,8 +461,8 @@ public class InReport : IControl {
         }
 
         // 6. IS 13920 SCWB
-        if (ctx.HasInput("inScwbMinRatio") || ctx.HasInput("inScwbFailCount")) {
-            int scwbFail = (int)Math.Round(ctx.InputNumber("inScwbFailCount", 0));
+        if (ctx.HasInput("inScwbMinRatio") || ctx.HasInput("inScwbFail")) {
+            int scwbFail = (int)Math.Round(ctx.InputNumber("inScwbFail", 0));
             // The minimum SCWB ratio is display-only and defaults to 1.4 when absent. The status
             // depends solely on the fail count.
             double scwbMin = ctx.InputNumber("inScwbMinRatio", 1.4);
@@ -474,9 +476,9 @@ public class InReport : IControl {
         }
 
         // 7. IS 13920 Joint Shear
-        if (ctx.HasInput("inJointShearFailCount") || ctx.HasInput("inJointShearMaxDC")) {
-            int jFail = (int)Math.Round(ctx.InputNumber("inJointShearFailCount", 0));
-            double jDC = ctx.InputNumber("inJointShearMaxDC", 0);
+        if (ctx.HasInput("inJsFail") || ctx.HasInput("inJsMaxRatio")) {
+            int jFail = (int)Math.Round(ctx.InputNumber("inJsFail", 0));
+            double jDC = ctx.InputNumber("inJsMaxRatio", 0);
             d.Compliance.Add(new ComplianceItem {
                 Module = "IS 13920 Joint Shear", CheckName = "Beam-Column Joint Shear Strength (1.5 / 1.2 / 1.0 sqrt(fck))",
                 Clause = "IS 13920:2016 Cl. 9.1", GoverningValue = string.Format(Inv, "Max D/C={0:0.00} ({1} fail)", jDC, jFail),
@@ -487,9 +489,9 @@ public class InReport : IControl {
         }
 
         // 8. IS 13920 Shear Wall
-        if (ctx.HasInput("inBoundaryFailCount") || ctx.HasInput("inBoundaryWallCount")) {
+        if (ctx.HasInput("inBoundaryFailCount") || ctx.HasInput("inBzTotal")) {
             int bFail = (int)Math.Round(ctx.InputNumber("inBoundaryFailCount", 0));
-            int bWalls= (int)Math.Round(ctx.InputNumber("inBoundaryWallCount", 0));
+            int bWalls= (int)Math.Round(ctx.InputNumber("inBzTotal", 0));
             d.Compliance.Add(new ComplianceItem {
                 Module = "IS 13920 Shear Walls", CheckName = "Shear Wall Boundary Elements (>0.20 fck / <0.15 fck)",
                 Clause = "IS 13920:2016 Cl. 10.4", GoverningValue = string.Format(Inv, "{0} piers checked ({1} fail)", bWalls, bFail),
@@ -500,9 +502,9 @@ public class InReport : IControl {
         }
 
         // 9. Foundation
-        if (ctx.HasInput("inFoundationFailCount") || ctx.HasInput("inFoundationMaxBearingRatio")) {
+        if (ctx.HasInput("inFoundationFailCount") || ctx.HasInput("inFoundationMaxUtil")) {
             int fFail = (int)Math.Round(ctx.InputNumber("inFoundationFailCount", 0));
-            double bMax = ctx.InputNumber("inFoundationMaxBearingRatio", 0);
+            double bMax = ctx.InputNumber("inFoundationMaxUtil", 0);
             d.Compliance.Add(new ComplianceItem {
                 Module = "Foundation / Piles", CheckName = "SBC Bearing, Punching Shear & Pile Capacity",
                 Clause = "IS 456 Cl. 34 / IS 1893 T1 / IS 2911", GoverningValue = string.Format(Inv, "Bearing D/C={0:0.00} ({1} fail)", bMax, fFail),

@@ -119,8 +119,8 @@ public class InPeriodControl : global::Etabs.Sdk.IControl
             InPeriodFormula formula = (periodFormulaStr.IndexOf("0.09", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                        periodFormulaStr.IndexOf("Infill", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                        periodFormulaStr.IndexOf("Wall", StringComparison.OrdinalIgnoreCase) >= 0)
-                ? InPeriodFormula.Infilled_Wall_0_09_h_Over_Sqrt_d
-                : InPeriodFormula.Bare_RC_0_075_h_Pow_0_75;
+                ? InPeriodFormula.InfilledOrShearWallFrame
+                : InPeriodFormula.BareRCFrame;
 
             // With no governing mode from the mass-ratio table, both directions fall back to the
             // largest period, so Tx and Ty can report the same value.
@@ -202,11 +202,11 @@ public class InPeriodControl : global::Etabs.Sdk.IControl
 
             rr.AddMessage(string.Format(inv,
                 "Building height h = {0:0.00} m ({1}); Formula = {2}; Modal modes read = {3}.",
-                hM, usedModel ? "ETABS Story Definitions" : "form input", (int)formula == (int)InPeriodFormula.Bare_RC_0_075_h_Pow_0_75 ? "0.075 * h^0.75 (Bare RC Frame)" : "0.09 * h / sqrt(d) (Infilled / Wall Frame)", modal.ModeCount));
+                hM, usedModel ? "ETABS Story Definitions" : "form input", (int)formula == (int)InPeriodFormula.BareRCFrame ? "0.075 * h^0.75 (Bare RC Frame)" : "0.09 * h / sqrt(d) (Infilled / Wall Frame)", modal.ModeCount));
             if (modal.HasMassRatios)
             {
                 rr.AddMessage(string.Format(inv,
-                    "Modal mass participation: X governing mode = #{0} (UX = {1:0.1}%), Y governing mode = #{2} (UY = {3:0.1}%); cumulative SumUX = {4:0.1}%, SumUY = {5:0.1}%.",
+                    "Modal mass participation: X governing mode = #{0} (UX = {1:0.0}%), Y governing mode = #{2} (UY = {3:0.0}%); cumulative SumUX = {4:0.0}%, SumUY = {5:0.0}%.",
                     modal.ModeX, modal.UxAtModeX * 100.0, modal.ModeY, modal.UyAtModeY * 100.0, modal.SumUx * 100.0, modal.SumUy * 100.0));
                 // Mass ratios are fractions here and are multiplied by 100 only for display, so
                 // 0.90 is the 90 % threshold. Either direction below it downgrades Status, but the

@@ -254,7 +254,7 @@ public class InTallBuilding : IControl
             bool overallPass = slendernessPass && modesTransPass && torsionRatioPass && massPartXYPass && noPDPass && windAccelPass && stiffAuditPass && !applicable250m;
 
             string summary =
-                string.Format(inv, "IS 16700:2023 Tall Building Audit (Ht={0:0.1}m, Ht/Bt={1:0.2}, max theta={2:0.000}, SumUX/UY={3:0.0}%/{4:0.0}%): {5}.",
+                string.Format(inv, "IS 16700:2023 Tall Building Audit (Ht={0:0.0}m, Ht/Bt={1:0.00}, max theta={2:0.000}, SumUX/UY={3:0.0}%/{4:0.0}%): {5}.",
                     buildingHeightM, slendernessCalc, maxTheta, sumUx * 100.0, sumUy * 100.0, overallPass ? "PASS" : "CHECK FAILURES / WARNINGS");
 
             var result = overallPass ? ControlResult.Ok(summary) : ControlResult.Failed(summary);
@@ -267,19 +267,19 @@ public class InTallBuilding : IControl
             chk.AddRow(
                 "Height Applicability",
                 "50 m < Ht <= 250 m",
-                string.Format(inv, "Ht = {0:0.2} m", buildingHeightM),
+                string.Format(inv, "Ht = {0:0.00} m", buildingHeightM),
                 applicable250m ? "FAIL (> 250 m: Peer Review / Special Study)" : (applicable50m ? "Applicable (Tall Building)" : "INFO (<= 50 m Normal Building)"));
 
             chk.AddRow(
                 "Slenderness Ratio (Ht / Bt)",
                 string.Format(inv, "<= {0:0.0} ({1}, {2})", slendernessLimit, zone, sysRaw),
-                minPlanDimBtM > 0 ? string.Format(inv, "{0:0.2} (Bt = {1:0.2} m)", slendernessCalc, minPlanDimBtM) : "Bt not available",
+                minPlanDimBtM > 0 ? string.Format(inv, "{0:0.00} (Bt = {1:0.00} m)", slendernessCalc, minPlanDimBtM) : "Bt not available",
                 minPlanDimBtM <= 0 ? "WARNING" : (slendernessPass ? "PASS" : "FAIL"));
 
             chk.AddRow(
                 "Mode 1 & Mode 2 Translational",
                 "Mode 1 & 2 predominantly translational",
-                hasModes ? string.Format(inv, "M1: T={0:0.3}s ({1}), M2: T={2:0.3}s ({3})",
+                hasModes ? string.Format(inv, "M1: T={0:0.000}s ({1}), M2: T={2:0.000}s ({3})",
                     T1, mode1Trans ? "Transl." : "Torsional",
                     T2, mode2Trans ? "Transl." : "Torsional") : "Modal table empty",
                 !hasModes ? "WARNING" : (modesTransPass ? "PASS" : "FAIL"));
@@ -288,13 +288,13 @@ public class InTallBuilding : IControl
                 "Torsional Period Ratio",
                 "T_torsion <= 0.90 * min(T1, T2)",
                 (T_torsion > 0 && T1 > 0 && T2 > 0) ?
-                string.Format(inv, "M{0}: {1:0.3}s / {2:0.3}s = {3:0.3}", torsionModeNum, T_torsion, Math.Min(T1, T2), torsionRatio) : "Torsional mode not detected",
+                string.Format(inv, "M{0}: {1:0.000}s / {2:0.000}s = {3:0.000}", torsionModeNum, T_torsion, Math.Min(T1, T2), torsionRatio) : "Torsional mode not detected",
                 T_torsion <= 0 ? "WARNING" : (torsionRatioPass ? "PASS" : "FAIL"));
 
             chk.AddRow(
                 "Modal Mass Participation",
                 "SumUX >= 90% and SumUY >= 90%",
-                allModes.Count > 0 ? string.Format(inv, "SumUX = {0:0.1}%, SumUY = {1:0.1}%", sumUx * 100.0, sumUy * 100.0) : "Modal table empty",
+                allModes.Count > 0 ? string.Format(inv, "SumUX = {0:0.0}%, SumUY = {1:0.0}%", sumUx * 100.0, sumUy * 100.0) : "Modal table empty",
                 (allModes.Count == 0) ? "WARNING" : (massPartXYPass ? "PASS" : "FAIL"));
 
             chk.AddRow(
@@ -305,8 +305,8 @@ public class InTallBuilding : IControl
 
             chk.AddRow(
                 "Wind Horizontal Acceleration",
-                string.Format(inv, "<= {0:0.2} m/s^2 ({1})", serviceAccelLimit, isCommercial ? "Commercial" : "Residential"),
-                hasWindAccel ? string.Format(inv, "{0:0.3} m/s^2", peakWindAccel) : "Not supplied (0 = manual/wind tunnel input)",
+                string.Format(inv, "<= {0:0.00} m/s^2 ({1})", serviceAccelLimit, isCommercial ? "Commercial" : "Residential"),
+                hasWindAccel ? string.Format(inv, "{0:0.000} m/s^2", peakWindAccel) : "Not supplied (0 = manual/wind tunnel input)",
                 !hasWindAccel ? "PENDING" : (windAccelPass ? "PASS" : "FAIL"));
 
             chk.AddRow(
@@ -352,6 +352,7 @@ public class InTallBuilding : IControl
             result.Set("inTallSumUx", Math.Round(sumUx, 4));
             result.Set("inTallSumUy", Math.Round(sumUy, 4));
             result.Set("inTallPass", overallPass);
+            result.Set("inWindAccelMs2", peakWindAccel);
 
             return result;
         }
