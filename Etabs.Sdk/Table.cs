@@ -18,7 +18,7 @@ namespace Etabs.Sdk
         {
             Name = name;
             _columns = fields ?? new string[0];
-            for (int i = 0; i < _columns.Length; i++) _ix[_columns[i].Trim()] = i;
+            for (int i = 0; i < _columns.Length; i++) _ix[Key(_columns[i])] = i;
             _rows = new string[numberRecords][];
             for (int r = 0; r < numberRecords; r++)
             {
@@ -34,14 +34,17 @@ namespace Etabs.Sdk
         public int RowCount { get { return _rows.Length; } }
         public IEnumerable<string> Columns { get { return _columns; } }
 
-        /// <summary>Column names match trimmed and case-insensitively.</summary>
-        public bool Has(string column) { return column != null && _ix.ContainsKey(column.Trim()); }
+        /// <summary>Column names match case-insensitively and regardless of spaces ("Output Case" ==
+        /// "OutputCase").</summary>
+        public bool Has(string column) { return column != null && _ix.ContainsKey(Key(column)); }
+
+        static string Key(string column) { return column.Trim().Replace(" ", ""); }
 
         /// <summary>The cell's text; "" for a column the table lacks or a row out of range.</summary>
         public string Get(int row, string column)
         {
             int c;
-            if (row < 0 || row >= _rows.Length || column == null || !_ix.TryGetValue(column.Trim(), out c)) return "";
+            if (row < 0 || row >= _rows.Length || column == null || !_ix.TryGetValue(Key(column), out c)) return "";
             return _rows[row][c];
         }
 

@@ -111,9 +111,9 @@ namespace Tests
             Assert.Equal(0, sap.SetPresentUnits(eUnits.N_mm_C));
             var n = session.GetTable("Joint Reactions");
             int row = Enumerable.Range(0, kn.RowCount).First(i => kn.Get(i, "UniqueName") == "1" && kn.Get(i, "OutputCase") == "Dead");
-            Assert.Equal(288.0, kn.GetNumber(row, "FZ"), 6);            // kN
-            Assert.Equal(288000.0, n.GetNumber(row, "FZ"), 6);          // N
-            Assert.Equal(17.28e6, n.GetNumber(row, "MX"), 3);           // kN-m -> N-mm
+            Assert.Equal(324.942, kn.GetNumber(row, "FZ"), 6);          // kN
+            Assert.Equal(324942.0, n.GetNumber(row, "FZ"), 6);          // N
+            Assert.Equal(-8.901e6, n.GetNumber(row, "MX"), 3);          // kN-m -> N-mm
             Assert.Equal("Dead", n.Get(row, "OutputCase"));             // text as it is
             // a stress, and a length on a field of another table
             var mat = session.GetTable("Material Properties - Concrete Data");

@@ -34,19 +34,19 @@ namespace Tests
                 "InIrregularity", "InFoundationDesign", "InTallBuilding", "InDrawings", "InReport");
             var expected = new Dictionary<string, string>
             {
-                { "Irregularities", "PASS" }, { "Storey Drift", "PASS" }, { "Tall Building (IS 16700)", "PASS" },
+                { "Irregularities", "WARNING" }, { "Storey Drift", "PASS" }, { "Tall Building (IS 16700)", "PASS" },
                 { "IS 13920 SCWB", "FAIL" }, { "IS 13920 Joint Shear", "FAIL" }, { "IS 13920 Shear Walls", "PASS" },
                 { "Foundation / Piles", "PASS" }
             };
             foreach (var kv in expected) Assert.Equal(kv.Value, Row(md, kv.Key));
             // Only the base-shear scaling row stays pending: no control of the chain checks it.
-            Assert.Contains("- **Compliance Summary:** 5 PASS, 2 FAIL, 1 WARNING, 1 PENDING", md);
+            Assert.Contains("- **Compliance Summary:** 4 PASS, 2 FAIL, 2 WARNING, 1 PENDING", md);
         }
 
         [Fact]
         public void FailingDriftCheckFailsTheDriftRow()
         {
-            // Drifts ten times the example's (0.0007 -> 0.007 > 0.004).
+            // Drifts ten times the example's (0.0011 -> 0.011 > 0.004).
             string model = ModelDir.CopyModel("report-chain-drift");
             string csv = Path.Combine(model, "tables", "Story_Drifts.csv");
             var lines = File.ReadAllLines(csv);
@@ -68,6 +68,8 @@ namespace Tests
         {
             var (_, md) = Host(ModelDir.Model, "InIrregularity", "InReport", "ReentrantRatioPct=30");
             Assert.Equal("WARNING", Row(md, "Irregularities"));
+            // the example's torsion (EQY max/avg drift 1.98 > 1.5) is one flag, the re-entrant corner the second
+            Assert.Contains(md, l => l.StartsWith("| Irregularities |") && l.Contains("| 2 flags |"));
         }
     }
 }
