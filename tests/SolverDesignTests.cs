@@ -17,6 +17,8 @@ namespace Tests
         public string Out { get { var _ = Exit; return Path.Combine(Dir, "design-t"); } }
     }
 
+    // The roles test captures the console, so the class runs with the other console-capturing tests.
+    [Collection("solver analysis")]
     public class SolverDesignTests : IClassFixture<SolverDesignFixture>
     {
         readonly SolverDesignFixture _d;
