@@ -32,6 +32,16 @@ namespace Tests
             Assert.Equal(2, Host.Main(new[] { ModelDir.Model }));
         }
 
+        [Fact]
+        public void ShearWallChecksThePiersOfTheExample()
+        {
+            var r = Host.Run(EtabsSession.Open(ModelDir.Model), new IControl[] { new InShearWall() }, ModelDir.Model, "", null, TextWriter.Null)[0];
+            Assert.True(r.IsOk, r.Message);
+            var v = r.Values.ToDictionary(x => x.Key, x => x.Value);
+            Assert.Equal(3, Convert.ToInt32(v["inWallPierCount"]));
+            Assert.Equal(0, Convert.ToInt32(v["inWallPierFail"]));
+        }
+
         class Producer : IControl
         {
             public ControlResult Run(ControlContext ctx)

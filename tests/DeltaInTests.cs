@@ -23,6 +23,38 @@ namespace Tests
         }
 
         [Fact]
+        public void SelfTest_PassesEveryCheck()
+        {
+            Assert.Equal(0, Program.Main(new[] { "selftest" }));
+        }
+
+        [Fact]
+        public void Verdict_WritesTheVerifyReportOfTheBundle()
+        {
+            string verifyDir = ModelDir.CopyModel("delta-verdict");
+            Assert.Equal(0, Program.Main(new[] { "verdict", verifyDir, Path.Combine(verifyDir, "no-design") }));
+            Assert.True(File.Exists(Path.Combine(verifyDir, "verify-report.md")));
+        }
+
+        [Fact]
+        public void Report_RerunsTheBundleInTheOutputFolder()
+        {
+            string outDir = ModelDir.CopyModel("delta-report");
+            Assert.Equal(0, Program.Main(new[] { "report", outDir }));
+            // the example's own height, not the standalone default
+            Assert.Contains("Height 9.6 m", File.ReadAllText(Path.Combine(outDir, "report.html")));
+        }
+
+        [Fact]
+        public void StepReport_WritesTheDesignOutputsIntoTheStepFolder()
+        {
+            string stepDir = Path.Combine(ModelDir.Scratch("delta-step"), "step");
+            Program.Main(new[] { "step-report", ModelDir.Model, Path.Combine(stepDir, "trace.csv"), stepDir });
+            Assert.True(File.Exists(Path.Combine(stepDir, "summary.json")));
+            Assert.True(File.Exists(Path.Combine(stepDir, "report.html")));
+        }
+
+        [Fact]
         public void UsageErrors_ReturnOne()
         {
             Assert.Equal(1, Program.Main(new string[0]));
