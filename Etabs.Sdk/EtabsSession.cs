@@ -12,9 +12,7 @@ namespace Etabs.Sdk
 
         public cSapModel SapModel { get; private set; }
 
-        public EtabsSession(cSapModel sapModel) { SapModel = sapModel; }
-
-        EtabsSession(cOAPI app) : this(app.SapModel) { _app = app; }
+        EtabsSession(cOAPI app) { _app = app; SapModel = app.SapModel; }
 
         /// <summary>Starts ETABS through the API's helper and opens the model file.</summary>
         public static EtabsSession Open(string modelPath)

@@ -22,9 +22,9 @@ namespace ETABSv1
         // kN and m
         public double E, U, A, Weight, Fc, Fy, Fu, EFy, EFu;
         public bool Lightweight;
-        public double FcsFactor = 1, StrainAtFc = 0.002, StrainUltimate = 0.005, FinalSlope = -0.1, FrictionAngle, DilatationalAngle;
+        public double FcsFactor, StrainAtFc, StrainUltimate, FinalSlope, FrictionAngle, DilatationalAngle;
         public int SSType, SSHysType;
-        public double StrainAtHardening = 0.01, RebarStrainUltimate = 0.09;
+        public double StrainAtHardening, RebarStrainUltimate;
     }
     internal class LoadPattern { public string Name; public eLoadPatternType Type; public double SelfWt; }
     internal class LoadCase { public string Name; public eLoadCaseType Type; public int SubType; public eLoadPatternType DesignType; }
@@ -287,7 +287,8 @@ namespace ETABSv1
                 var m = Material(mc.S(r, "Material"));
                 if (m == null) continue;
                 m.Fc = mc.D(r, "Fc", 0); m.Lightweight = mc.B(r, "LtWtConc");
-                m.StrainAtFc = mc.D(r, "SFc", m.StrainAtFc); m.StrainUltimate = mc.D(r, "SCap", m.StrainUltimate);
+                m.StrainAtFc = mc.D(r, "SFc", 0); m.StrainUltimate = mc.D(r, "SCap", 0); m.FinalSlope = mc.D(r, "FinalSlope", 0);
+                m.FrictionAngle = mc.D(r, "FAngle", 0); m.DilatationalAngle = mc.D(r, "DAngle", 0); m.FcsFactor = mc.D(r, "FcsFactor", 0);
                 m.SSType = StressStrainType(mc.S(r, "SSCurveOpt")); m.SSHysType = HysteresisType(mc.S(r, "SSHysType"));
             }
             var mr = T("Material Properties - Rebar Data");
@@ -297,7 +298,7 @@ namespace ETABSv1
                 if (m == null) continue;
                 m.Fy = mr.D(r, "Fy", 0); m.Fu = mr.D(r, "Fu", 0); m.EFy = mr.D(r, "EffFy", m.Fy); m.EFu = mr.D(r, "EffFu", m.Fu);
                 m.SSType = StressStrainType(mr.S(r, "SSCurveOpt")); m.SSHysType = HysteresisType(mr.S(r, "SSHysType"));
-                m.StrainAtHardening = mr.D(r, "SHard", m.StrainAtHardening); m.RebarStrainUltimate = mr.D(r, "SCap", m.RebarStrainUltimate);
+                m.StrainAtHardening = mr.D(r, "SHard", 0); m.RebarStrainUltimate = mr.D(r, "SCap", 0);
             }
 
             var lp = T("Load Pattern Definitions");

@@ -41,20 +41,28 @@ namespace EtabsSolver.Design {
                 if (load.Length > 0) c.Items.Add(new KeyValuePair<string, double>(load, def.D(r, "SF", 1.0)));
             }
             var dc = t["Concrete Frame Design Load Combination Data"];
-            string nameCol = new[] { "Combo Name", "ComboName", "Combo" }.FirstOrDefault(dc.Has), typeCol = new[] { "Combo Type", "ComboType" }.FirstOrDefault(dc.Has);
-            if (nameCol != null)
-                foreach (var r in dc.FilledRows(typeCol ?? nameCol)) {
-                    string n = dc.S(r, nameCol);
-                    // Deflection or service combinations do not size the members.
-                    if (typeCol != null && !dc.S(r, typeCol).Equals("Strength", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (cb.All.ContainsKey(n) && !cb.Design.Contains(n, StringComparer.OrdinalIgnoreCase)) cb.Design.Add(cb.All[n].Name);
-                }
+            foreach (var n in StrengthNames(dc))
+                if (cb.All.ContainsKey(n) && !cb.Design.Contains(n, StringComparer.OrdinalIgnoreCase)) cb.Design.Add(cb.All[n].Name);
             if (dc.Rows.Count == 0) cb.Design.AddRange(cb.All.Keys);
             // ETABS's pattern live load factor: the positive moment of a live case is at least this part of its
             // simple-span moment; 0.75, ETABS's default, when the preferences don't give it.
             var pref = t["Concrete Frame Design Preferences - ACI 318-14"];
             cb.PatternLive = pref.Rows.Count > 0 ? pref.D(pref.Rows[0], "Pattern Live Load Factor", 0.75) : 0.75;
             return cb;
+        }
+
+        // The combinations of a design combination table, the strength ones: deflection or service
+        // combinations do not size the members. Every named one when the table has no type column.
+        public static List<string> StrengthNames(Table dt) {
+            string nameCol = new[] { "Combo Name", "ComboName", "Combo" }.FirstOrDefault(dt.Has), typeCol = new[] { "Combo Type", "ComboType" }.FirstOrDefault(dt.Has);
+            var list = new List<string>();
+            if (nameCol == null) return list;
+            foreach (var r in dt.FilledRows(typeCol ?? nameCol)) {
+                string n = dt.S(r, nameCol);
+                if (n.Length == 0 || typeCol != null && !dt.S(r, typeCol).Equals("Strength", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!list.Contains(n, StringComparer.OrdinalIgnoreCase)) list.Add(n);
+            }
+            return list;
         }
 
         // Combination items as originally read, before any rho scaling.
