@@ -41,7 +41,7 @@ namespace Etabs.Sdk
             int version = 0, records = 0;
             if (SapModel.DatabaseTables.GetTableForDisplayArray(tableName, ref fieldKeyList, "", ref version, ref fields, ref records, ref data) != 0)
                 throw new InvalidOperationException("The model has no table \"" + tableName + "\"");
-            return new Table(tableName, fields, records, data);
+            return new Table(fields, records, data);
         }
 
         /// <summary>The names of the tables the model has data for.</summary>

@@ -8,15 +8,13 @@ namespace Etabs.Sdk
     /// text cells.</summary>
     public class Table
     {
-        public string Name { get; private set; }
         readonly string[] _columns;
         readonly string[][] _rows;
         readonly Dictionary<string, int> _ix = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The table from ETABS's flat record array: numberRecords rows of fields.Length cells.</summary>
-        public Table(string name, string[] fields, int numberRecords, string[] data)
+        public Table(string[] fields, int numberRecords, string[] data)
         {
-            Name = name;
             _columns = fields ?? new string[0];
             for (int i = 0; i < _columns.Length; i++) _ix[Key(_columns[i])] = i;
             _rows = new string[numberRecords][];

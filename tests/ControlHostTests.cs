@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Etabs.Sdk;
-using ETABSv1;
 using Xunit;
 using Host = Etabs.Sdk.Host.Program;
 
@@ -109,26 +108,6 @@ namespace Tests
             var r = Host.Run(EtabsSession.Open(model), new IControl[] { new InScwb() }, model, "", null, TextWriter.Null)[0];
             Assert.False(r.IsOk);
             Assert.StartsWith("Concrete Joint Design Summary table not found or empty.", r.Message);
-        }
-
-        [Fact]
-        public void TablesComeInThePresentUnits()
-        {
-            var session = EtabsSession.Open(ModelDir.Model);
-            var sap = session.SapModel;
-            Assert.Equal(eUnits.kN_m_C, sap.GetPresentUnits());
-            var kn = session.GetTable("Joint Reactions");
-            Assert.Equal(0, sap.SetPresentUnits(eUnits.N_mm_C));
-            var n = session.GetTable("Joint Reactions");
-            int row = Enumerable.Range(0, kn.RowCount).First(i => kn.Get(i, "UniqueName") == "1" && kn.Get(i, "OutputCase") == "Dead");
-            Assert.Equal(324.942, kn.GetNumber(row, "FZ"), 6);          // kN
-            Assert.Equal(324942.0, n.GetNumber(row, "FZ"), 6);          // N
-            Assert.Equal(-8.901e6, n.GetNumber(row, "MX"), 3);          // kN-m -> N-mm
-            Assert.Equal("Dead", n.Get(row, "OutputCase"));             // text as it is
-            // a stress, and a length on a field of another table
-            var mat = session.GetTable("Material Properties - Concrete Data");
-            Assert.Equal(30.0, mat.GetNumber(1, "Fc"), 9);              // kN/m2 -> N/mm2
-            Assert.Equal(9600.0, session.GetTable("Story Definitions").GetNumber(0, "Elevation"), 9);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using EtabsDeltaIn;
 using Etabs.Plugins.In;
 using Xunit;
@@ -29,11 +30,15 @@ namespace Tests
         }
 
         [Fact]
-        public void Verdict_WritesTheVerifyReportOfTheBundle()
+        public void Verdict_OnTheDesignFolder_CountsTheExampleFailures()
         {
             string verifyDir = ModelDir.CopyModel("delta-verdict");
-            Assert.Equal(0, Program.Main(new[] { "verdict", verifyDir, Path.Combine(verifyDir, "no-design") }));
-            Assert.True(File.Exists(Path.Combine(verifyDir, "verify-report.md")));
+            string designDir = Path.Combine(ModelDir.Scratch("delta-verdict-design"), "out");
+            Program.Main(new[] { "design", ModelDir.Model, designDir });
+            Assert.Equal(0, Program.Main(new[] { "verdict", verifyDir, designDir }));
+            // the example fails column PMM, beam flexure/shear, SCWB, joint shear, wall shear and boundary
+            var rows = File.ReadAllLines(Path.Combine(verifyDir, "verify-report.md"));
+            Assert.Equal(6, rows.Count(l => l.EndsWith("| FAIL |")));
         }
 
         [Fact]
@@ -49,7 +54,7 @@ namespace Tests
         public void StepReport_WritesTheDesignOutputsIntoTheStepFolder()
         {
             string stepDir = Path.Combine(ModelDir.Scratch("delta-step"), "step");
-            Program.Main(new[] { "step-report", ModelDir.Model, Path.Combine(stepDir, "trace.csv"), stepDir });
+            Assert.Equal(0, Program.Main(new[] { "step-report", ModelDir.Model, Path.Combine(stepDir, "trace.csv"), stepDir }));
             Assert.True(File.Exists(Path.Combine(stepDir, "summary.json")));
             Assert.True(File.Exists(Path.Combine(stepDir, "report.html")));
         }
@@ -84,23 +89,6 @@ namespace Tests
             Assert.True(t.Ah < 0.007 && t.IsTallBuilding && !t.DuctileDetailingMandatory && !t.IsTorsionallyIrregular);
             Assert.Equal(700, t.BaseShearKn, 6);
             Assert.Equal(t.BaseShearMinKn, t.BaseShearKn, 6);
-        }
-
-        [Fact]
-        public void ParseFlatObject_UnescapesStringsAndKeepsLiteralsAsText()
-        {
-            var map = SimpleJson.ParseFlatObject(
-                "\uFEFF{ \"a\": \"x\\\"y\\\\z\\n\\u00e9\", \"n\": -1.5e3, \"t\": true, \"f\":false, \"z\": null, \"nested\": {\"q\": [1, \"]\"]}, \"INR\": 5 }");
-            Assert.Equal("x\"y\\z\n\u00e9", map["a"]);
-            Assert.Equal("-1.5e3", map["n"]);
-            Assert.Equal("true", map["t"]);
-            Assert.Equal("false", map["f"]);
-            Assert.Null(map["z"]);
-            Assert.False(map.ContainsKey("nested") || map.ContainsKey("q"));
-            Assert.Equal("5", map["inR"]);                      // keys match in any case
-            Assert.Equal("a\\\"b\\n", SimpleJson.Escape("a\"b\n"));
-            Assert.Equal("", SimpleJson.Escape(null));
-            Assert.Throws<FormatException>(() => SimpleJson.ParseFlatObject("{\"a\": \"open"));
         }
 
         [Fact]

@@ -39,7 +39,8 @@ namespace Tests
                 { "Foundation / Piles", "PASS" }
             };
             foreach (var kv in expected) Assert.Equal(kv.Value, Row(md, kv.Key));
-            // Only the base-shear scaling row stays pending: no control of the chain checks it.
+            // Only the base-shear scaling row stays pending: InReport takes a response-spectrum case by its
+            // name (SPEC, RSA, RSX, RSY, DYN) and the example's are SPX and SPY.
             Assert.Contains("- **Compliance Summary:** 4 PASS, 2 FAIL, 2 WARNING, 1 PENDING", md);
         }
 

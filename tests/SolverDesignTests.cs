@@ -50,9 +50,8 @@ namespace Tests
         {
             var dir = ModelDir.CopyModel("solver-check");
             Assert.Equal(0, EtabsSolver.Program.Main(new[] { "check", dir }));
-            var md = File.ReadAllText(Path.Combine(dir, "check-report.md"));
-            Assert.Contains("Design combos: ", md);
-            Assert.Contains("Beam roles", md);
+            // the example's 13 strength combinations of the design table
+            Assert.Contains("Design combos: 13.", File.ReadAllText(Path.Combine(dir, "check-report.md")));
         }
 
         [Fact]
@@ -60,7 +59,8 @@ namespace Tests
         {
             var dir = ModelDir.CopyModel("solver-walls");
             Assert.Equal(0, EtabsSolver.Program.Main(new[] { "walls", dir }));
-            Assert.Contains("Boundary zone", File.ReadAllText(Path.Combine(dir, "walls-report.md")));
+            // P1/Story1 needs more than 4 % of uniform reinforcement for the halved seismic forces
+            Assert.Contains("1 of 3 piers over a limit", File.ReadAllText(Path.Combine(dir, "walls-report.md")));
         }
 
         [Fact]
@@ -76,7 +76,9 @@ namespace Tests
         public void Verify_reads_the_design_prediction()
         {
             Assert.Equal(0, EtabsSolver.Program.Main(new[] { "verify", _d.Dir, _d.Out }));
-            Assert.True(File.Exists(Path.Combine(_d.Dir, "verify-report.md")));
+            // the predicted worst drift ratio, Story2 EQXD, from the design's predicted.csv
+            var drift = File.ReadAllLines(Path.Combine(_d.Dir, "verify-report.md")).Single(l => l.StartsWith("| drift "));
+            Assert.Contains("| 0.704 |", drift);
         }
 
         // Name and Type are filled down from the first row of each combination; a combination may

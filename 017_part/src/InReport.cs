@@ -419,13 +419,12 @@ public class InReport : IControl {
         }
 
         // 4. Storey Drift
-        if (ctx.HasInput("inDriftPass")) {
+        if (ctx.HasInput("inMaxSeismicDriftX") || ctx.HasInput("inMaxWindDriftX")) {
             // The drift check stores its maxima per direction; the larger of X and Y governs.
             double eqDrift = Math.Max(ctx.InputNumber("inMaxSeismicDriftX", 0), ctx.InputNumber("inMaxSeismicDriftY", 0));
             double wlDrift = Math.Max(ctx.InputNumber("inMaxWindDriftX", 0), ctx.InputNumber("inMaxWindDriftY", 0));
-            // IS 1893: EQ limit = 0.004, Wind limit typically H/500. The drift check's own verdict
-            // (which also covers the H/500 top sway) fails the row too.
-            bool eqOk = eqDrift <= 0.004 && ParseBool(ctx.Input("inDriftPass"), true);
+            // IS 1893: EQ limit = 0.004, Wind limit typically H/500
+            bool eqOk = eqDrift <= 0.004;
             // A zero wind drift counts as "not supplied" and passes. A zero seismic drift also
             // passes because it is below 0.004.
             bool wlOk = wlDrift <= 0 || wlDrift <= 0.002; // H/500 = 0.002 standard

@@ -26,13 +26,11 @@ namespace Etabs.Sdk.Host
             for (int i = 0; i < args.Length; i++)
             {
                 string a = args[i];
-                if (a == "--out" || a == "-o")
+                if (a == "--out")
                 {
                     if (i + 1 >= args.Length) return Fail("--out needs a folder");
                     outDir = args[++i];
                 }
-                else if (a.StartsWith("--out=", StringComparison.Ordinal)) outDir = a.Substring(6);
-                else if (a == "--help" || a == "-h") { Console.WriteLine(Usage); return 0; }
                 else if (a.StartsWith("-", StringComparison.Ordinal)) return Fail("unknown option " + a);
                 else if (model == null) model = a;
                 else if (a.IndexOf('=') > 0) settings[a.Substring(0, a.IndexOf('=')).Trim()] = a.Substring(a.IndexOf('=') + 1);

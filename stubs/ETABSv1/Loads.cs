@@ -24,7 +24,7 @@ namespace ETABSv1
         {
             var m = _sap.Open;
             if (string.IsNullOrWhiteSpace(Name) || m.Patterns.Any(p => p.Name == Name)) return 1;
-            m.Patterns.Add(new LoadPattern { Name = Name, Type = MyType, SelfWt = SelfWTMultiplier });
+            m.Patterns.Add(new LoadPattern { Name = Name });
             if (AddAnalysisCase && !m.Cases.Any(c => c.Name == Name))
                 m.Cases.Add(new LoadCase { Name = Name, Type = eLoadCaseType.LinearStatic, DesignType = MyType });
             return 0;
@@ -73,7 +73,7 @@ namespace ETABSv1
         {
             var m = _sap.Open;
             if (string.IsNullOrWhiteSpace(Name) || ComboType < 0 || ComboType > 4 || m.Combos.Any(c => c.Name == Name)) return 1;
-            m.Combos.Add(new Combo { Name = Name, Type = ComboType });
+            m.Combos.Add(new Combo { Name = Name });
             return 0;
         }
 
@@ -82,21 +82,16 @@ namespace ETABSv1
             return _sap.Open.Combos.RemoveAll(c => c.Name == Name) > 0 ? 0 : 1;
         }
 
-        /// <summary>Adds a case or combination with its scale factor to the combination, or changes the
-        /// factor of one already in it.</summary>
+        /// <summary>Checks that the combination and the case or combination to add to it are there;
+        /// nothing reads a combination's items back.</summary>
         public int SetCaseList(string Name, ref eCNameType CNameType, string CName, double SF)
         {
             var m = _sap.Open;
             var c = m.Combos.FirstOrDefault(x => x.Name == Name);
             if (c == null) return 1;
-            eCNameType type = CNameType;
             // Case names compare without regard to case, as in ETABS ("DEAD" is the case "Dead").
-            bool known = type == eCNameType.LoadCase ? m.Cases.Any(x => string.Equals(x.Name, CName, StringComparison.OrdinalIgnoreCase)) : m.Combos.Any(x => x.Name == CName && x.Name != Name);
-            if (!known) return 1;
-            int i = c.Items.FindIndex(x => x.Item1 == type && x.Item2 == CName);
-            var item = Tuple.Create(type, CName, SF);
-            if (i >= 0) c.Items[i] = item; else c.Items.Add(item);
-            return 0;
+            bool known = CNameType == eCNameType.LoadCase ? m.Cases.Any(x => string.Equals(x.Name, CName, StringComparison.OrdinalIgnoreCase)) : m.Combos.Any(x => x.Name == CName && x.Name != Name);
+            return known ? 0 : 1;
         }
     }
 }

@@ -17,18 +17,17 @@ namespace ETABSv1
     internal class FrameProp { public string Name, Material = "", Shape = ""; public double Depth, Width; }
     internal class MaterialProp
     {
-        public string Name, Notes = "";
+        public string Name;
         public eMatType Type;
         // kN and m
-        public double E, U, A, Weight, Fc, Fy, Fu, EFy, EFu;
+        public double Fc;
         public bool Lightweight;
         public double FcsFactor, StrainAtFc, StrainUltimate, FinalSlope, FrictionAngle, DilatationalAngle;
         public int SSType, SSHysType;
-        public double StrainAtHardening, RebarStrainUltimate;
     }
-    internal class LoadPattern { public string Name; public eLoadPatternType Type; public double SelfWt; }
+    internal class LoadPattern { public string Name; }
     internal class LoadCase { public string Name; public eLoadCaseType Type; public int SubType; public eLoadPatternType DesignType; }
-    internal class Combo { public string Name; public int Type; public List<Tuple<eCNameType, string, double>> Items = new List<Tuple<eCNameType, string, double>>(); }
+    internal class Combo { public string Name; }
     internal class StoryRow { public string Name, SimilarTo = ""; public double Elevation, Height, SpliceHeight; public bool IsMaster, SpliceAbove; }
 
     internal class ModelFolder
@@ -37,7 +36,6 @@ namespace ETABSv1
         public bool Locked;
         public string DesignCode = "";
         public string[] CasesForDisplay;
-        public readonly HashSet<string> CombosForOutput = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public double BaseElevation;
         public readonly List<StoryRow> Stories = new List<StoryRow>();
         public readonly Dictionary<string, double[]> Points = new Dictionary<string, double[]>();
@@ -49,9 +47,6 @@ namespace ETABSv1
         public readonly List<LoadPattern> Patterns = new List<LoadPattern>();
         public readonly List<LoadCase> Cases = new List<LoadCase>();
         public readonly List<Combo> Combos = new List<Combo>();
-        public string[] MassPatterns = new string[0];
-        public double[] MassFactors = new double[0];
-        public bool MassFromElements = true, MassFromAddedMass = true, MassFromLoads;
 
         readonly Tables _tables;
         // table file name (lower case) -> field -> units
@@ -271,15 +266,8 @@ namespace ETABSv1
             foreach (var r in mg.Rows)
             {
                 string type = mg.S(r, "Type");
-                Materials.Add(new MaterialProp { Name = mg.S(r, "Material"), Notes = mg.S(r, "Notes"),
+                Materials.Add(new MaterialProp { Name = mg.S(r, "Material"),
                     Type = type == "Concrete" ? eMatType.Concrete : type == "Rebar" ? eMatType.Rebar : type == "Steel" ? eMatType.Steel : 0 });
-            }
-            var mb = T("Material Properties - Basic Mechanical Properties");
-            foreach (var r in mb.Rows)
-            {
-                var m = Material(mb.S(r, "Material"));
-                if (m == null) continue;
-                m.E = mb.D(r, "E1", 0); m.U = mb.D(r, "U12", 0); m.A = mb.D(r, "A1", 0); m.Weight = mb.D(r, "UnitWeight", 0);
             }
             var mc = T("Material Properties - Concrete Data");
             foreach (var r in mc.Rows)
@@ -291,19 +279,9 @@ namespace ETABSv1
                 m.FrictionAngle = mc.D(r, "FAngle", 0); m.DilatationalAngle = mc.D(r, "DAngle", 0); m.FcsFactor = mc.D(r, "FcsFactor", 0);
                 m.SSType = StressStrainType(mc.S(r, "SSCurveOpt")); m.SSHysType = HysteresisType(mc.S(r, "SSHysType"));
             }
-            var mr = T("Material Properties - Rebar Data");
-            foreach (var r in mr.Rows)
-            {
-                var m = Material(mr.S(r, "Material"));
-                if (m == null) continue;
-                m.Fy = mr.D(r, "Fy", 0); m.Fu = mr.D(r, "Fu", 0); m.EFy = mr.D(r, "EffFy", m.Fy); m.EFu = mr.D(r, "EffFu", m.Fu);
-                m.SSType = StressStrainType(mr.S(r, "SSCurveOpt")); m.SSHysType = HysteresisType(mr.S(r, "SSHysType"));
-                m.StrainAtHardening = mr.D(r, "SHard", 0); m.RebarStrainUltimate = mr.D(r, "SCap", 0);
-            }
-
             var lp = T("Load Pattern Definitions");
             foreach (var r in lp.Rows)
-                Patterns.Add(new LoadPattern { Name = lp.S(r, "Name"), Type = PatternType(lp.S(r, "Type")), SelfWt = lp.D(r, "Self Weight Multiplier", 0) });
+                Patterns.Add(new LoadPattern { Name = lp.S(r, "Name") });
 
             var ls = T("Load Case Definitions - Linear Static");
             foreach (var r in ls.Rows)
@@ -321,22 +299,12 @@ namespace ETABSv1
                     Cases.Add(new LoadCase { Name = rs.S(r, "Name"), Type = eLoadCaseType.ResponseSpectrum, DesignType = PatternType(rs.S(r, "Design Type")) });
 
             var lc = T("Load Combination Definitions");
-            // ETABS writes a combination's name and type on its first row only.
-            string lastName = "", lastType = "";
-            foreach (var r in lc.Rows)
+            // ETABS writes a combination's name on its first row only.
+            foreach (var r in lc.FilledRows("Name"))
             {
-                if (lc.S(r, "Name").Length > 0) { lastName = lc.S(r, "Name"); lastType = lc.S(r, "Type"); }
-                if (lastName.Length == 0) continue;
-                var c = Combos.FirstOrDefault(x => x.Name == lastName);
-                if (c == null) Combos.Add(c = new Combo { Name = lastName, Type = ComboType(lastType) });
-                string item = lc.S(r, "Load Name");
-                if (item.Length > 0) c.Items.Add(Tuple.Create(eCNameType.LoadCase, item, lc.D(r, "SF", 1.0)));
+                string nm = lc.S(r, "Name");
+                if (nm.Length > 0 && !Combos.Any(x => x.Name == nm)) Combos.Add(new Combo { Name = nm });
             }
-            // A load name that is another combination is a combination in the list.
-            foreach (var c in Combos)
-                for (int i = 0; i < c.Items.Count; i++)
-                    if (Combos.Any(x => x.Name == c.Items[i].Item2))
-                        c.Items[i] = Tuple.Create(eCNameType.LoadCombo, c.Items[i].Item2, c.Items[i].Item3);
         }
 
         public MaterialProp Material(string name) { return Materials.FirstOrDefault(m => m.Name == name); }
@@ -350,18 +318,6 @@ namespace ETABSv1
             if (t.Equals("Live", StringComparison.OrdinalIgnoreCase)) return eLoadPatternType.Live;
             if (t.Equals("Wind", StringComparison.OrdinalIgnoreCase)) return eLoadPatternType.Wind;
             return eLoadPatternType.Other;
-        }
-
-        static int ComboType(string text)
-        {
-            switch (text.Trim())
-            {
-                case "Envelope": return 1;
-                case "Absolute Add": return 2;
-                case "SRSS": return 3;
-                case "Range Add": return 4;
-                default: return 0; // Linear Add
-            }
         }
 
         static int StressStrainType(string text)

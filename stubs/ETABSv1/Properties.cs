@@ -81,28 +81,20 @@ namespace ETABSv1
             if (string.IsNullOrWhiteSpace(Name)) return 1;
             var m = Find(Name);
             if (m == null) _sap.Open.Materials.Add(m = new MaterialProp { Name = Name });
-            m.Type = MatType; m.Notes = Notes ?? "";
+            m.Type = MatType;
             return 0;
         }
 
+        // The setters below check their arguments only: no call reads back what they set.
         public int SetMPIsotropic(string Name, double E, double U, double A, double Temp = 0)
         {
-            var m = Find(Name);
-            if (m == null) return 1;
-            m.E = E / _sap.Stress; m.U = U; m.A = A;
-            return 0;
+            return Find(Name) == null ? 1 : 0;
         }
 
         /// <summary>MyOption 1 sets the weight per unit volume, 2 the mass per unit volume.</summary>
         public int SetWeightAndMass(string Name, int MyOption, double Value, double Temp = 0)
         {
-            var m = Find(Name);
-            if (m == null) return 1;
-            double F = _sap.Force, L = _sap.Length;
-            if (MyOption == 1) m.Weight = Value / (F / (L * L * L));
-            else if (MyOption == 2) m.Weight = Value / (F / (L * L * L * L)) * 9.80665;
-            else return 1;
-            return 0;
+            return Find(Name) == null || (MyOption != 1 && MyOption != 2) ? 1 : 0;
         }
 
         public int SetOConcrete(string Name, double Fc, bool IsLightweight, double FcsFactor, int SSType, int SSHysType, double StrainAtFc,
@@ -119,26 +111,18 @@ namespace ETABSv1
             double StrainUltimate, bool UseCaltransSSDefaults = false, double Temp = 0)
         {
             var m = Find(Name);
-            if (m == null || m.Type != eMatType.Rebar) return 1;
-            double s = _sap.Stress;
-            m.Fy = Fy / s; m.Fu = Fu / s; m.EFy = EFy / s; m.EFu = EFu / s; m.SSType = SSType; m.SSHysType = SSHysType;
-            m.StrainAtHardening = StrainAtHardening; m.RebarStrainUltimate = StrainUltimate;
-            return 0;
+            return m == null || m.Type != eMatType.Rebar ? 1 : 0;
         }
 
         /// <summary>The mass source: element self mass, added mass, and the given load patterns with
-        /// their factors.</summary>
+        /// their factors; the patterns must be there.</summary>
         public int SetMassSource_1(ref bool IncludeElements, ref bool IncludeAddedMass, ref bool IncludeLoads, int NumberLoads, ref string[] LoadPat, ref double[] sf)
         {
             var m = _sap.Open;
             int n = IncludeLoads ? NumberLoads : 0;
             if (n > 0 && (LoadPat == null || sf == null || LoadPat.Length < n || sf.Length < n)) return 1;
             // Names compare as ETABS compares them, without regard to case ("DEAD" is the pattern "Dead").
-            if (n > 0 && LoadPat.Take(n).Any(p => !m.Patterns.Any(x => string.Equals(x.Name, p, StringComparison.OrdinalIgnoreCase)))) return 1;
-            m.MassFromElements = IncludeElements; m.MassFromAddedMass = IncludeAddedMass; m.MassFromLoads = IncludeLoads;
-            m.MassPatterns = n > 0 ? LoadPat.Take(n).ToArray() : new string[0];
-            m.MassFactors = n > 0 ? sf.Take(n).ToArray() : new double[0];
-            return 0;
+            return n > 0 && LoadPat.Take(n).Any(p => !m.Patterns.Any(x => string.Equals(x.Name, p, StringComparison.OrdinalIgnoreCase))) ? 1 : 0;
         }
     }
 }

@@ -94,16 +94,13 @@ namespace ETABSv1
 
         public int DeselectAllCasesAndCombosForOutput()
         {
-            _sap.Open.CombosForOutput.Clear();
-            return 0;
+            return _sap.Model == null ? 1 : 0;
         }
 
         public int SetComboSelectedForOutput(string Name, bool Selected = true)
         {
-            var m = _sap.Open;
-            if (!m.Combos.Any(c => c.Name == Name)) return 1;
-            if (Selected) m.CombosForOutput.Add(Name); else m.CombosForOutput.Remove(Name);
-            return 0;
+            // Results come from the model's tables as they are; the selection is only checked.
+            return _sap.Open.Combos.Any(c => c.Name == Name) ? 0 : 1;
         }
     }
 

@@ -52,14 +52,12 @@ namespace EtabsSolver.Design {
         }
 
         // The combinations of a design combination table, the strength ones: deflection or service
-        // combinations do not size the members. Every named one when the table has no type column.
+        // combinations do not size the members.
         public static List<string> StrengthNames(Table dt) {
-            string nameCol = new[] { "Combo Name", "ComboName", "Combo" }.FirstOrDefault(dt.Has), typeCol = new[] { "Combo Type", "ComboType" }.FirstOrDefault(dt.Has);
             var list = new List<string>();
-            if (nameCol == null) return list;
-            foreach (var r in dt.FilledRows(typeCol ?? nameCol)) {
-                string n = dt.S(r, nameCol);
-                if (n.Length == 0 || typeCol != null && !dt.S(r, typeCol).Equals("Strength", StringComparison.OrdinalIgnoreCase)) continue;
+            foreach (var r in dt.FilledRows("Combo Type")) {
+                string n = dt.S(r, "Combo Name");
+                if (n.Length == 0 || !dt.S(r, "Combo Type").Equals("Strength", StringComparison.OrdinalIgnoreCase)) continue;
                 if (!list.Contains(n, StringComparer.OrdinalIgnoreCase)) list.Add(n);
             }
             return list;
