@@ -1,6 +1,6 @@
 // A plain stand-in for the ETABS API (ETABSv1), serving a model saved as table CSVs:
-// load patterns, load cases and load combinations, from the model's tables; Add, Delete and
-// SetCaseList change the open model in memory.
+// load patterns, load cases and load combinations, from the model's tables; Add and Delete
+// change the open model in memory, SetCaseList checks its names.
 using System;
 using System.Linq;
 

@@ -1,6 +1,6 @@
 // A plain stand-in for the ETABS API (ETABSv1), serving a model saved as table CSVs:
-// frame sections and materials from the model's tables, in the present units; the material
-// setters change the open model in memory.
+// frame sections and materials from the model's tables, in the present units; SetMaterial and
+// SetOConcrete change the open model in memory, the other setters check their arguments.
 using System;
 using System.Linq;
 
