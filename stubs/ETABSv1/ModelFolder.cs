@@ -50,6 +50,8 @@ namespace ETABSv1
         public readonly List<Combo> Combos = new List<Combo>();
 
         readonly Tables _tables;
+        // the table files of the folder, without .csv
+        readonly List<string> _files;
         // table file name (lower case) -> field -> units
         readonly Dictionary<string, Dictionary<string, string>> _units = new Dictionary<string, Dictionary<string, string>>();
         // table file name (lower case) -> ETABS table name, from units.csv
@@ -69,10 +71,12 @@ namespace ETABSv1
             Folder = File.Exists(path) ? Path.GetDirectoryName(Path.GetFullPath(path)) : Path.GetFullPath(path);
             TableDir = Directory.Exists(Path.Combine(Folder, "tables")) ? Path.Combine(Folder, "tables") : Folder;
             _tables = new Tables(TableDir);
+            // The setters never write the files, so the folder's tables stay as they opened.
+            _files = Directory.GetFiles(TableDir, "*.csv").Select(Path.GetFileNameWithoutExtension).OrderBy(f => f, StringComparer.Ordinal).ToList();
             ReadUnits(Path.Combine(Folder, "units.csv"));
             ReadObjects();
             // A model saved with its analysis results opens locked, as ETABS opens it.
-            Locked = TableFiles().Any(f => IsResult(NameOfFile(f)));
+            Locked = _files.Any(f => IsResult(NameOfFile(f)));
         }
 
         public static string FileOf(string tableName)
@@ -87,11 +91,6 @@ namespace ETABSv1
             return ResultPrefixes.Any(p => tableName.StartsWith(p, StringComparison.OrdinalIgnoreCase));
         }
 
-        IEnumerable<string> TableFiles()
-        {
-            return Directory.GetFiles(TableDir, "*.csv").Select(Path.GetFileNameWithoutExtension).OrderBy(f => f, StringComparer.Ordinal);
-        }
-
         /// <summary>The ETABS name of a table file: units.csv's name for it, else its file name with
         /// "___" read as " - " and "_" as a space.</summary>
         string NameOfFile(string file)
@@ -104,14 +103,14 @@ namespace ETABSv1
         /// <summary>The tables there are now: the folder's files, the results only while locked.</summary>
         public List<string> TableNames()
         {
-            return TableFiles().Select(NameOfFile).Where(n => Locked || !IsResult(n)).ToList();
+            return _files.Select(NameOfFile).Where(n => Locked || !IsResult(n)).ToList();
         }
 
         /// <summary>The table's file, matched case-insensitively; null when the model lacks it.</summary>
         public EtabsSolver.Table ReadTable(string tableName)
         {
             string key = FileOf(tableName);
-            string file = TableFiles().FirstOrDefault(f => string.Equals(f, key, StringComparison.OrdinalIgnoreCase));
+            string file = _files.FirstOrDefault(f => string.Equals(f, key, StringComparison.OrdinalIgnoreCase));
             if (file == null) return null;
             if (!Locked && IsResult(NameOfFile(file))) return null;
             return _tables[file];

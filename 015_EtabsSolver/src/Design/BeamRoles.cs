@@ -118,17 +118,9 @@ namespace EtabsSolver.Design
         static bool Inside(StructuralModel m, List<Frame> beams, double z, double x, double y)
         {
             var floors = m.Areas.Where(a => a.Kind == "Floor" && a.Points.Count >= 3 && a.Points.All(p => Math.Abs(p.Z - z) < 0.05)).ToList();
-            if (floors.Count > 0) return floors.Any(a => InPolygon(a.Points, x, y));
+            if (floors.Count > 0) return floors.Any(a => AreaDistribution.Inside(a.Points, x, y, 0));
             var ends = beams.Where(f => Math.Abs(f.I.Z - z) < 0.05).SelectMany(f => new[] { f.I, f.J }).ToList();
             return x > ends.Min(p => p.X) && x < ends.Max(p => p.X) && y > ends.Min(p => p.Y) && y < ends.Max(p => p.Y);
-        }
-
-        static bool InPolygon(List<Joint> pts, double x, double y)
-        {
-            bool c = false;
-            for (int i = 0, j = pts.Count - 1; i < pts.Count; j = i++)
-                if ((pts[i].Y > y) != (pts[j].Y > y) && x < (pts[j].X - pts[i].X) * (y - pts[i].Y) / (pts[j].Y - pts[i].Y) + pts[i].X) c = !c;
-            return c;
         }
 
         /// <summary>One line per cantilever held by the torsion of beams.</summary>

@@ -42,7 +42,7 @@ namespace EtabsSolver.Design {
             }
             var dc = t["Concrete Frame Design Load Combination Data"];
             foreach (var n in StrengthNames(dc))
-                if (cb.All.ContainsKey(n) && !cb.Design.Contains(n, StringComparer.OrdinalIgnoreCase)) cb.Design.Add(cb.All[n].Name);
+                if (cb.All.ContainsKey(n)) cb.Design.Add(cb.All[n].Name);
             if (dc.Rows.Count == 0) cb.Design.AddRange(cb.All.Keys);
             // ETABS's pattern live load factor: the positive moment of a live case is at least this part of its
             // simple-span moment; 0.75, ETABS's default, when the preferences don't give it.
