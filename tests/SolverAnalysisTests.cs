@@ -17,7 +17,7 @@ namespace Tests
     {
         static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
-        static int Run(out string text, params string[] args)
+        internal static int Run(out string text, params string[] args)
         {
             var o = Console.Out; var w = new StringWriter();
             Console.SetOut(w);

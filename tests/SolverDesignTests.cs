@@ -36,13 +36,9 @@ namespace Tests
         public void Roles_lists_the_beams_of_the_example()
         {
             var dir = ModelDir.CopyModel("solver-roles");
-            var o = Console.Out; var w = new StringWriter();
-            Console.SetOut(w);
-            int rc;
-            try { rc = EtabsSolver.Program.Main(new[] { "roles", dir }); } finally { Console.SetOut(o); }
-            Assert.Equal(0, rc);
-            Assert.Contains("beams:", w.ToString());
-            Assert.Contains("perimeter labels: B1 B2 B5 B6 B7 B8 B11 B12", w.ToString());
+            Assert.Equal(0, SolverAnalysisTests.Run(out var text, "roles", dir));
+            Assert.Contains("beams:", text);
+            Assert.Contains("perimeter labels: B1 B2 B5 B6 B7 B8 B11 B12", text);
         }
 
         [Fact]
