@@ -156,7 +156,7 @@ namespace Etabs.Plugins.In
                 return InMunicipalJurisdiction.National_NBC;
             string u = raw.Trim().ToUpperInvariant();
 
-            if (u.Contains("BMC") || u.Contains("MUMBAI") || u.Contains("DCPR"))
+            if ((u.Contains("BMC") || u.Contains("MUMBAI") || u.Contains("DCPR")) && !u.Contains("UDCPR"))
                 return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
             if (u.Contains("UDCPR") || u.Contains("MAHARASHTRA") || u.Contains("PUNE"))
                 return InMunicipalJurisdiction.Maharashtra_UDCPR;
