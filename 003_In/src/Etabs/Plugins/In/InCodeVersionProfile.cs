@@ -117,7 +117,7 @@ namespace Etabs.Plugins.In
         {
             if (string.IsNullOrWhiteSpace(raw)) return InMunicipalJurisdiction.National_NBC;
             string u = raw.Trim().ToUpperInvariant();
-            if (u.Contains("BMC") || u.Contains("MUMBAI") || u.Contains("DCPR")) return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
+            if (u.Contains("BMC") || u.Contains("MUMBAI") || (u.Contains("DCPR") && !u.Contains("UDCPR"))) return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
             if (u.Contains("UDCPR") || u.Contains("MAHARASHTRA") || u.Contains("PUNE")) return InMunicipalJurisdiction.Maharashtra_UDCPR;
             if (u.Contains("DELHI") || u.Contains("MCD") || u.Contains("UBBL") || u.Contains("NCR")) return InMunicipalJurisdiction.Delhi_MCD_UBBL;
             if (u.Contains("GUJARAT") || u.Contains("GDCR") || u.Contains("AHMEDABAD") || u.Contains("SURAT")) return InMunicipalJurisdiction.Gujarat_GDCR;
