@@ -121,11 +121,12 @@ namespace Tests
             // an unlocked model shows no results: the design and force checks say what to run first
             var session = EtabsSession.Open(ModelDir.Model);
             session.SapModel.SetModelIsLocked(false);
-            var u = Run(session, new IControl[] { new InPmmRatio(), new InBeamRebar(), new InTorsion() }, "");
+            var u = Run(session, new IControl[] { new InPmmRatio(), new InBeamRebar(), new InTorsion(), new InColumnShear() }, "");
             Assert.All(u, x => Assert.False(x.IsOk));
             Assert.StartsWith("Concrete Column Design Summary table not found or empty.", u[0].Message);
             Assert.StartsWith("Concrete Beam Design Summary table not found or empty.", u[1].Message);
             Assert.StartsWith("ETABS 'Element Forces - Beams' table not found or empty.", u[2].Message);
+            Assert.StartsWith("Column shear check failed: Column force table could not be read", u[3].Message);
         }
     }
 }

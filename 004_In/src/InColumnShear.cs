@@ -485,12 +485,14 @@ public class InColumnShear : IControl
     }
 
     /// <summary>
-    /// A missing or empty table leaves the map empty, so every column later gets zero forces.
+    /// A table that cannot be read fails the check; an empty one leaves the map empty, so every
+    /// column later gets zero forces.
     /// </summary>
     private static void ReadColumnForces(ControlContext ctx, Dictionary<string, ColForces> map)
     {
         Table t = null;
-        try { t = ctx.Etabs.GetTable("Element Forces - Columns"); } catch { }
+        try { t = ctx.Etabs.GetTable("Element Forces - Columns"); }
+        catch (Exception ex) { throw new InvalidOperationException("Column force table could not be read: " + ex.Message, ex); }
         if (t == null || t.RowCount == 0) return;
 
         string cStory = FindColumn(t, "Story");
