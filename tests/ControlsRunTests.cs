@@ -41,6 +41,9 @@ namespace Tests
             // the design summaries: 27 columns, 33 beams (B9 in the wall line is not designed)
             Assert.Equal(33, N(r[2], "inRebarBeamCount")); Assert.Equal(27, N(r[2], "inRebarColCount"));
             Assert.Equal(0, N(r[2], "inRebarBeamFail") + N(r[2], "inRebarColFail"));
+            // M15 under mild exposure is below IS 456 Table 5's M20
+            var m15 = Run(new IControl[] { new InRebarLayout() }, "", "FckMpa=15", "ExposureClass=Mild")[0];
+            Assert.Equal("M15 (FAIL)", Row(m15, "Minimum Concrete Grade")[2]);
             Assert.Equal(27, N(r[3], "inColTotal")); Assert.Equal(0, N(r[3], "inColFail"));
             Assert.Equal(0.644, N(r[3], "inMaxPmmRatio")); Assert.Equal(0.008, N(r[3], "inMaxColRho"), 6);
             Assert.Equal(33, N(r[4], "inBeamTotal")); Assert.Equal(0, N(r[4], "inBeamFail"));

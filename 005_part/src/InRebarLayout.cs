@@ -18,8 +18,8 @@ public class InRebarLayout : IControl
             string expRaw = ctx.GetText("ExposureClass", "Moderate");
             InExposureClass expClass = InConcrete.ParseExposure(expRaw);
 
-            // Grade is floored at 20 MPa and aggregate size at 10 mm, whatever is configured.
-            double fckMpa = Math.Max(20.0, ctx.GetNumber("FckMpa", 30.0));
+            // Aggregate size is floored at 10 mm, whatever is configured.
+            double fckMpa = ctx.GetNumber("FckMpa", 30.0);
             double fyMpa = ParseFy(ctx.GetText("FyMpa", "500 (Fe 500D)"));
             double aggMm = Math.Max(10.0, ctx.GetNumber("MaxAggregateMm", 20.0));
             // Text is parsed as a number and rounded to whole millimetres. Unparseable text falls
