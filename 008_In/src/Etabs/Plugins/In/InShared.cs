@@ -92,6 +92,7 @@ namespace Etabs.Plugins.In
             string u = raw.Trim().ToUpperInvariant();
             // Checks run top to bottom and the first match wins, so reordering changes the result
             // for text that names more than one place. "UDCPR" also contains "DCPR".
+            if (u.Contains("UDCPR")) return InMunicipalJurisdiction.Maharashtra_UDCPR;
             if (u.Contains("BMC") || u.Contains("MUMBAI") || u.Contains("DCPR")) return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
             if (u.Contains("UDCPR") || u.Contains("MAHARASHTRA") || u.Contains("PUNE")) return InMunicipalJurisdiction.Maharashtra_UDCPR;
             if (u.Contains("DELHI") || u.Contains("MCD") || u.Contains("UBBL") || u.Contains("NCR")) return InMunicipalJurisdiction.Delhi_MCD_UBBL;
