@@ -27,6 +27,8 @@ namespace Tests
         {
             // a failed check gives 1, an unknown control or no control a usage error 2
             Assert.Equal(1, Host.Main(new[] { ModelDir.Model, "InRetainingWall" }));
+            // a wall stable in sliding, overturning, bearing and shear whose stem needs more steel than T16@100
+            Assert.Equal(1, Host.Main(new[] { ModelDir.Model, "InRetainingWall", "RetainedHeightM=6.5", "PhiDeg=42", "SbcKpa=300", "StemThicknessMm=500" }));
             Assert.Equal(2, Host.Main(new[] { ModelDir.Model, "InNoSuchControl" }));
             Assert.Equal(2, Host.Main(new[] { ModelDir.Model }));
         }

@@ -107,7 +107,11 @@ public class InRetainingWall : IControl
             double eccentricity_m = Math.Abs(footingWidthM / 2.0 - resultantFromToe_m);
             
             // Bearing pressure distribution
-            double qToe_kNpm2 = totalWeightKN / footingWidthM * (1.0 + 6.0 * eccentricity_m / footingWidthM);
+            double qToe_kNpm2 = eccentricity_m <= footingWidthM / 6.0
+                ? totalWeightKN / footingWidthM * (1.0 + 6.0 * eccentricity_m / footingWidthM)
+                : (footingWidthM / 2.0 - eccentricity_m > 0.0
+                    ? 2.0 * totalWeightKN / (3.0 * (footingWidthM / 2.0 - eccentricity_m))
+                    : double.PositiveInfinity);
             double adminBearingUtil = qToe_kNpm2 / sbcKPa;
 
             // 5. Reinforced Concrete Limit State Design (IS 456)
@@ -133,6 +137,7 @@ public class InRetainingWall : IControl
             // Reported spacing is always held between 100 and 200 mm, whatever the required area
             // works out to.
             spacing = Math.Max(100, Math.Min(200, spacing));
+            bool rebarOk = InRebar.AreaMm2(dia) * 1000.0 / spacing >= astProvidedReq;
             
             // Shear stress in MPa over a 1000 mm strip, then compared with a fixed 0.36 MPa.
             double tauC = vu_kN * 1000.0 / (1000.0 * dEffMm);
@@ -141,7 +146,7 @@ public class InRetainingWall : IControl
             // Status audit assessment
             bool isStaticStable = fosSlideStatic >= 1.5 && fosOverturnStatic >= 1.5;
             bool isSeismicStable = fosSlideSeismic >= 1.2 && fosOverturnSeismic >= 1.2;
-            bool passed = isStaticStable && isSeismicStable && adminBearingUtil <= 1.0 && cdShear <= 1.0;
+            bool passed = isStaticStable && isSeismicStable && adminBearingUtil <= 1.0 && cdShear <= 1.0 && rebarOk;
 
             string summary = string.Format(inv,
                 "India Retaining Wall {0} ({1}, IS 456/IS 1893): H={2:0.00}m, Stem={3:0}mm, Main Rebar T{4}@{5} c/c.",
