@@ -161,7 +161,7 @@ namespace Etabs.Plugins.In
             // naming several places resolves to the earliest branch. Null, blank or unmatched text
             // gives the national baseline.
             string up = raw.Trim().ToUpperInvariant();
-            if (up.Contains("BMC") || up.Contains("MUMBAI") || up.Contains("DCPR")) { return InMunicipalJurisdiction.BMC_Mumbai_DCPR; }
+            if (up.Contains("BMC") || up.Contains("MUMBAI") || (up.Contains("DCPR") && !up.Contains("UDCPR"))) { return InMunicipalJurisdiction.BMC_Mumbai_DCPR; }
             if (up.Contains("UDCPR") || up.Contains("MAHARASHTRA") || up.Contains("PUNE")) { return InMunicipalJurisdiction.Maharashtra_UDCPR; }
             if (up.Contains("DELHI") || up.Contains("MCD") || up.Contains("UBBL") || up.Contains("NCR")) { return InMunicipalJurisdiction.Delhi_MCD_UBBL; }
             if (up.Contains("GUJARAT") || up.Contains("GDCR") || up.Contains("AHMEDABAD") || up.Contains("SURAT")) { return InMunicipalJurisdiction.Gujarat_GDCR; }
