@@ -132,6 +132,7 @@ namespace EtabsSolver
                         LumpedUp.Remove(lu);
                     }
                 }
+            var lumpedStories = new HashSet<string>();
             foreach (var dia in Diaphs)
             {
                 if (dia.Joints.Count == 0) { Log.Add("diaphragm " + dia.Key + " has no joints left"); continue; }
@@ -142,9 +143,10 @@ namespace EtabsSolver
                     dia.MinX = Math.Min(dia.MinX, jt.X); dia.MaxX = Math.Max(dia.MaxX, jt.X);
                     dia.MinY = Math.Min(dia.MinY, jt.Y); dia.MaxY = Math.Max(dia.MaxY, jt.Y);
                 }
-                // Lumped entries count in the diaphragm's mass and Ip at their own XY. They are
-                // matched by story name.
-                var lumped = LumpedUp.Where(x => M.Stories[x.Item2].Name == dia.Story).ToList();
+                // Lumped entries count in the mass and Ip of the first diaphragm of their story, at
+                // their own XY. They are matched by story name.
+                bool firstOnStory = lumpedStories.Add(dia.Story);
+                var lumped = LumpedUp.Where(x => firstOnStory && M.Stories[x.Item2].Name == dia.Story).ToList();
                 foreach (var lu in lumped)
                 {
                     ms += lu.Item3; mx += lu.Item3 * lu.Item1.X; my += lu.Item3 * lu.Item1.Y;
