@@ -34,7 +34,7 @@ namespace EtabsSolver
                 ar.EdgeMesh.All(e => e.Length >= 3 && e.All(j => j != null)))
             {
                 // Each point load goes to the first element that contains it, with 5 mm tolerance,
-                // so a load on a shared boundary is taken once. Except compares tuples by value,
+                // so a load on a shared boundary is taken once. Taken loads are matched by value,
                 // so identical loads are removed together.
                 var rest = pointLoads == null ? null : pointLoads.ToList();
                 foreach (var el in ar.EdgeMesh)
@@ -46,7 +46,7 @@ namespace EtabsSolver
                     var hit = rest.Where(p => Inside(poly, p.Item1, p.Item2, 0.005)).ToList();
                     if (hit.Count == 0) continue;
                     DistributeOne(an, ar, poly, hit, true);
-                    rest = rest.Except(hit).ToList();
+                    rest = rest.Where(p => !hit.Contains(p)).ToList();
                 }
                 // Loads outside every element fall back to the whole panel outline.
                 if (rest != null && rest.Count > 0)
