@@ -459,7 +459,7 @@ namespace EtabsSolver.Design
         }
 
         /// <summary>Tension steel for Mu (N*mm) ACCOMPANIED by axial force Nu (N, tension positive): the tension
-        /// bars resist Mu + Nu*(d - h/2), and ALSO Nu directly. phi = 0.9 throughout. Returns NaN if doubly
+        /// bars resist Mu - Nu*(d - h/2), and ALSO Nu directly. phi = 0.9 throughout. Returns NaN if doubly
         /// reinforcement is needed.</summary>
         public static double BeamAsN(double Mu, double Nu, double b, double d, double h, double fc, double fy)
         {
@@ -471,10 +471,10 @@ namespace EtabsSolver.Design
             double P = Nu / phi;                             // axial tension, N
             double C = 0.85 * fc * b;                        // stress-block concrete force per unit depth
             // Moment about the tension steel, with the tension acting at mid-depth.
-            double qf = Mt + P * (d - h / 2.0);
+            double qf = Mt - P * (d - h / 2.0);
             double disc = d * d - 2.0 * qf / C;
             if (disc <= 0) return double.NaN;                // doubly reinforcement needed
-            double a = d - Math.Sqrt(disc);
+            double a = Math.Max(0, d - Math.Sqrt(disc));
             return (C * a + P) / fy;
         }
 
