@@ -122,7 +122,7 @@ namespace EtabsSolver.Design {
             int n = 0;
             if (Math.Abs(fx - 1) < 1e-6 && Math.Abs(fy - 1) < 1e-6) return 0;
             foreach (Combo c in All.Values) for (int j = 0; j < c.Items.Count; j++) if (SeismicDir.TryGetValue(c.Items[j].Key, out int d)) {
-                double f = d == 0 ? fx : fy; if (Math.Abs(f - 1) < 1e-6) continue;
+                double f = d == 0 ? fx : d == 1 ? fy : 1; if (Math.Abs(f - 1) < 1e-6) continue;
                 c.Items[j] = new KeyValuePair<string, double>(c.Items[j].Key, Math.Round(c.Items[j].Value * f, 6)); n++;
             }
             // Storing the new rho makes a repeat call with the same targets give factors of 1 and
