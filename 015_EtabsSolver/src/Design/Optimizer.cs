@@ -592,12 +592,13 @@ public class Optimizer
     private ColSec NextCol(ColSec cur)
     {
         ColSec next;
-        if (_nextCol.TryGetValue(cur.Name, out next)) return next;
+        string key = cur.Name + "|" + cur.Cover + "|" + cur.Fc + "|" + cur.Fy;
+        if (_nextCol.TryGetValue(key, out next)) return next;
         // Strictly larger area by more than 1 mm², with no thinner bars and no fewer bars. The
-        // cache key is the name only.
+        // cache key is the name with cover and materials.
         next = ColCandidates(cur).Where(x => x.Ag > cur.Ag + 1 && x.BarDia >= cur.BarDia - 0.01 && x.NBars >= cur.NBars)
             .OrderBy(x => x.Ag).ThenBy(x => Cost(x)).FirstOrDefault();
-        _nextCol[cur.Name] = next;
+        _nextCol[key] = next;
         return next;
     }
 
@@ -769,7 +770,7 @@ public class Optimizer
                     ColSec merged = Capacity.Layouts(new ColSec
                         {
                             Name = s1.Name, B = b, H = h, Cover = s1.Cover, Fc = s1.Fc, Fy = s1.Fy,
-                            TieDia = s1.TieDia, TieSpacing = s1.TieSpacing
+                            TieDia = s1.TieDia, TieSpacing = s1.TieSpacing, FyTie = s1.FyTie, Proto = s1.Proto
                         }, S.ColRhoMax)
                         .Where(x => Capacity.Supports(x, s1) && Capacity.Supports(x, s2))
                         .OrderBy(x => Cost(x)).FirstOrDefault();
