@@ -291,9 +291,9 @@ namespace EtabsSolver.Design
             // Edition 4 returns here, after the shared period, roof and height steps.
             if (s.Ed4) { FromModal4(s, sx, sy); return; }
 
-            // The tables are indexed directly, so SiteClass must be 1 to 5 here; Design clamps it
-            // and this method does not.
-            double fs = Interp(SsPoints, FsTable[s.SiteClass - 1], s.Ss), f1 = Interp(S1Points, F1Table[s.SiteClass - 1], s.S1);
+            // Site class is clamped to 1..5, as in Design, so any input indexes the tables.
+            int site = Math.Max(1, Math.Min(5, s.SiteClass));
+            double fs = Interp(SsPoints, FsTable[site - 1], s.Ss), f1 = Interp(S1Points, F1Table[site - 1], s.S1);
             double sds = 2d / 3 * fs * s.Ss, sd1 = 2d / 3 * f1 * s.S1;
             TempX = Empirical(H, sx.Group, s.HasInfillX);
             TempY = Empirical(H, sy.Group, s.HasInfillY);
