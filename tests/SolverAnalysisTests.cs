@@ -162,6 +162,18 @@ namespace Tests
             // X bends about the strong axis: PL³/3EI + PL/GAs
             Assert.Equal(h * h * h / (3 * E * sec.I33) + h / (G * sec.As2), Displacement(an, b, 0, 1), 12);
 
+            // a point load at a joint that splits the column is applied once: Pa²(3h-a)/6EI + Pa/GAs at the tip
+            var s = Storey(h, out sec);
+            var sa = Add(s, "1", 0, 0); var sb = Add(s, "2", 0, h); Add(s, "3", 0, h / 2);
+            var split = new Frame { Name = "C", I = sa, J = sb, Sec = sec, IsColumn = true };
+            split.Loads.Add(new SpanLoad { Pattern = "P", Kind = 1, A = h / 2, Fa = 10, Dir = new[] { 1.0, 0, 0 } });
+            s.Frames.Add(split);
+            var lc = new LoadCase { Name = "P", Type = "Linear Static" };
+            lc.Loads.Add(new("P", 1));
+            var asp = new Analysis(s, new SolverOptions { PDelta = false }); asp.Prepare();
+            double a2 = h / 2, tip = 10 * a2 * a2 * (3 * h - a2) / (6 * E * sec.I33) + 10 * a2 / (G * sec.As2);
+            Assert.Equal(tip, asp.JointDisp(asp.SolveStatic(lc).U, sb)[0], 12);
+
             // portal with axially and shear-rigid members: K = 24EI/h³·(6R+1)/(6R+4), R = Ib·h/(Ic·L)
             var p = Storey(h, out var c);
             c.A = c.As2 = c.As3 = 1e4;

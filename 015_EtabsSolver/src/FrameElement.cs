@@ -261,8 +261,9 @@ namespace EtabsSolver
             if (ld.Kind == 1)   // point load
             {
                 // Point loads outside [S0, S1] are ignored; one lying exactly on a shared end
-                // falls within both neighbouring elements' ranges.
+                // is taken only by the element that starts there.
                 if (ld.A < S0 - 1e-9 || ld.A > S1 + 1e-9) return;
+                if (ld.A > S1 - 1e-9 && Math.Abs(S1 - Obj.Length) >= 1e-9) return;
                 PointReaction(ld.A, ld.Fa * scale, pd, r, rRigid);
                 return;
             }
