@@ -1419,7 +1419,7 @@ namespace EtabsSolver
                     double r0 = GetE2kDouble(tok, "RDIST", -1.0);
                     // A non-negative RDIST is a fraction of the span; without it, DIST is read in
                     // file length units.
-                    double dd = r0 >= 0 ? r0 * len : GetE2kDouble(tok, "DIST", 0.5 * len) * lUnit;
+                    double dd = r0 >= 0 ? r0 * len : GetE2kDouble(tok, "DIST", 0.5 * len / lUnit) * lUnit;
                     fr.Loads.Add(new SpanLoad { Pattern = pat, Kind = 1, Dir = dir, A = dd, Fa = f0 * fUnit });
                 }
             }
