@@ -463,7 +463,7 @@ public class InFoundationDesign : IControl
         // Pile capacity check
         double ratioBearing = (1.1 * pSls) / (pc * pileSafeCompKn);
         // Uplift check if support is in net tension
-        if (r.MinSlsFzKn < 0.0 && pileSafeUpliftKn > 0.0)
+        if (r.MinSlsFzKn < 0.0)
         {
             double upliftRatio = Math.Abs(r.MinSlsFzKn) / (pc * pileSafeUpliftKn);
             if (upliftRatio > ratioBearing)
