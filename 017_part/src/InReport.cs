@@ -368,6 +368,7 @@ public class InReport : IControl {
             // The threshold is 0.99, not 1.0, so a dynamic shear up to 1% below the hand value
             // still passes. Example: 1,980 / 2,000 = 0.99 passes.
             double ratio = d.Model.EtabsDynamicVxKn / d.HandVbXKn;
+            if (d.HandVbYKn > 0 && d.Model.EtabsDynamicVyKn > 0) ratio = Math.Min(ratio, d.Model.EtabsDynamicVyKn / d.HandVbYKn);
             bool pass = ratio >= 0.99;
             d.Compliance.Add(new ComplianceItem {
                 Module = "Seismic Base Shear", CheckName = "Static vs Dynamic Base Shear Scaling (Vb / VB)",
