@@ -204,7 +204,7 @@ namespace Etabs.Plugins.In
             if (string.IsNullOrWhiteSpace(raw))
                 return InMunicipalJurisdiction.National_NBC;
             string t = raw.Trim().ToUpperInvariant();
-            if (t.Contains("BMC") || t.Contains("MUMBAI") || t.Contains("DCPR")) return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
+            if (t.Contains("BMC") || t.Contains("MUMBAI") || (t.Contains("DCPR") && !t.Contains("UDCPR"))) return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
             if (t.Contains("UDCPR") || t.Contains("MAHARASHTRA") || t.Contains("PUNE")) return InMunicipalJurisdiction.Maharashtra_UDCPR;
             if (t.Contains("DELHI") || t.Contains("MCD") || t.Contains("UBBL") || t.Contains("NCR")) return InMunicipalJurisdiction.Delhi_MCD_UBBL;
             if (t.Contains("GUJARAT") || t.Contains("GDCR") || t.Contains("AHMEDABAD") || t.Contains("SURAT")) return InMunicipalJurisdiction.Gujarat_GDCR;
