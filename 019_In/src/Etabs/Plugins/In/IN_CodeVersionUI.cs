@@ -252,7 +252,7 @@ namespace Etabs.Plugins.In
             // Tests run top to bottom and the first substring hit wins, so text naming several
             // places resolves to the earliest matching branch, and reordering these tests changes
             // results. Matching runs on the upper-cased text, so input case does not matter.
-            if (u.Contains("BMC") || u.Contains("MUMBAI") || u.Contains("DCPR"))
+            if (u.Contains("BMC") || u.Contains("MUMBAI") || (u.Contains("DCPR") && !u.Contains("UDCPR")))
                 return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
             if (u.Contains("UDCPR") || u.Contains("MAHARASHTRA") || u.Contains("PUNE"))
                 return InMunicipalJurisdiction.Maharashtra_UDCPR;
