@@ -132,6 +132,7 @@ namespace Etabs.Plugins.In
             // Matching is by substring on upper-cased text, and the first test that hits wins.
             // Reordering these lines can change which jurisdiction a given string resolves to.
             string up = raw.Trim().ToUpperInvariant();
+            if (up.Contains("UDCPR")) return InMunicipalJurisdiction.Maharashtra_UDCPR;
             if (up.Contains("BMC") || up.Contains("MUMBAI") || up.Contains("DCPR")) return InMunicipalJurisdiction.BMC_Mumbai_DCPR;
             if (up.Contains("UDCPR") || up.Contains("MAHARASHTRA") || up.Contains("PUNE")) return InMunicipalJurisdiction.Maharashtra_UDCPR;
             if (up.Contains("DELHI") || up.Contains("MCD") || up.Contains("UBBL") || up.Contains("NCR")) return InMunicipalJurisdiction.Delhi_MCD_UBBL;
