@@ -48,6 +48,8 @@ namespace Tests
             Assert.Equal(0.644, N(r[3], "inMaxPmmRatio")); Assert.Equal(0.008, N(r[3], "inMaxColRho"), 6);
             Assert.Equal(33, N(r[4], "inBeamTotal")); Assert.Equal(0, N(r[4], "inBeamFail"));
             Assert.Equal(33, N(r[5], "inTorsionTotal")); Assert.Equal(0, N(r[5], "inTorsionFail"));
+            // reverse moment Me2 from any row of a beam, not only the row of largest shear stress
+            Assert.Contains("14 require reverse flexural steel Me2", r[5].Message);
             Assert.Equal(2.66, N(r[5], "inTorsionMaxTuKnM"));
         }
 

@@ -149,8 +149,8 @@ public class InTorsion : IControl
 
                 BeamTorsionRec rec;
                 // Keeps one row per beam: the combo with the strictly largest tau_ve, and on ties
-                // the first row read. Mt, Me1 and Me2 come from that same row, not from separate
-                // maxima across combos.
+                // the first row read. Mt and Me1 come from that same row, while Tu and Me2 keep
+                // their maxima across all rows of the beam.
                 if (!governingByBeam.TryGetValue(labelKey, out rec) || tauVe > rec.TauVeMpa)
                 {
                     governingByBeam[labelKey] = new BeamTorsionRec
@@ -175,6 +175,10 @@ public class InTorsion : IControl
                         NeedsReverseSteel = me2 > 0.1
                     };
                 }
+                var cur = governingByBeam[labelKey];
+                cur.Me2KnM = Math.Max(cur.Me2KnM, Math.Max(me2, rec != null ? rec.Me2KnM : 0.0));
+                cur.TuKnM = Math.Max(cur.TuKnM, Math.Max(tUu, rec != null ? rec.TuKnM : 0.0));
+                cur.NeedsReverseSteel = cur.Me2KnM > 0.1;
             }
 
             var recs = governingByBeam.Values.ToList();
