@@ -325,11 +325,15 @@ public class InFoundationDesign : IControl
         int spacing = (int)(Math.Floor(barA * 1000.0 / areaNeed / 25.0) * 25.0);
         spacing = Math.Max(100, Math.Min(200, spacing));
 
-        // Bearing check (service and seismic)
+        // Bearing check (service and seismic). With the resultant outside the middle third the
+        // base lifts and the contact triangle carries 2P/(3B(L/2 - e)).
+        double ecc = pSls > 0.0 ? Msls / (1.1 * pSls) : 0.0;
+        if (ecc > BL / 6.0) qMax = ecc < BL / 2.0 ? 2.0 * 1.1 * pSls / (3.0 * side * (BL / 2.0 - ecc)) : double.PositiveInfinity;
         double ratioBearing = Math.Max(qMax / sbcKpa, 1.1 * pSeisSls / (side * BL) / sbcSeisKpa);
 
-        // Bearing may exceed its limit by 5%; the shear ratios may not.
-        bool pass = ratioBearing <= 1.05 && ratioPunch <= 1.0 && ratioOneWay <= 1.0;
+        // Bearing may exceed its limit by 5%; the shear ratios may not. The bars at the held
+        // spacing must supply the steel needed.
+        bool pass = ratioBearing <= 1.05 && ratioPunch <= 1.0 && ratioOneWay <= 1.0 && barA * 1000.0 / spacing >= areaNeed;
 
         var dr = new DesignRow
         {
@@ -470,7 +474,7 @@ public class InFoundationDesign : IControl
                 ratioBearing = upliftRatio;
         }
 
-        bool pass = ratioBearing <= 1.0 && ratioPunch <= 1.0 && ratioOneWay <= 1.0;
+        bool pass = ratioBearing <= 1.0 && ratioPunch <= 1.0 && ratioOneWay <= 1.0 && barA * 1000.0 / spacing >= areaNeed;
 
         var dr = new DesignRow
         {
