@@ -410,18 +410,18 @@ public class InDrift : IControl
             try
             {
                 double baseElev = 0;
-                int n = 0; string[] names = null; double[] h = null, elev = null;
+                int n = 0; string[] names = null; double[] elev = null, h = null;
                 bool[] isMaster = null, spliceAbove = null;
                 string[] similarTo = null;
                 double[] spliceHeight = null; int[] color = null;
 
-                if (sap.Story.GetStories_2(ref baseElev, ref n, ref names, ref h, ref elev, ref isMaster, ref similarTo, ref spliceAbove, ref spliceHeight, ref color) == 0 && names != null && elev != null)
+                if (sap.Story.GetStories_2(ref baseElev, ref n, ref names, ref elev, ref h, ref isMaster, ref similarTo, ref spliceAbove, ref spliceHeight, ref color) == 0 && names != null && h != null)
                 {
                     for (int i = names.Length - 1; i >= 0; i--)
                     {
-                        if (!string.IsNullOrWhiteSpace(names[i]) && i < elev.Length && elev[i] > 0)
+                        if (!string.IsNullOrWhiteSpace(names[i]) && i < h.Length && h[i] > 0)
                         {
-                            result.Add(new StoryInfo { Name = names[i], HeightM = elev[i] });
+                            result.Add(new StoryInfo { Name = names[i], HeightM = h[i] });
                         }
                     }
                 }
