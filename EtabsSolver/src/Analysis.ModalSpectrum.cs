@@ -31,7 +31,7 @@ public partial class Analysis
   public double Xb, Yb, Xt, Yt;               // in-plane end positions
  }
 
- private bool rq(Joint j) { return Active[j.Index]; }
+ private bool IsActive(Joint j) { return Active[j.Index]; }
 
  /// <summary>Modal analysis on the mass-DOF subspace through the mass-scaled flexibility matrix.</summary>
  public void Modal(int nModes)
@@ -142,7 +142,7 @@ public partial class Analysis
     }
    // reconstituted base shear (per-mode sum; CQC of modal bases would not preserve participation)
    var Vm = new double[3][]; for (int k = 0; k < 3; k++) Vm[k] = new double[n];
-   var massByDiaph = Diaphs.ToDictionary(d => d, d => new double[n]);
+   var forceByDiaph = Diaphs.ToDictionary(d => d, d => new double[n]);
    var storySh = semiSt.ToDictionary(kv => kv.Key, kv => new double[n]);
    for (int m = 0; m < n; m++)
    {
@@ -153,7 +153,7 @@ public partial class Analysis
      double s = t.C * w2 * modalU[m][t.Eq];
      Vm[0][m] += s * _ix[q]; Vm[1][m] += s * _iy[q];
     }
-    foreach (var d in Diaphs) massByDiaph[d][m] = d.Mass * w2 * modalU[m][d.Eq + rs.Dir];
+    foreach (var d in Diaphs) forceByDiaph[d][m] = d.Mass * w2 * modalU[m][d.Eq + rs.Dir];
     foreach (var kv in semiSt) { double fa = 0; foreach (var j in kv.Value) fa += JMass[j.Index] * w2 * modalU[m][Expr[6 * j.Index + rs.Dir][0].Eq]; storySh[kv.Key][m] = fa; }
    }
    var frVals = new Dictionary<string, double[][]>();           // all stations / piers, parallel over frames
@@ -205,7 +205,7 @@ public partial class Analysis
    foreach (var kv in frVals) cqcd["F|" + kv.Key] = kv.Value.Select(cqc).ToArray();
    dirRes.Add(cqcd);
    baseP.Add(new[] { cqc(Vm[0]), cqc(Vm[1]) });
-   var cd = massByDiaph.ToDictionary(kv => kv.Key, kv => cqc(kv.Value));
+   var cd = forceByDiaph.ToDictionary(kv => kv.Key, kv => cqc(kv.Value));
    // Story-shear method: each diaphragm takes its story's shear increment in proportion to its mass.
    if (EccFromStoryShear)
    {
@@ -214,18 +214,18 @@ public partial class Analysis
     // Returns the lowest story whose elevation plus 0.01 reaches z. Anything higher maps to the
     // top story.
     Func<double, int> levOf = z => { for (int i = 0; i < lev.Count; i++) if (z <= lev[i].Elev + 0.01) return i; return lev.Count - 1; };
-    var mSlabByStory = new double[lev.Count]; var fClay = new double[lev.Count][];
-    for (int i = 0; i < lev.Count; i++) fClay[i] = new double[n];
+    var mSlabByStory = new double[lev.Count]; var fByLevel = new double[lev.Count][];
+    for (int i = 0; i < lev.Count; i++) fByLevel[i] = new double[n];
     var lat = rs.Dir == 0 ? _ix : _iy;
     for (int j = 0; j < MassDofs.Count; j++) if (lat[j] != 0 && _mZ[j] > baseZ + 0.01)
      {
       int l = levOf(_mZ[j]); mSlabByStory[l] += MassDofs[j].C;
-      for (int m = 0; m < n; m++) fClay[l][m] += MassDofs[j].C * Omega[m] * Omega[m] * modalU[m][MassDofs[j].Eq];
+      for (int m = 0; m < n; m++) fByLevel[l][m] += MassDofs[j].C * Omega[m] * Omega[m] * modalU[m][MassDofs[j].Eq];
      }
     var cum = new double[n]; double vAbove = 0; var vByLevel = new double[lev.Count];
     for (int i = lev.Count - 1; i >= 0; i--)                   // top-down running sum: story shear at each level
     {
-     var rl = fClay[i]; for (int m = 0; m < n; m++) cum[m] += rl[m];
+     var rl = fByLevel[i]; for (int m = 0; m < n; m++) cum[m] += rl[m];
      // Combined story shears are not additive, so the increment is the difference of CQC values
      // clamped at zero. For example, 450 at this level under 300 above gives 150.
      var v = cqc((double[])cum.Clone()); vByLevel[i] = Math.Max(0, v - vAbove); vAbove = v;

@@ -23,7 +23,7 @@ namespace EtabsSolver {
         Action<double,double> add=(s,Pv)=>{double arm=sA+d-s;F1+=Pv*P[0];F2+=Pv*P[1];F3+=Pv*P[2];M2+=arm*Pv*P[2];M3+=-arm*Pv*P[1];};
         // A point load counts only if it lies past the flexible start and at or before the
         // station, so a load exactly at the station is already included.
-        if(ld.Kind==1){if(ld.A>sA+1e-9&&ld.A<=sA+d+1e-9)add(ld.A,ld.Fa*kv.Value);continue;}
+        if(ld.Kind==LoadKind.Point){if(ld.A>sA+1e-9&&ld.A<=sA+d+1e-9)add(ld.A,ld.Fa*kv.Value);continue;}
         double lo=Math.Max(ld.A,sA),hi=Math.Min(ld.B,sA+d);if(hi<=lo)continue;
         double h=(hi-lo)/2,m=(lo+hi)/2;
         // A 5-point Gauss rule maps [-1, 1] onto [lo, hi]; h is the Jacobian, and it multiplies
@@ -263,7 +263,7 @@ namespace EtabsSolver {
         .ToDictionary(gp=>gp.Key,gp=>gp.Sum(p=>p.Value),StringComparer.OrdinalIgnoreCase);
       foreach(var kv in c.Span) foreach(var ld in kv.Value){
         // A point load totals Fa; a linear load totals its mean intensity times its length.
-        double w=ld.Key.Kind==1?ld.Key.Fa:(ld.Key.Fa+ld.Key.Fb)/2*(ld.Key.B-ld.Key.A);
+        double w=ld.Key.Kind==LoadKind.Point?ld.Key.Fa:(ld.Key.Fa+ld.Key.Fb)/2*(ld.Key.B-ld.Key.A);
         for(int i=0;i<3;i++) R[i]+=w*ld.Value*ld.Key.Dir[i];
       }
       foreach(var kv in agg){
@@ -320,7 +320,7 @@ namespace EtabsSolver {
           for(int s=1;s<sub;s++) p.Add(x0+seg*s/sub);
         }
         // Stations are added either side of user point loads unless one already lies within 2e-4.
-        foreach(var ld in f.Loads) if(ld.Kind==1 && !ld.Generated && ld.A>ai+0.001 && ld.A<bj-0.001 && !p.Any(x=>Math.Abs(x-ld.A)<2e-4)) {p.Add(ld.A-1e-4);p.Add(ld.A+1e-4);}
+        foreach(var ld in f.Loads) if(ld.Kind==LoadKind.Point && !ld.Generated && ld.A>ai+0.001 && ld.A<bj-0.001 && !p.Any(x=>Math.Abs(x-ld.A)<2e-4)) {p.Add(ld.A-1e-4);p.Add(ld.A+1e-4);}
         return Tuple.Create(f,p.ToArray());
       }).ToList();
     }

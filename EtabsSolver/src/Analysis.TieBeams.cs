@@ -19,11 +19,11 @@ namespace EtabsSolver
             var ez = new[] { ey[1] * ex[2] - ey[2] * ex[1], ey[2] * ex[0] - ey[0] * ex[2], ey[0] * ex[1] - ey[1] * ex[0] };
             // Section t by h. For t = 0.2 and h = 0.5, I1 = 0.2·0.125/12 ≈ 0.00208 and I2 =
             // 0.5·0.008/12 ≈ 0.00033.
-            double EAxial = E * t * h, I1 = t * h * h * h / 12, I2 = h * t * t * t / 12, GA = G * h * t * t * t / 3;
+            double EAxial = E * t * h, I1 = t * h * h * h / 12, I2 = h * t * t * t / 12, GJsec = G * h * t * t * t / 3;
             var k = new double[12, 12];
             // Acc writes both symmetric entries, so only the upper triangle is listed.
             Action<int, int, double> Acc = (i, j, v) => { k[i, j] += v; if (i != j) k[j, i] += v; };
-            double EA = EAxial / Lw, GJ = GA / Lw;
+            double EA = EAxial / Lw, GJ = GJsec / Lw;
             Acc(0, 0, EA); Acc(0, 6, -EA); Acc(6, 6, EA);
             Acc(3, 3, GJ); Acc(3, 9, -GJ); Acc(9, 9, GJ);
             double bb = 12 * E * I1 / (Lw * Lw * Lw), cc = 6 * E * I1 / (Lw * Lw), dd = 4 * E * I1 / Lw, ee = 2 * E * I1 / Lw;

@@ -143,8 +143,8 @@ namespace EtabsSolver
                 {
                     var a = sh.N[j]; var b = sh.N[(j + 1) % i];
                     if (a == b) continue;
-                    double ex = b.X - a.X, ey = b.Y - a.Y, ez = b.Z - a.Z, d2 = Math.Sqrt(ex * ex + ey * ey + ez * ez);
-                    if (d2 < 1e-3) continue;
+                    double ex = b.X - a.X, ey = b.Y - a.Y, ez = b.Z - a.Z, edgeLen = Math.Sqrt(ex * ex + ey * ey + ez * ez);
+                    if (edgeLen < 1e-3) continue;
                     double xmin = Math.Min(a.X, b.X) - 1e-3, xmax = Math.Max(a.X, b.X) + 1e-3;
                     double ymin = Math.Min(a.Y, b.Y) - 1e-3, ymax = Math.Max(a.Y, b.Y) + 1e-3;
                     double zmin = Math.Min(a.Z, b.Z) - 1e-3, zmax = Math.Max(a.Z, b.Z) + 1e-3;
@@ -156,10 +156,10 @@ namespace EtabsSolver
                     {
                         // Projection of p onto the edge as a fraction of its length. On an edge
                         // from (0,0,0) to (10,0,0), the point p = (5, 0.0005, 0) gives tq = 0.5.
-                        var tq = ((p.X - a.X) * ex + (p.Y - a.Y) * ey + (p.Z - a.Z) * ez) / (d2 * d2);
+                        var tq = ((p.X - a.X) * ex + (p.Y - a.Y) * ey + (p.Z - a.Z) * ez) / (edgeLen * edgeLen);
                         // Joints within 1e-3 of either end are not tied, so only interior points
                         // qualify.
-                        if (tq * d2 < 1e-3 || (1 - tq) * d2 < 1e-3) continue;
+                        if (tq * edgeLen < 1e-3 || (1 - tq) * edgeLen < 1e-3) continue;
                         double fx = a.X + tq * ex - p.X, fy = a.Y + tq * ey - p.Y, fz = a.Z + tq * ez - p.Z;
                         // Off-line distance is limited to 1e-3 (1e-6 when squared); the example
                         // point is at 2.5e-7, so it is tied.
@@ -173,7 +173,7 @@ namespace EtabsSolver
                             // h is the shell's area divided by the edge length; for example, an
                             // area of 12 over an edge of 4 gives h = 3. If G is not given it comes
                             // from E and ν: E = 200 and ν = 0.3 give G ≈ 76.9.
-                            double h = sh.Area2D / d2, G = mt.G > 0 ? mt.G : mt.E / (2 * (1 + mt.Nu));
+                            double h = sh.Area2D / edgeLen, G = mt.G > 0 ? mt.G : mt.E / (2 * (1 + mt.Nu));
                             TieBeamList.Add(Tuple.Create(a, p, TieBeamK(a, p, sh.E3, mt.E, G, th, h)));
                             TieBeamList.Add(Tuple.Create(p, b, TieBeamK(p, b, sh.E3, mt.E, G, th, h)));
                             if (TieAB)
@@ -187,7 +187,7 @@ namespace EtabsSolver
                             made++;
                             if (Environment.GetEnvironmentVariable("SOLVER_DBGTIES") == "1")
                                 Log.Add("tiebeam " + p.Name + " on " + a.Name + "-" + b.Name + " shell " + sh.Obj.Name + " (" + sh.Obj.Label + ") t=" + th
-                                    + " h=" + h.ToString("0.000") + " vertical=" + (Math.Abs(ez) > 0.9 * d2));
+                                    + " h=" + h.ToString("0.000") + " vertical=" + (Math.Abs(ez) > 0.9 * edgeLen));
                         }
                         else if (!best.ContainsKey(p)) best[p] = Tuple.Create(a, b, tq);
                     }
@@ -201,8 +201,8 @@ namespace EtabsSolver
                         {
                             var a = ih[j]; var b = ih[(j + 1) % i];
                             if (a == null || b == null || a == b || !Active[a.Index] || !Active[b.Index]) continue;
-                            double ex = b.X - a.X, ey = b.Y - a.Y, ez = b.Z - a.Z, d2 = Math.Sqrt(ex * ex + ey * ey + ez * ez);
-                            if (d2 < 1e-3) continue;
+                            double ex = b.X - a.X, ey = b.Y - a.Y, ez = b.Z - a.Z, edgeLen = Math.Sqrt(ex * ex + ey * ey + ez * ez);
+                            if (edgeLen < 1e-3) continue;
                             double xmin = Math.Min(a.X, b.X) - 1e-3, xmax = Math.Max(a.X, b.X) + 1e-3;
                             double ymin = Math.Min(a.Y, b.Y) - 1e-3, ymax = Math.Max(a.Y, b.Y) + 1e-3;
                             double zmin = Math.Min(a.Z, b.Z) - 1e-3, zmax = Math.Max(a.Z, b.Z) + 1e-3;
@@ -210,8 +210,8 @@ namespace EtabsSolver
                                 && !ih.Contains(p) && !best.ContainsKey(p) && !(TieSameStory && p.Story != w.Story)).ToList();
                             foreach (var p in ties)
                             {
-                                var tq = ((p.X - a.X) * ex + (p.Y - a.Y) * ey + (p.Z - a.Z) * ez) / (d2 * d2);
-                                if (tq * d2 < 1e-3 || (1 - tq) * d2 < 1e-3) continue;
+                                var tq = ((p.X - a.X) * ex + (p.Y - a.Y) * ey + (p.Z - a.Z) * ez) / (edgeLen * edgeLen);
+                                if (tq * edgeLen < 1e-3 || (1 - tq) * edgeLen < 1e-3) continue;
                                 double fx = a.X + tq * ex - p.X, fy = a.Y + tq * ey - p.Y, fz = a.Z + tq * ez - p.Z;
                                 if (fx * fx + fy * fy + fz * fz > 1e-6) continue;
                                 best[p] = Tuple.Create(a, b, tq);
@@ -450,8 +450,7 @@ namespace EtabsSolver
         public double[] EndForces(FrameElement e, double[] u, Combined cb, bool geometric = true)
         {
             var ug = new double[12];
-            var da = JointDisp(u, e.A); var db = JointDisp(u, e.B);
-            Array.Copy(da, 0, ug, 0, 6); Array.Copy(db, 0, ug, 6, 6);
+            Array.Copy(JointDisp(u, e.A), 0, ug, 0, 6); Array.Copy(JointDisp(u, e.B), 0, ug, 6, 6);
             var T = e.T();
             var ul = new double[12];
             for (int i = 0; i < 12; i++)

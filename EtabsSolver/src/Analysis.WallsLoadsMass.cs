@@ -145,7 +145,7 @@ namespace EtabsSolver
             var d = new double[24];
             for (int i = 0; i < 4; i++)
             {
-                var jd = JointDisp(u, s.N[i]); Array.Copy(jd, 0, d, 6 * i, 6);
+                Array.Copy(JointDisp(u, s.N[i]), 0, d, 6 * i, 6);
             }
             return d;
         }
@@ -250,10 +250,10 @@ namespace EtabsSolver
             }
             // Plate-floor areas are loaded through their shells further below, so they are kept
             // out of AreaDistribution.
-            var stripedAreas = new HashSet<Area>(Shells.Where(s => s.Floor && PlateFloor(s.Obj)).Select(s => s.Obj));
+            var plateFloorAreas = new HashSet<Area>(Shells.Where(s => s.Floor && PlateFloor(s.Obj)).Select(s => s.Obj));
             Supported = new HashSet<Joint>(Elems.SelectMany(e => new[] { e.A, e.B }).Concat(Shells.SelectMany(s => s.N)));
             // loaded floors that are not meshed plate floors: distributed as joint loads
-            foreach (var a in M.Areas.Where(x => x.Kind == "Floor" && x.Loads.Count > 0 && !stripedAreas.Contains(x)))
+            foreach (var a in M.Areas.Where(x => x.Kind == "Floor" && x.Loads.Count > 0 && !plateFloorAreas.Contains(x)))
                 AreaDistribution.Distribute(this, a, null);
             foreach (var nl in M.NullLines)
             {
@@ -282,7 +282,7 @@ namespace EtabsSolver
                     // Only the downward component counts; loads with no vertical part are dropped.
                     double ud = -ld.Dir[2];
                     if (Math.Abs(ud) < 1e-12) continue;
-                    if (ld.Kind == 1)
+                    if (ld.Kind == LoadKind.Point)
                     {   // concentrated: a single point load
                         double t = ld.A / L;
                         pts.Add(Tuple.Create(nl.I.X + t * (nl.J.X - nl.I.X), nl.I.Y + t * (nl.J.Y - nl.I.Y), ld.Pattern, ld.Fa * ud));
@@ -303,7 +303,7 @@ namespace EtabsSolver
                         }
                     }
                 }
-                if (!stripedAreas.Contains(host))
+                if (!plateFloorAreas.Contains(host))
                 {   // host is not a meshed plate floor: distribute over the area
                     AreaDistribution.Distribute(this, host, pts);
                     continue;

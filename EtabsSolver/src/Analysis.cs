@@ -348,7 +348,7 @@ namespace EtabsSolver
                 // the wall's own mesh when asked for, else the whole wall as one panel
                 var panels = Opt.WallMesh ? a.WallMesh : null;
                 if (panels == null) { panels = new List<Joint[]>(); panels.Add(a.Points.ToArray()); }
-                foreach (var w in panels) { var pan = w;
+                foreach (var pan in panels) {
                     var el = new ShellElement { Obj = a };
                     // Wall mesh panels are taken as four joints each.
                     for (int n = 0; n < 4; n++) el.N[n] = pan[n];

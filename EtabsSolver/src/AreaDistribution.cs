@@ -140,7 +140,7 @@ namespace EtabsSolver
             {
                 double th0 = ar.Angle * Math.PI / 180.0;
                 double ux = Math.Cos(th0), uy = Math.Sin(th0);
-                bool anyBeam = false, nonPar = false;
+                bool nonParBeam = false, parBeam = false;
                 for (int e = 0; e < n; e++)
                 {
                     var pa = pts[e]; var pb = pts[(e + 1) % n];
@@ -150,11 +150,11 @@ namespace EtabsSolver
                     // Sine of the angle between the edge and the span direction. Below 1e-3 the
                     // edge counts as parallel.
                     bool par = Math.Abs(cdx * -uy + cdy * ux) / len < 1e-3;
-                    if (edges[e].Count > 0) { if (par) nonPar = true; else anyBeam = true; }
+                    if (edges[e].Count > 0) { if (par) parBeam = true; else nonParBeam = true; }
                 }
                 // Whole-element spreading applies only when at least one span-parallel edge
                 // carries beams and no other edge does.
-                deckWhole = nonPar && !anyBeam;
+                deckWhole = parBeam && !nonParBeam;
             }
 
             if (pointLoads == null && deckWhole)
@@ -162,14 +162,14 @@ namespace EtabsSolver
                 // Whole element area spread uniformly along the beam-carrying edges,
                 // in proportion to their lengths
                 double A = Math.Abs(PolygonArea(pts));
-                double arm = 0; var cov = new List<int>();
+                double beamEdgeLen = 0; var cov = new List<int>();
                 for (int e = 0; e < n; e++)
                 {
                     if (edges[e].Count > 0)
                     {
                         var pa = pts[e]; var pb = pts[(e + 1) % n];
                         cov.Add(e);
-                        arm += Math.Sqrt((pb.X - pa.X) * (pb.X - pa.X) + (pb.Y - pa.Y) * (pb.Y - pa.Y));
+                        beamEdgeLen += Math.Sqrt((pb.X - pa.X) * (pb.X - pa.X) + (pb.Y - pa.Y) * (pb.Y - pa.Y));
                     }
                 }
                 foreach (int e in cov)
@@ -182,9 +182,9 @@ namespace EtabsSolver
                     {
                         double t = (q + 0.5) / m;
                         // Each sample's area is chosen so that all samples together sum to A. With
-                        // A=6, two 3 m edges (arm=6) and m=60, each sample holds 0.05, so each
+                        // A=6, two 3 m edges (beamEdgeLen=6) and m=60, each sample holds 0.05, so each
                         // edge receives 3.
-                        double w = A * len / arm / m;
+                        double w = A * len / beamEdgeLen / m;
                         sumArea += w;
                         acc(pa.X + t * (pb.X - pa.X), pa.Y + t * (pb.Y - pa.Y), e, w);
                     }
@@ -357,7 +357,7 @@ namespace EtabsSolver
                     {
                         kv.Key.Item1.Loads.Add(new SpanLoad
                         {
-                            Pattern = pl.Item3, Kind = 1, A = kv.Value[1] / kv.Value[0],
+                            Pattern = pl.Item3, Kind = LoadKind.Point, A = kv.Value[1] / kv.Value[0],
                             Fa = kv.Value[0] * fz, Dir = new[] { 0.0, 0.0, -1.0 }, Generated = true, FromArea = true
                         });
                     }
@@ -370,11 +370,11 @@ namespace EtabsSolver
             }
 
             // Uniform loads: scale the distributed shares to the exact polygon area
-            double uniform = Math.Abs(PolygonArea(pts));
+            double polyArea = Math.Abs(PolygonArea(pts));
             // Corrects the sampled area to the exact polygon area. For example, 10 m² sampled as
             // 9.8 gives a scale of 1.0204. Hole cells stay in sumArea, so the hole fraction stays
             // removed. A zero sumArea gives scale 0, and no load is applied.
-            double scale = sumArea > 0 ? uniform / sumArea : 0;
+            double scale = sumArea > 0 ? polyArea / sumArea : 0;
             Dictionary<Joint, double> target;
             if (!an.AreaJointShare.TryGetValue(ar, out target))
                 an.AreaJointShare[ar] = target = new Dictionary<Joint, double>();
@@ -388,7 +388,7 @@ namespace EtabsSolver
                 foreach (var kv in bins)
                 {
                     double area = kv.Value[0];
-                    kv.Key.Item1.Loads.Add(new SpanLoad { Pattern = lc.Key, Kind = 1, A = kv.Value[1] / area, Fa = area * ps,
+                    kv.Key.Item1.Loads.Add(new SpanLoad { Pattern = lc.Key, Kind = LoadKind.Point, A = kv.Value[1] / area, Fa = area * ps,
                         Dir = new[] { 0.0, 0.0, -1.0 }, Generated = true, FromArea = true, SrcArea = ar });
                 }
                 var f = an.JointLoad(lc.Key);

@@ -320,8 +320,8 @@ namespace EtabsSolver
                 // Rows are sorted by station, so rows[0] is end I. End J is the first row at the
                 // largest station, which covers members that repeat the last station. With fewer
                 // than two rows both ends would be the same row, hence the skip above.
-                var bot = rows.First(r => Math.Abs(t.D(r, "Station") - L) < 1e-9);
-                var pair = new[] { rows[0], bot };
+                var endJ = rows.First(r => Math.Abs(t.D(r, "Station") - L) < 1e-9);
+                var pair = new[] { rows[0], endJ };
                 for (int e = 0; e < 2; e++)
                 {
                     double[] o;

@@ -241,14 +241,14 @@ namespace EtabsSolver
             double dx = B.X - A.X, dy = B.Y - A.Y, dz = B.Z - A.Z;
             // Length and chord come from the joint coordinates A and B, not from Lf or the
             // offsets.
-            double lf = Math.Sqrt(dx * dx + dy * dy + dz * dz);
-            var a = new double[] { dx / lf, dy / lf, dz / lf };
+            double len = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+            var a = new double[] { dx / len, dy / len, dz / len };
             for (int i = 0; i < 3; i++)
                 for (int j = 0; j < 3; j++)
                 {
                     // Translational DOFs only: n/L (I - a a'); positive n adds transverse
                     // stiffness and negative n removes it.
-                    double v = ((i == j ? 1.0 : 0.0) - a[i] * a[j]) * n / lf;
+                    double v = ((i == j ? 1.0 : 0.0) - a[i] * a[j]) * n / len;
                     g[i, j] += v; g[6 + i, 6 + j] += v; g[i, 6 + j] -= v; g[6 + i, j] -= v;
                 }
             return g;
@@ -258,7 +258,7 @@ namespace EtabsSolver
         public void AddFixedEnd(SpanLoad ld, double scale, double[] r, double[] rRigid)
         {
             double[] pd = { Dot(E1, ld.Dir), Dot(E2, ld.Dir), Dot(E3, ld.Dir) };
-            if (ld.Kind == 1)   // point load
+            if (ld.Kind == LoadKind.Point)
             {
                 // Point loads outside [S0, S1] are ignored; one lying exactly on a shared end
                 // is taken only by the element that starts there.
@@ -317,14 +317,14 @@ namespace EtabsSolver
             }
             // Fixed-fixed results, e.g. R_I = P b^2(3a+b)/L^3 and M_I = P a b^2/L^2; at midspan R
             // = P/2 and M = PL/8. Axial load splits b/L and a/L.
-            double Lz = Lf, aa = a, bzb = Lz - a;
-            r[0] += -rx * bzb / Lz; r[6] += -rx * aa / Lz;
-            r[1] += -ry * bzb * bzb * (3 * aa + bzb) / (Lz * Lz * Lz);
-            r[7] += -ry * aa * aa * (aa + 3 * bzb) / (Lz * Lz * Lz);
-            r[5] += -ry * aa * bzb * bzb / (Lz * Lz); r[11] += ry * aa * aa * bzb / (Lz * Lz);
-            r[2] += -rz * bzb * bzb * (3 * aa + bzb) / (Lz * Lz * Lz);
-            r[8] += -rz * aa * aa * (aa + 3 * bzb) / (Lz * Lz * Lz);
-            r[4] += rz * aa * bzb * bzb / (Lz * Lz); r[10] += -rz * aa * aa * bzb / (Lz * Lz);
+            double Lz = Lf, aa = a, b = Lz - a;
+            r[0] += -rx * b / Lz; r[6] += -rx * aa / Lz;
+            r[1] += -ry * b * b * (3 * aa + b) / (Lz * Lz * Lz);
+            r[7] += -ry * aa * aa * (aa + 3 * b) / (Lz * Lz * Lz);
+            r[5] += -ry * aa * b * b / (Lz * Lz); r[11] += ry * aa * aa * b / (Lz * Lz);
+            r[2] += -rz * b * b * (3 * aa + b) / (Lz * Lz * Lz);
+            r[8] += -rz * aa * aa * (aa + 3 * b) / (Lz * Lz * Lz);
+            r[4] += rz * aa * b * b / (Lz * Lz); r[10] += -rz * aa * aa * b / (Lz * Lz);
         }
 
         /// <summary>Fixed-end load vector of a released element: the released rows are eliminated

@@ -411,7 +411,7 @@ namespace EtabsSolver
                 { m.Notes.Add("frame point load ignored on " + f.Name); continue; }
                 f.Loads.Add(new SpanLoad
                 {
-                    Pattern = lpoint.S(r, "Load Pattern"), Kind = 1, Dir = dir,
+                    Pattern = lpoint.S(r, "Load Pattern"), Kind = LoadKind.Point, Dir = dir,
                     A = lpoint.D(r, "Absolute Distance", 0), Fa = lpoint.D(r, "Force", 0)
                 });
             }
@@ -1049,7 +1049,7 @@ namespace EtabsSolver
             // Assigns and loads are only collected while reading and are applied after every
             // entity is known. Their place in the file relative to STORY, POINT, LINE and
             // FRAMESECTION lines therefore does not matter.
-            var rawStoryAssign = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
+            var rawPointAssign = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
             var rawLineAssign = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
             var rawLineLoad = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
             var rawPointLoad = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
@@ -1176,7 +1176,7 @@ namespace EtabsSolver
 
                     // ---------------- assigns, loads, patterns, cases -------
                     if (key == "POINTASSIGN")
-                    { rawStoryAssign.Add(tok); continue; }
+                    { rawPointAssign.Add(tok); continue; }
                     if (key == "LINEASSIGN")
                     { rawLineAssign.Add(tok); continue; }
                     if (key == "LINELOAD")
@@ -1213,13 +1213,13 @@ namespace EtabsSolver
                     if (mat.G <= 0 && mat.E > 0) mat.G = mat.E / (2 * (1 + (mat.Nu > 0 ? mat.Nu : 0.2)));
                     // Unit mass is weight divided by g = 9.80665. For example, 24 gives about
                     // 2.447.
-                    if (mat.UnitMass <= 0 && mat.UnitWeight > 0) mat.UnitMass = mat.UnitWeight / 9.80665;
+                    if (mat.UnitMass <= 0 && mat.UnitWeight > 0) mat.UnitMass = mat.UnitWeight / Analysis.g;
                 }
             }
 
             foreach (var fsec in m.Sections.Values)
             {
-                bool steel = FrameSection.IsSteelShape(fsec.Shape) || (fsec.Mat != null && m.Materials.TryGetValue(fsec.Mat, out var masep) && masep.IsSteel);
+                bool steel = FrameSection.IsSteelShape(fsec.Shape) || (fsec.Mat != null && m.Materials.TryGetValue(fsec.Mat, out var secMat) && secMat.IsSteel);
                 if (steel)
                 {
                     fsec.IsSteel = true;
@@ -1328,9 +1328,9 @@ namespace EtabsSolver
                     // spans storeys 2 to 3, and a beam with layer 0 has both ends on the assigned
                     // storey.
                     int li = Math.Max(0, ln.Index - ti.Item4);
-                    Story topS = m.Stories[li], botS = ln;
-                    var jI = StoryMap(ti.Item2, topS);
-                    var jJ = StoryMap(ti.Item3, botS);
+                    Story botS = m.Stories[li], topS = ln;
+                    var jI = StoryMap(ti.Item2, botS);
+                    var jJ = StoryMap(ti.Item3, topS);
                     if (jI == null || jJ == null) continue;
                     fr = new Frame { Name = fkey, Label = lineName, Story = ln.Name, I = jI, J = jJ,
                         IsColumn = ti.Item1 == "COLUMN", IsBrace = ti.Item1 == "BRACE" };
@@ -1350,7 +1350,7 @@ namespace EtabsSolver
             }
 
             // ---------------- joint restraints from POINTASSIGN -----------
-            foreach (var tok in rawStoryAssign)
+            foreach (var tok in rawPointAssign)
             {
                 if (tok.Count < 3) continue;
                 string pt = tok[1];
@@ -1420,7 +1420,7 @@ namespace EtabsSolver
                     // A non-negative RDIST is a fraction of the span; without it, DIST is read in
                     // file length units.
                     double dd = r0 >= 0 ? r0 * len : GetE2kDouble(tok, "DIST", 0.5 * len / lUnit) * lUnit;
-                    fr.Loads.Add(new SpanLoad { Pattern = pat, Kind = 1, Dir = dir, A = dd, Fa = f0 * fUnit });
+                    fr.Loads.Add(new SpanLoad { Pattern = pat, Kind = LoadKind.Point, Dir = dir, A = dd, Fa = f0 * fUnit });
                 }
             }
 
@@ -1532,7 +1532,7 @@ namespace EtabsSolver
                 case "KN":  return 1.0;
                 case "N":   return 1e-3;
                 // Tonnes and kilograms are taken as force units based on g = 9.80665.
-                case "TON": case "TONF": return 9.80665;
+                case "TON": case "TONF": return Analysis.g;
                 case "KG":  case "KGF":  return 9.80665e-3;
                 case "KIP": return 4.448221615;
                 case "LB":  case "LBF":  return 4.448221615e-3;

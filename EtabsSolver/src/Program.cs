@@ -27,14 +27,14 @@ public static class Program
         {
             var ci = CultureInfo.InvariantCulture;
             var pp = args[1].Split(':').Select(s => s.Split(',').Select(v => double.Parse(v, ci)).ToArray()).ToArray();
-            double nu = args.Length > 2 ? double.Parse(args[2], ci) : 0.3, e = args.Length > 3 ? double.Parse(args[3], ci) : 1e7, gg = args.Length > 4 ? double.Parse(args[4], ci) : 0.2;
+            double th = args.Length > 2 ? double.Parse(args[2], ci) : 0.3, e = args.Length > 3 ? double.Parse(args[3], ci) : 1e7, nu = args.Length > 4 ? double.Parse(args[4], ci) : 0.2;
             var s = new ShellElement { Nodes = pp.Length };
             // When fewer than four points are given, the last point fills the remaining slots.
             for (int k = 0; k < 4; k++) { var c = pp[Math.Min(k, pp.Length - 1)]; s.N[k] = new Joint { Name = (k+1).ToString(), X = c[0], Z = c[1] }; }
             // A triangle is built as a quad whose fourth node coincides with the third.
             if (pp.Length == 3) s.N[3] = s.N[2];
-            // G comes from the isotropic relation with gg. E = 1e7 and gg = 0.2 give G ≈ 4.1667e6.
-            s.Build(new Material { E = e, Nu = gg, G = e / (2 * (1 + gg)) }, nu, "Shell-Thin", new double[] { 1,1,1,1,1,1,1,1,1,1 });
+            // G comes from the isotropic relation with nu. E = 1e7 and nu = 0.2 give G ≈ 4.1667e6.
+            s.Build(new Material { E = e, Nu = nu, G = e / (2 * (1 + nu)) }, th, "Shell-Thin", new double[] { 1,1,1,1,1,1,1,1,1,1 });
             int nd = 6 * pp.Length;
             var accf = new double[nd, nd];
             // Degrees of freedom of node slots beyond the given point count fold onto the last
@@ -50,9 +50,9 @@ public static class Program
         {
             var ci = CultureInfo.InvariantCulture;
             double lc = double.Parse(args[1], ci), w = double.Parse(args[2], ci);
-            double nu = args.Length > 3 ? double.Parse(args[3], ci) : 0.3;
+            double th = args.Length > 3 ? double.Parse(args[3], ci) : 0.3;
             double e = args.Length > 4 ? double.Parse(args[4], ci) : 1e7;
-            double gg = args.Length > 5 ? double.Parse(args[5], ci) : 0.2;
+            double nu = args.Length > 5 ? double.Parse(args[5], ci) : 0.2;
             var s = new ShellElement();
             // This is a w-by-lc rectangle in the X-Z plane, with nodes ordered around it starting
             // at the origin.
@@ -62,7 +62,7 @@ public static class Program
             // Optional slash-separated factors replace the default 1s in order. Anything past ten
             // is ignored, and missing entries stay 1.
             if (args.Length > 7) { var p = args[7].Split('/'); for (int i = 0; i < p.Length && i < 10; i++) aa[i] = double.Parse(p[i], ci); }
-            s.Build(new Material { E = e, Nu = gg, G = e / (2 * (1 + gg)) }, nu, args.Length > 6 ? args[6] : "Shell-Thin", aa);
+            s.Build(new Material { E = e, Nu = nu, G = e / (2 * (1 + nu)) }, th, args.Length > 6 ? args[6] : "Shell-Thin", aa);
             for (int q = 0; q < 24; q++) System.Console.WriteLine(String.Join(",", Enumerable.Range(0, 24).Select(i => s.K[i, q].ToString("R", ci))));
             return 0;
         }
@@ -161,9 +161,9 @@ public static class Program
         cmp.Md.AppendLine("# Solver vs ETABS — " + Path.GetFileName(root) + " (" + tag + ")");
         cmp.Md.AppendLine();
         double tEtabs = 0;
-        string t0 = Path.Combine(root, "etabs-analysis-seconds.txt");
+        string etabsTimeFile = Path.Combine(root, "etabs-analysis-seconds.txt");
         // The ETABS time is optional and is reported as 0 when the file is absent.
-        if (File.Exists(t0)) tEtabs = double.Parse(File.ReadAllText(t0).Trim(), CultureInfo.InvariantCulture);
+        if (File.Exists(etabsTimeFile)) tEtabs = double.Parse(File.ReadAllText(etabsTimeFile).Trim(), CultureInfo.InvariantCulture);
         cmp.Md.AppendLine("Options: rigid zones " + (opt.RigidZones ? "on" : "OFF") + ", modifiers " + (opt.Modifiers ? "on" : "OFF")
             + ", lump to stories " + (opt.LumpToStories ? "on" : "off") + ", P-delta " + (opt.PDelta ? "on" : "off")
             + ", self weight on " + (opt.SelfWeightClear ? "beam clear length (ETABS Auto)" : "full length") + ".");

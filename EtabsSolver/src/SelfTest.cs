@@ -161,11 +161,11 @@ public static class SelfTest
             double u = an.JointDisp(f, b)[dir];
             // expected flexibility from the local-axis flexibilities rotated by the section angle
             double c = Math.Cos(angle * Math.PI / 180), s = Math.Sin(angle * Math.PI / 180);
-            double Iloc = m.Sections["C40x60"].I33, Jloc = m.Sections["C40x60"].I22;
+            double I33loc = m.Sections["C40x60"].I33, I22loc = m.Sections["C40x60"].I22;
             double E = 30e6, G = 12.5e6;
             // With I33 = 0.0072 and I22 = 0.0032: dL ≈ 4.17E-05 + 1.2E-06 and dT ≈ 9.38E-05 +
             // 1.2E-06. The 0.2 is the section's shear area.
-            double dL = 3.0 * 3 * 3 / (3 * E * Iloc) + 3 / (G * 0.2), dT = 3.0 * 3 * 3 / (3 * E * Jloc) + 3 / (G * 0.2);
+            double dL = 3.0 * 3 * 3 / (3 * E * I33loc) + 3 / (G * 0.2), dT = 3.0 * 3 * 3 / (3 * E * I22loc) + 3 / (G * 0.2);
             // At 90° the X and Y flexibilities swap; at 30° X takes 0.75 dL + 0.25 dT.
             double exp = dir == 0 ? (c * c * dL + s * s * dT) : (s * s * dL + c * c * dT);
             Console.WriteLine("cantilever angle " + angle + " dir " + (dir == 0 ? "X" : "Y") + ": u = " + u.ToString("E5") + " expected " + exp.ToString("E5"));
@@ -354,10 +354,10 @@ $ LINE ASSIGNS
         var mat = Material.SteelPreset("ST37");
         m.Materials["ST37"] = mat;
         var box = FrameSection.CreateSteel("BOX250x12", "ST37", "Box/Tube", 0.25, 0.25, 0.012, 0.012, 0);
-        var ch = FrameSection.CreateSteel("IPE240", "ST37", "I/Wide Flange", 0.24, 0.12, 0.0098, 0.0062, 0);
+        var ipe = FrameSection.CreateSteel("IPE240", "ST37", "I/Wide Flange", 0.24, 0.12, 0.0098, 0.0062, 0);
         // The last argument is the back-to-back spacing, matching DIS 0.02 in the parsed file.
         var brace = FrameSection.CreateSteel("2UNP140", "ST37", "DoubleChannel", 0.14, 0.14, 0.010, 0.007, 0.02);
-        m.Sections[box.Name] = box; m.Sections[ch.Name] = ch; m.Sections[brace.Name] = brace;
+        m.Sections[box.Name] = box; m.Sections[ipe.Name] = ipe; m.Sections[brace.Name] = brace;
 
         var j1 = J1(m, "b1", 0, 0, 0, true);
         var j2 = J1(m, "b2", bay, 0, 0, true);
@@ -368,8 +368,8 @@ $ LINE ASSIGNS
         var c1 = new Frame { Name = "C1", Label = "C1", Story = "S1", I = j1, J = t1, Sec = box, IsColumn = true };
         var c2 = new Frame { Name = "C2", Label = "C2", Story = "S1", I = j2, J = t2, Sec = box, IsColumn = true };
         var c3 = new Frame { Name = "C3", Label = "C3", Story = "S1", I = j3, J = t3, Sec = box, IsColumn = true };
-        var b1 = new Frame { Name = "B1", Label = "B1", Story = "S1", I = t1, J = t2, Sec = ch }; // SMF bay (moment joints)
-        var b2 = new Frame { Name = "B2", Label = "B2", Story = "S1", I = t2, J = t3, Sec = ch }; // pinned bay
+        var b1 = new Frame { Name = "B1", Label = "B1", Story = "S1", I = t1, J = t2, Sec = ipe }; // SMF bay (moment joints)
+        var b2 = new Frame { Name = "B2", Label = "B2", Story = "S1", I = t2, J = t3, Sec = ipe }; // pinned bay
         b2.RelI[4] = b2.RelI[5] = b2.RelJ[4] = b2.RelJ[5] = true;
         // The brace runs from the middle base b2 to the top of the right column, inside the pinned
         // bay.

@@ -133,25 +133,25 @@ namespace EtabsSolver
                 // about its minor axis.
                 s.S33=2*s.I33/h; s.S22=s.I22/Math.Max(xc,b-xc);
                 s.Z33=b*tf*(h-tf)+tw*hw*hw*0.25;
-                double centroid=0.5*s.A;
+                double halfArea=0.5*s.A;
                 // The plastic neutral axis halves the area. It lies in the web strip when half the
                 // area fits within h*tw, and otherwise it lies in the flanges.
-                if (centroid<=h*tw){double zc=centroid/h;s.Z22=h*zc*zc*0.5+h*(tw-zc)*(tw-zc)*0.5+2*(b-tw)*tf*((b+tw)*0.5-zc);}
-                else {double zc=tw+(centroid-h*tw)/(2*tf);s.Z22=h*tw*(zc-tw*0.5)+2*tf*(zc-tw)*(zc-tw)*0.5+2*tf*(b-zc)*(b-zc)*0.5;}
+                if (halfArea<=h*tw){double zc=halfArea/h;s.Z22=h*zc*zc*0.5+h*(tw-zc)*(tw-zc)*0.5+2*(b-tw)*tf*((b+tw)*0.5-zc);}
+                else {double zc=tw+(halfArea-h*tw)/(2*tf);s.Z22=h*tw*(zc-tw*0.5)+2*tf*(zc-tw)*(zc-tw)*0.5+2*tf*(b-zc)*(b-zc)*0.5;}
                 double bbar=Math.Max(1e-6,h-tf);
                 s.J=(2*b*Math.Pow(tf,3)+bbar*Math.Pow(tw,3))/3.0;
                 s.Cw=tf*Math.Pow(b,3)*bbar*bbar/12.0*(3*b*tf+2*bbar*tw)/Math.Max(1e-12,6*b*tf+bbar*tw);
                 s.As2=h*tw; s.As3=5.0/3.0*b*tf;
             } else if (shape == "DoubleChannel") {
                 if (h <= 0 || b <= 0 || tf <= 0 || tw <= 0) return;
-                // web is the flange width of each channel. For example, b = 200 with spacing = 20
+                // chanB is the flange width of each channel. For example, b = 200 with spacing = 20
                 // gives 90.
-                double spacing=Math.Max(0,s.Spacing), web=Math.Max(tw,(b-spacing)*0.5), hw=Math.Max(0,h-2*tf);
-                double chanArea=2*web*tf+hw*tw;
-                double chanXc=(hw*tw*(tw/2)+2*web*tf*(web/2))/chanArea;
-                double chanI33=(web*Math.Pow(h,3)-(web-tw)*Math.Pow(hw,3))/12.0;
-                double chanI22=hw*Math.Pow(tw,3)/12.0+hw*tw*Math.Pow(chanXc-tw/2,2)+2*(tf*Math.Pow(web,3)/12.0+web*tf*Math.Pow(web/2-chanXc,2));
-                double chanPlastic=web*tf*(h-tf)+tw*hw*hw*0.25;
+                double spacing=Math.Max(0,s.Spacing), chanB=Math.Max(tw,(b-spacing)*0.5), hw=Math.Max(0,h-2*tf);
+                double chanArea=2*chanB*tf+hw*tw;
+                double chanXc=(hw*tw*(tw/2)+2*chanB*tf*(chanB/2))/chanArea;
+                double chanI33=(chanB*Math.Pow(h,3)-(chanB-tw)*Math.Pow(hw,3))/12.0;
+                double chanI22=hw*Math.Pow(tw,3)/12.0+hw*tw*Math.Pow(chanXc-tw/2,2)+2*(tf*Math.Pow(chanB,3)/12.0+chanB*tf*Math.Pow(chanB/2-chanXc,2));
+                double chanPlastic=chanB*tf*(h-tf)+tw*hw*hw*0.25;
                 // Distance from the section centroid to each channel centroid, with the webs
                 // spacing/2 either side of the symmetry axis.
                 double dx=spacing*0.5+chanXc;
@@ -160,8 +160,8 @@ namespace EtabsSolver
                 // With the plastic axis on the symmetry line, each half contributes its area times
                 // dx.
                 s.S33=2*s.I33/h;s.S22=2*s.I22/b;s.Z33=2*chanPlastic;s.Z22=2*chanArea*dx;
-                double bbar=Math.Max(1e-6,h-tf);s.J=2*(2*web*Math.Pow(tf,3)+bbar*Math.Pow(tw,3))/3.0;
-                s.Cw=s.I22*bbar*bbar/4.0;s.As2=2*h*tw;s.As3=10.0/3.0*web*tf;
+                double bbar=Math.Max(1e-6,h-tf);s.J=2*(2*chanB*Math.Pow(tf,3)+bbar*Math.Pow(tw,3))/3.0;
+                s.Cw=s.I22*bbar*bbar/4.0;s.As2=2*h*tw;s.As3=10.0/3.0*chanB*tf;
             } else if (shape == "Angle") {
                 if (h <= 0) return;
                 if (b <= 0) b = h;
@@ -177,14 +177,14 @@ namespace EtabsSolver
                 s.I33=b*Math.Pow(tf,3)/12.0+a2*Math.Pow(yc-y2,2)+tw*Math.Pow(web,3)/12.0+a1*Math.Pow(y1-yc,2);
                 s.I22=tf*Math.Pow(b,3)/12.0+a2*Math.Pow(x2-xc,2)+web*Math.Pow(tw,3)/12.0+a1*Math.Pow(xc-x1,2);
                 s.S33=s.I33/Math.Max(yc,h-yc);s.S22=s.I22/Math.Max(xc,b-xc);
-                double centroid=0.5*s.A;
+                double halfArea=0.5*s.A;
                 // Half the area inside the horizontal leg puts the plastic axis in that leg.
                 // Otherwise the axis is in the vertical leg.
-                if (centroid<=a2){double zc=centroid/b;s.Z33=b*zc*zc*0.5+b*(tf-zc)*(tf-zc)*0.5+a1*(y1-zc);}
-                else {double zc=tf+(centroid-a2)/tw;s.Z33=a2*(zc-tf*0.5)+tw*(zc-tf)*(zc-tf)*0.5+tw*(h-zc)*(h-zc)*0.5;}
+                if (halfArea<=a2){double zc=halfArea/b;s.Z33=b*zc*zc*0.5+b*(tf-zc)*(tf-zc)*0.5+a1*(y1-zc);}
+                else {double zc=tf+(halfArea-a2)/tw;s.Z33=a2*(zc-tf*0.5)+tw*(zc-tf)*(zc-tf)*0.5+tw*(h-zc)*(h-zc)*0.5;}
                 double aY=h*tw;
-                if (centroid<=aY){double zc=centroid/h;s.Z22=h*zc*zc*0.5+h*(tw-zc)*(tw-zc)*0.5+(b-tw)*tf*((b+tw)*0.5-zc);}
-                else {double zc=tw+(centroid-aY)/tf;s.Z22=aY*(zc-tw*0.5)+tf*(zc-tw)*(zc-tw)*0.5+tf*(b-zc)*(b-zc)*0.5;}
+                if (halfArea<=aY){double zc=halfArea/h;s.Z22=h*zc*zc*0.5+h*(tw-zc)*(tw-zc)*0.5+(b-tw)*tf*((b+tw)*0.5-zc);}
+                else {double zc=tw+(halfArea-aY)/tf;s.Z22=aY*(zc-tw*0.5)+tf*(zc-tw)*(zc-tw)*0.5+tf*(b-zc)*(b-zc)*0.5;}
                 s.J=(b*Math.Pow(tf,3)+web*Math.Pow(tw,3))/3.0;s.Cw=0;s.As2=h*tw;s.As3=b*tf;
             } else {
                 // Wide-flange / I-section, including I/Wide Flange and related API shape names.
@@ -238,7 +238,7 @@ namespace EtabsSolver
         public double[] JointOffI = new double[3], JointOffJ = new double[3];
         public List<SpanLoad> Loads = new List<SpanLoad>();
         public bool[] RelI = new bool[6], RelJ = new bool[6];           // 6-DOF end releases (U1,U2,U3,R1,R2,R3)
-        public double StaMax, StaMin;       // axial limits [force]
+        public double StaMax, StaMin;       // output stations: largest spacing and least number
         public double[] Mod = new double[] { 1, 1, 1, 1, 1, 1, 1, 1 };
         public double Length { get { double dx=J.X-I.X, dy=J.Y-I.Y, dz=J.Z-I.Z; return Math.Sqrt(dx*dx+dy*dy+dz*dz); } }
     }
