@@ -159,8 +159,8 @@ namespace EtabsSolver.Design
                 if (phiMn3 <= 0 || phiMn2 <= 0) { if (9.99 > worst) worst = 9.99; continue; }
                 // For example, with Alpha 1.5, demand ratios of 0.6 and 0.5 give (0.465 +
                 // 0.354)^(2/3) ≈ 0.875.
-                double work = Math.Pow(Math.Pow(Mx / phiMn3, Alpha) + Math.Pow(Mz / phiMn2, Alpha), 1.0 / Alpha);
-                double ratio = Math.Max(work, P / Pu);
+                double biaxial = Math.Pow(Math.Pow(Mx / phiMn3, Alpha) + Math.Pow(Mz / phiMn2, Alpha), 1.0 / Alpha);
+                double ratio = Math.Max(biaxial, P / Pu);
                 if (ratio > worst) worst = ratio;
             }
             return worst;
@@ -222,12 +222,12 @@ namespace EtabsSolver.Design
         /// <summary>phi x Mn at axial P, phi taken from the strain of the extreme tension bar.</summary>
         public static double PhiMn(double b, double h, double edge, int nEdge, int nSide, double As, double fc, double fy, double P)
         {
-            double phiMn = Mn(b, h, edge, nEdge, nSide, As, fc, fy, P, out double c);
-            if (phiMn <= 0) return 0;
+            double mn = Mn(b, h, edge, nEdge, nSide, As, fc, fy, P, out double c);
+            if (mn <= 0) return 0;
             // Strain at the extreme tension bar from a linear profile with Ecu at the compression
             // face. For example, h 600, edge 60 and c 180 give 0.006, so phi = 0.9.
-            double ey = Ecu * (h - edge - c) / c;
-            return PhiOf(ey, fy) * phiMn;
+            double et = Ecu * (h - edge - c) / c;
+            return PhiOf(et, fy) * mn;
         }
 
         /// <summary>Nominal Mn for forces (b,h) strong axis, bar ROWS along b: nEdge bars on each of the
@@ -346,12 +346,12 @@ namespace EtabsSolver.Design
                 if (spanB <= 0 || spanH <= 0) continue;
 
                 // For example, 20 mm bars give 60 mm and 32 mm bars give 80 mm.
-                double minClear = D + Math.Max(1.5 * D, 40.0);   // min centre-to-centre: the bar plus a clear gap of max(1.5 db, 40 mm)
+                double minCC = D + Math.Max(1.5 * D, 40.0);   // min centre-to-centre: the bar plus a clear gap of max(1.5 db, 40 mm)
                 // For example, 20 mm bars give 170 mm.
                 double maxCC = MaxUnsupportedClear + D;       // 150 mm max clear distance between FACED-tie bars + the bar diameter
 
-                var bNs = Counts(spanB, minClear, maxCC);
-                var hNs = Counts(spanH, minClear, maxCC);
+                var bNs = Counts(spanB, minCC, maxCC);
+                var hNs = Counts(spanH, minCC, maxCC);
 
                 double barAreaMm2 = BarArea(D);                // one bar, mm^2
                 foreach (int nB in bNs) foreach (int nH in hNs)

@@ -174,10 +174,10 @@ namespace EtabsSolver.Design {
           if (!br.TryGetValue(u, out var ours)) continue;
           // The first row of a pair is matched 1e-4 before the station and the second 1e-4 after
           // it. This picks our station on the matching side of the support.
-          var eps = st + (dup ? 1e-4 : -1e-4);                          // the first just before the station, the second just after
+          var probeSt = st + (dup ? 1e-4 : -1e-4);                          // the first just before the station, the second just after
           int k = -1; double dist = 0.02;                               // nearest station of ours, within 0.02
           // The strict "< dist − 1e-9" keeps the first of two equally near stations.
-          for (int i = 0; i < ours[0].Length; i++) { var dd = Math.Abs(ours[0][i] - eps); if (dd < dist - 1e-9) { dist = dd; k = i; } }
+          for (int i = 0; i < ours[0].Length; i++) { var dd = Math.Abs(ours[0][i] - probeSt); if (dd < dist - 1e-9) { dist = dd; k = i; } }
           // A second row counts only if one of our stations sits within 5e-5 of the shifted point;
           // otherwise it has no twin on our side and is skipped. Rows with nothing within 0.02 are
           // skipped as well.
@@ -260,8 +260,8 @@ namespace EtabsSolver.Design {
       if (t.Has("Concrete Beam Shear Envelope - ACI 318-14")) {
         var tv = t["Concrete Beam Shear Envelope - ACI 318-14"];
         var emax = new Dictionary<string, double>();          // max |Torsion for TTrnRebar| over the envelope
-        var dvd = new HashSet<string>();                      // beams with torsion rebar in the envelope
-        foreach (var r in tv.Rows) { var u = tv.S(r, "UniqueName"); var T = Math.Abs(tv.D(r, "Torsion for TTrnRebar", 0)); emax[u] = emax.TryGetValue(u, out var p) ? Math.Max(p, T) : T; if (tv.D(r, "TTrnRebar (At/s)", 0) > 0) dvd.Add(u); }
+        var withTorsionRebar = new HashSet<string>();                      // beams with torsion rebar in the envelope
+        foreach (var r in tv.Rows) { var u = tv.S(r, "UniqueName"); var T = Math.Abs(tv.D(r, "Torsion for TTrnRebar", 0)); emax[u] = emax.TryGetValue(u, out var p) ? Math.Max(p, T) : T; if (tv.D(r, "TTrnRebar (At/s)", 0) > 0) withTorsionRebar.Add(u); }
         // unless the envelope is asked for, beams without torsion rebar take T from the element forces
         // of the design combos
         if (Environment.GetEnvironmentVariable("SOLVER_TORS_REF")!="env" && t.Has("Element Forces - Beams")) {
@@ -271,7 +271,7 @@ namespace EtabsSolver.Design {
           foreach (var r in ef.Rows) if (design.Contains(ef.S(r, "Output Case"))) { var u = ef.S(r, "Unique Name"); var v = Math.Abs(ef.D(r, "T", 0)); tt[u] = tt.TryGetValue(u, out var p) ? Math.Max(p, v) : v; }
           // Beams with torsion rebar in the envelope keep the envelope T. Keys are copied to a
           // list because assigning into emax while enumerating its Keys throws.
-          foreach (var u in emax.Keys.ToList()) if (!dvd.Contains(u) && tt.TryGetValue(u, out var v)) emax[u] = v;
+          foreach (var u in emax.Keys.ToList()) if (!withTorsionRebar.Contains(u) && tt.TryGetValue(u, out var v)) emax[u] = v;
         }
         var tDiff = new List<double>();
         // xi is the φTcr the report line names, from A = B·H and p = 2(B+H) in mm, divided by 1e6

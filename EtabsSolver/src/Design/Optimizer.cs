@@ -289,7 +289,7 @@ public class Optimizer
     public bool Run()
     {
         bool ok = false;
-        int bal = 0, save = 0, did = 0;
+        int trimRounds = 0, swapRounds = 0, shrinkRounds = 0;
         // Scratch runs add the shrink rounds, plus three swap rounds when swaps are on, so
         // shrinking does not eat into the growth budget.
         int r, maxR = S.MaxRounds + (S.Scratch ? S.MaxShrinkRounds
@@ -341,24 +341,24 @@ public class Optimizer
                 if (S.Scratch)
                 {
                     // shrink while something can give back, then try stiffness swaps
-                    if (did < S.MaxShrinkRounds)
+                    if (shrinkRounds < S.MaxShrinkRounds)
                     {
-                        did++;
+                        shrinkRounds++;
                         // A successful shrink starts a new round to re-check. When nothing
                         // shrinks, control falls through to swaps and then acceptance.
                         if (ShrinkStep(ck) > 0) continue;
                     }
-                    if (ExpSwap && save < 3)
+                    if (ExpSwap && swapRounds < 3)
                     {
-                        save++;
+                        swapRounds++;
                         if (OcSwapStep(ck) > 0) continue;
                     }
                     ok = true; break;
                 }
                 // try to trim the drift a little below target before accepting
-                if (bal < 3 && ck.WorstDrift < S.T(S.DriftTarget - 0.05))
+                if (trimRounds < 3 && ck.WorstDrift < S.T(S.DriftTarget - 0.05))
                 {
-                    bal++;
+                    trimRounds++;
                     if (TrimStep(ck) > 0) continue;
                 }
                 ok = true; break;

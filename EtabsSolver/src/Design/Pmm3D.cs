@@ -82,19 +82,19 @@ namespace EtabsSolver.Design
             double Pc = 0.85 * s.Fc * A;
             double Mzz = Pc * xc, Myy = Pc * yc;
 
-            double dMax = maxS - c, Pmax_ = -1e9;
+            double dMax = maxS - c, epsT = -1e9;
             for (int i = 0; i < bars.Y.Length; i++)
             {
                 double d = bars.Y[i] * ny + bars.Z[i] * nz;
-                double strain = 0.003 * (d - dMax) / c;
-                double ss = Math.Max(-s.Fy, Math.Min(s.Fy, 200000 * strain));
+                double strain = Capacity.Ecu * (d - dMax) / c;
+                double ss = Math.Max(-s.Fy, Math.Min(s.Fy, Capacity.Es * strain));
                 if (d >= maxS - a) ss -= 0.85 * s.Fc;
                 Pc += ss * bars.A; Mzz += ss * bars.A * bars.Y[i]; Myy += ss * bars.A * bars.Z[i];
-                Pmax_ = Math.Max(Pmax_, -strain);
+                epsT = Math.Max(epsT, -strain);
             }
-            double ey = s.Fy / 200000.0;
-            double phi = !Capacity.VariablePhi || Pmax_ <= ey ? 0.65
-                : Pmax_ >= 0.005 ? 0.90 : 0.65 + 0.25 * (Pmax_ - ey) / (0.005 - ey);
+            double ey = s.Fy / Capacity.Es;
+            double phi = !Capacity.VariablePhi || epsT <= ey ? Capacity.Phi
+                : epsT >= 0.005 ? 0.90 : Capacity.Phi + 0.25 * (epsT - ey) / (0.005 - ey);
             return new[] { phi * Pc, phi * Mzz, phi * Myy };
         }
         private static List<double[]> Clip(double[][] pts, double ny, double nz, double s0)
@@ -217,14 +217,14 @@ namespace EtabsSolver.Design
             if (Grid && Math.Sqrt(M3 * M3 + M2 * M2) > 1e-6)
             {
                 double fP0 = 0.85 * s.Fc * (s.Ag - s.As) + s.Fy * s.As;
-                double g = GridRatio(s, Layout(s), P, Math.Abs(M3), Math.Abs(M2), 0.80 * 0.65 * fP0, -0.90 * s.Fy * s.As,
-                    CurvesToP0 ? 0.65 * fP0 : double.NaN);
+                double g = GridRatio(s, Layout(s), P, Math.Abs(M3), Math.Abs(M2), 0.80 * Capacity.Phi * fP0, -0.90 * s.Fy * s.As,
+                    CurvesToP0 ? Capacity.Phi * fP0 : double.NaN);
                 if (g < 9) return g;
             }
             M3 = Math.Abs(M3);
             M2 = Math.Abs(M2);
             double Pmax = 0.85 * s.Fc * (s.Ag - s.As) + s.Fy * s.As;
-            double phiPmax = 0.80 * Pmax * 0.65;       // phi=0.65 tied column cap
+            double phiPmax = 0.80 * Pmax * Capacity.Phi;       // phi=0.65 tied column cap
             double Md = Math.Sqrt(M3 * M3 + M2 * M2);
             if (Md < 1e-6)
             {
@@ -241,9 +241,9 @@ namespace EtabsSolver.Design
             // neutral-axis depth c.
             Func<double, double[]> On = th =>
             {
-                Func<double, double> g = th2 =>
+                Func<double, double> g = c =>
                 {
-                    var f0 = Point(s, bars, th, th2);
+                    var f0 = Point(s, bars, th, c);
                     double mm = Math.Sqrt(f0[1] * f0[1] + f0[2] * f0[2]);
                     return f0[0] * Md - mm * P;
                 };

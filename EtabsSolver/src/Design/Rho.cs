@@ -603,17 +603,17 @@ namespace EtabsSolver.Design
                         }
                         if (worst == null) continue;
                         // All the wall's areas together have their modifiers scaled by WallFactor.
-                        var panels = worst.Panels.SelectMany(p => p.Areas).Distinct().ToList();
+                        var areas = worst.Panels.SelectMany(p => p.Areas).Distinct().ToList();
                         // The original Mod, even if null, is kept so that it can be restored
                         // exactly.
-                        var saved = panels.ToDictionary(a8 => a8, a8 => a8.Mod);
-                        foreach (var a8 in panels)
+                        var saved = areas.ToDictionary(area => area, area => area.Mod);
+                        foreach (var area in areas)
                         {
                             // The property's modifiers are cloned so the shared property array
                             // stays unchanged.
-                            var mod = (double[])(a8.Mod ?? a8.Prop.Mod).Clone();
+                            var mod = (double[])(area.Mod ?? area.Prop.Mod).Clone();
                             for (int i = 0; i < 8; i++) mod[i] *= WallFactor;
-                            a8.Mod = mod;
+                            area.Mod = mod;
                         }
                         try
                         {

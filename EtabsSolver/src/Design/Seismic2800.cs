@@ -153,10 +153,10 @@ namespace EtabsSolver.Design
             // Site class is clamped to 1..5 so any input indexes the tables.
             int site = Math.Max(1, Math.Min(5, s.SiteClass));
             double Fs = Interp(SsPoints, FsTable[site - 1], s.Ss);
-            double S1r = Interp(S1Points, F1Table[site - 1], s.S1);
+            double F1 = Interp(S1Points, F1Table[site - 1], s.S1);
             // Example: site 3 with Ss 1.0 gives Fs 1.1 and SDS 0.733.
             sds = 2d / 3 * Fs * s.Ss;
-            sd1 = 2d / 3 * S1r * s.S1;
+            sd1 = 2d / 3 * F1 * s.S1;
         }
 
         /// <summary>S_a طیف طرح — از ۰٫۴ sds در صفر تا sds در T₀، ثابت تا T_s، سپس نزول.</summary>
@@ -203,11 +203,11 @@ namespace EtabsSolver.Design
                     r.Function = CodeFunction;
                     // Dir 1 takes the Y system, and any other Dir takes the X system. Example: Ie
                     // 1 and Ru 5 give 1.961.
-                    r.SF = 9.80665 * s.Ie / (r.Dir == 1 ? ruY : ruX);
+                    r.SF = Analysis.g * s.Ie / (r.Dir == 1 ? ruY : ruX);
                 }
             return string.Format(C, "2800 ed. 5 design spectrum «{0}» (SDS {1:0.###}, SD1 {2:0.###}, T0 {3:0.###}, Ts {4:0.###}) on {5} spectrum cases, base SF g·Ie/Ru X {6:0.###} / Y {7:0.###}"
                 + (replaced.Count > 0 ? "; replaced «" + string.Join("», «", replaced) + "»" : ""),
-                CodeFunction, sds, sd1, T0, Ts, cases.Count, 9.80665 * s.Ie / ruX, 9.80665 * s.Ie / ruY);
+                CodeFunction, sds, sd1, T0, Ts, cases.Count, Analysis.g * s.Ie / ruX, Analysis.g * s.Ie / ruY);
         }
 
         /// <summary>ویرایش چهارم: طیف A·B به جای طیف مدل و ضریب مقیاس g·I/Ru روی همهٔ حالت های پاسخ طیفی.</summary>
@@ -235,11 +235,11 @@ namespace EtabsSolver.Design
                     if (!string.Equals(r.Function, Ed4.CodeFunction, StringComparison.OrdinalIgnoreCase))
                         replaced.Add(r.Function ?? "");
                     r.Function = Ed4.CodeFunction;
-                    r.SF = 9.80665 * s.Ie / (r.Dir == 1 ? ruY : ruX);          // I چهارم (۱ یا ۱٫۴)
+                    r.SF = Analysis.g * s.Ie / (r.Dir == 1 ? ruY : ruX);          // I چهارم (۱ یا ۱٫۴)
                 }
             return string.Format(C, "2800 ed. 4 design spectrum «{0}» A·B (zone {1}, A {2:0.00}, site {3}: T0 {4:0.##}, Ts {5:0.##}, S0 {6:0.##}, S {7:0.##}) on {8} spectrum cases, base SF g·I/Ru X {9:0.###} / Y {10:0.###}"
                 + (replaced.Count > 0 ? "; replaced «" + string.Join("», «", replaced) + "»" : ""),
-                Ed4.CodeFunction, s.HazardZone, A, s.SiteClass, t0, ts, s0, S, cases.Count, 9.80665 * s.Ie / ruX, 9.80665 * s.Ie / ruY);
+                Ed4.CodeFunction, s.HazardZone, A, s.SiteClass, t0, ts, s0, S, cases.Count, Analysis.g * s.Ie / ruX, Analysis.g * s.Ie / ruY);
         }
 
         /// <summary>پریود تجربی T_a ویرایش پنجم بر حسب گروه سیستم؛ با میانقاب 0.049 H^0.75</summary>
@@ -454,7 +454,7 @@ namespace EtabsSolver.Design
             {
                 // Edition 4 targets 0.85, 0.9 or 1 times the static shear; edition 5 keeps the
                 // full static shear.
-                string why; edUnity = Scale4 = Ed4.Coefficient(Irregular4, Tir4, SoftLevel4, out why); Scale4Why = why;
+                edUnity = Scale4 = Ed4.Coefficient(Irregular4, Tir4, SoftLevel4, out Scale4Why);
             }
             for (int k = 0; k < 2; k++)
             {
@@ -631,8 +631,8 @@ namespace EtabsSolver.Design
             {
                 // An unmeasured ratio counts as regular.
                 if (double.IsNaN(tir)) return Regular;
-                if (tir > 1.4) return Full;
-                if (tir > 1.2) return Irregular;
+                if (tir > Rho.ExtremeTir) return Full;
+                if (tir > Rho.IrregularTir4) return Irregular;
                 return Regular;
             }
 

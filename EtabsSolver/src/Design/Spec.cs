@@ -530,11 +530,11 @@ namespace EtabsSolver.Design
         public double DriftRatio(double elasticDrift, string dir)
         {
             double cd = dir == "Y" ? CdY : CdX;
-            double cdC = Ed4 ? 1.0 : (Ie > 0 ? Ie : 1.0);   // the importance factor does not apply to edition 4.
+            double ieUsed = Ed4 ? 1.0 : (Ie > 0 ? Ie : 1.0);   // the importance factor does not apply to edition 4.
             double lim = Allowable(dir);
             // Example: elastic drift 0.004, Cd 5.5, Ie 1.2, limit 0.015 → 0.004·5.5/1.2/0.015 =
             // 1.222. A limit of 0 returns 0 rather than dividing.
-            return lim > 0 ? elasticDrift * cd / cdC / lim : 0.0;
+            return lim > 0 ? elasticDrift * cd / ieUsed / lim : 0.0;
         }
 
         public string Describe()

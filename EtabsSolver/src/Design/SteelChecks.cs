@@ -201,12 +201,12 @@ namespace EtabsSolver.Design
                 // Index 0 is axial with tension positive, 1 and 2 are shears, index 5 goes in as
                 // the major-axis moment and index 4 as the minor-axis one.
                 double axial = row[0], v2 = Math.Abs(row[1]), v3 = Math.Abs(row[2]);
-                double torsion = Math.Abs(row[4]), major = Math.Abs(row[5]);
+                double minor = Math.Abs(row[4]), major = Math.Abs(row[5]);
                 string ge;
-                double pmm = PmmInteraction(axial, major, torsion, cap, out ge);
+                double pmm = PmmInteraction(axial, major, minor, cap, out ge);
                 // The >= lets a later row with an equal ratio replace the reported forces. If
                 // every ratio is zero, the last row's forces are kept.
-                if (pmm >= govPmm) { govPmm = pmm; gov = ge; gu = axial; gmz = major; gmy = torsion; }
+                if (pmm >= govPmm) { govPmm = pmm; gov = ge; gu = axial; gmz = major; gmy = minor; }
                 // Zero capacity with nonzero demand reports 99 so the member fails instead of
                 // dividing by zero.
                 double rv2 = cap.PhiVn2 > 1e-9 ? v2 / cap.PhiVn2 : (v2 > 1e-9 ? 99 : 0);
@@ -345,34 +345,33 @@ namespace EtabsSolver.Design
             double KLxMm = Kx * Lx * 1000, KLyMm = Ky * Ly * 1000, KLzMm = Kz * Lz * 1000;
             // A zero radius of gyration gives a slenderness of 1e6. Pe then becomes tiny and the
             // compression capacity tends to zero instead of dividing by zero.
-            double rxMax = rxM > 1e-6 ? KLxMm / rxM : 1e6;
-            double ryMax = ryM > 1e-6 ? KLyMm / ryM : 1e6;
-            cap.KLrMax = Math.Max(rxMax, ryMax);
+            double klrX = rxM > 1e-6 ? KLxMm / rxM : 1e6;
+            double klrY = ryM > 1e-6 ? KLyMm / ryM : 1e6;
+            cap.KLrMax = Math.Max(klrX, klrY);
 
             // AISC 360 E3: elastic buckling stress  Fe = pi^2 E / (KL/r)^2
-            double PeX = Math.PI * Math.PI * E / (rxMax * rxMax);
-            // Despite the name, Pe is a stress in MPa. At KL/r = 100 with E = 200000, Pe = 197.4
-            // MPa.
-            double PeY = Math.PI * Math.PI * E / (ryMax * ryMax);
+            double FeX = Math.PI * Math.PI * E / (klrX * klrX);
+            // Fe is a stress in MPa. At KL/r = 100 with E = 200000, Fe = 197.4 MPa.
+            double FeY = Math.PI * Math.PI * E / (klrY * klrY);
             // torsional buckling for open shapes
-            double PeZ = double.PositiveInfinity;
+            double FeZ = double.PositiveInfinity;
             // Torsional buckling is considered only for open shapes. A non-positive result is
             // discarded so it cannot govern.
             if (Ix + Iy > 0 && KLzMm > 1e-6 && shape != "Box/Tube" && shape != "Pipe")
             {
                 double PzC = Math.PI * Math.PI * E * Cw / (KLzMm * KLzMm);
-                PeZ = (PzC + G * J) / (Ix + Iy);
-                if (PeZ <= 0) PeZ = double.PositiveInfinity;
+                FeZ = (PzC + G * J) / (Ix + Iy);
+                if (FeZ <= 0) FeZ = double.PositiveInfinity;
             }
-            double Pe = Math.Min(PeX, Math.Min(PeY, PeZ));
-            cap.FeMPa = Pe;
+            double Fe = Math.Min(FeX, Math.Min(FeY, FeZ));
+            cap.FeMPa = Fe;
 
             // Fy/Fe <= 2.25 takes the inelastic curve. For Fy 345 and Fe 197.4, Re = 1.748 and Fcr
             // = 0.658^1.748 * 345, about 166 MPa.
-            double Re = Fy / Pe;
+            double Re = Fy / Fe;
             double Fcr = (Re <= 2.25)
                 ? Math.Pow(0.658, Re) * Fy
-                : 0.877 * Pe;
+                : 0.877 * Fe;
             cap.FcrMPa = Fcr;
 
             // Compression: phi_c Pn = phi_c Fcr Ae (AISC E3/E7)
@@ -384,7 +383,7 @@ namespace EtabsSolver.Design
                     double Reff = 0.038 * E / (Fy * lamF) + 2.0 / 3.0;
                     if (Reff < 1.0)
                     {
-                        double FcrEff = Reff * Fy / Pe <= 2.25 ? Reff * Math.Pow(0.658, Reff * Fy / Pe) * Fy : 0.877 * Pe;
+                        double FcrEff = Reff * Fy / Fe <= 2.25 ? Reff * Math.Pow(0.658, Reff * Fy / Fe) * Fy : 0.877 * Fe;
                         Fcr = Math.Min(Fcr, FcrEff);
                         cap.FcrMPa = Fcr;
                     }
@@ -392,7 +391,7 @@ namespace EtabsSolver.Design
             }
             else
             {
-                double flangeLoss = 0;
+                double areaLoss = 0;
                 if (lamF > lamCf && tfM > 0 && Fcr > 0)
                 {
                     double ca = shape == "Box/Tube" ? 0.20 : 0.22;
@@ -402,7 +401,7 @@ namespace EtabsSolver.Design
                     double edgeA = shape == "Box/Tube"
                         ? 2.0 * Math.Max(0.0, bfM - 2 * twM) * tfM
                         : (shape == "Angle" ? bfM * tfM : 2.0 * bfM * tfM);
-                    flangeLoss += Math.Max(0, (1 - red) * edgeA);
+                    areaLoss += Math.Max(0, (1 - red) * edgeA);
                 }
                 if (lamW > lamCw && twM > 0 && Fcr > 0 && shape != "Angle")
                 {
@@ -410,11 +409,11 @@ namespace EtabsSolver.Design
                     double FelW = Math.Pow(1.31 * lamCw / lamW, 2) * Fy;
                     double red = Math.Min(1.0, (1 - cw * Math.Sqrt(FelW / Fcr)) * Math.Sqrt(FelW / Fcr));
                     double webA = (shape == "Box/Tube" || shape == "DoubleChannel" ? 2.0 : 1.0) * hWeb2 * twM;
-                    flangeLoss += Math.Max(0, (1 - red) * webA);
+                    areaLoss += Math.Max(0, (1 - red) * webA);
                 }
                 // Ae is floored at 10% of gross area, so summed flange and web losses never drive
                 // compression capacity to zero.
-                Ae = Math.Max(0.1 * A, A - flangeLoss);
+                Ae = Math.Max(0.1 * A, A - areaLoss);
             }
             double PnC = Fcr * Ae;                          // N
             cap.PhiPnC = PhiC * PnC * 1e-3;                  // kN
@@ -428,13 +427,13 @@ namespace EtabsSolver.Design
             if (shape == "I/Wide Flange" || shape == "Channel" || shape == "DoubleChannel")
             {
                 double Lp = 1.76 * ryM * sqrtEF;
-                double hTw = Math.Max(0.001, dM - tfM);
-                double rts = Sx > 0 && Iy > 0 && Cw > 0 ? Math.Sqrt(Iy * Cw) / Sx : ryM * ryM;
-                double rtsSafe = Math.Sqrt(Math.Max(1e-6, rts));
-                double ho = shape == "Channel" && Cw > 0 ? hTw * 0.5 * Math.Sqrt(Iy / Cw) : 1.0;
-                double cLtb = Sx * hTw > 0 ? J * ho / (Sx * hTw) : 0;
+                double ho = Math.Max(0.001, dM - tfM);
+                double rts2 = Sx > 0 && Iy > 0 && Cw > 0 ? Math.Sqrt(Iy * Cw) / Sx : ryM * ryM;
+                double rts = Math.Sqrt(Math.Max(1e-6, rts2));
+                double c = shape == "Channel" && Cw > 0 ? ho * 0.5 * Math.Sqrt(Iy / Cw) : 1.0;
+                double cLtb = Sx * ho > 0 ? J * c / (Sx * ho) : 0;
                 double ltbX1 = 0.7 * Fy / E;
-                double Lr = 1.95 * rtsSafe * (E / (0.7 * Fy)) * Math.Sqrt(cLtb + Math.Sqrt(cLtb * cLtb + 6.76 * ltbX1 * ltbX1));
+                double Lr = 1.95 * rts * (E / (0.7 * Fy)) * Math.Sqrt(cLtb + Math.Sqrt(cLtb * cLtb + 6.76 * ltbX1 * ltbX1));
                 cap.LpM = Lp * 1e-3; cap.LrM = Lr * 1e-3;
 
                 double MnLtb = Mp3;
@@ -446,7 +445,7 @@ namespace EtabsSolver.Design
                         MnLtb = Cb * (Mp3 - (Mp3 - 0.7 * Fy * Sx) * (LbMm - Lp) / (Lr - Lp));
                     else
                     {
-                        double rcrT = LbMm / rtsSafe;
+                        double rcrT = LbMm / rts;
                         MnLtb = Cb * Math.PI * Math.PI * E / (rcrT * rcrT) * Math.Sqrt(1 + 0.078 * cLtb * rcrT * rcrT) * Sx;
                     }
                     MnLtb = Math.Min(Mp3, MnLtb);

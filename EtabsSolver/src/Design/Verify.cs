@@ -66,20 +66,20 @@ namespace EtabsSolver.Design
         // The partner is the first drift case in the other direction whose load case has the same
         // type. It is null when the addition is off or this case is not in the model, and then no
         // 30 % is added.
-        string driftCd = applyPlugin && c != null
+        string partnerCase = applyPlugin && c != null
           ? spec.DriftCases.FirstOrDefault(p => p.Value != cd.Value && m.Cases.ContainsKey(p.Key) && m.Cases[p.Key].Type == c.Type).Key
           : null; // the other lateral case, same type
         // The added share is scaled with the other direction's Cd, so X drift adds 30 % of the Y
         // case using CdY.
-        string along = cd.Value == "Y" ? "X" : "Y";
+        string otherDir = cd.Value == "Y" ? "X" : "Y";
         foreach (KeyValuePair<string, double> kv in eDrift.Where(x => x.Key.EndsWith("|" + cd.Key + "|" + cd.Value)))
         {
           string story = kv.Key.Substring(0, kv.Key.IndexOf('|'));
           double d = spec.DriftRatio(kv.Value, cd.Value);
           // Example: partner drift 0.002, CdY 5.5, Ie 1.0, allowable 0.020 gives 0.3 × 5.5 / 1.0 ×
           // 0.002 / 0.020 = 0.165 added to the ratio.
-          if (driftCd != null && eDrift.TryGetValue(story + "|" + driftCd + "|" + cd.Value, out double dc))
-            d += 0.3 * (along == "Y" ? spec.CdY : spec.CdX) / (spec.Ed4 ? 1 : spec.Ie) * dc / spec.Allowable(cd.Value);
+          if (partnerCase != null && eDrift.TryGetValue(story + "|" + partnerCase + "|" + cd.Value, out double dc))
+            d += 0.3 * (otherDir == "Y" ? spec.CdY : spec.CdX) / (spec.Ed4 ? 1 : spec.Ie) * dc / spec.Allowable(cd.Value);
           string pk = story + "|" + cd.Value;
           // Keeps the worst ratio per story and direction over all drift cases of that direction.
           ourDrift[pk] = ourDrift.TryGetValue(pk, out double prev) ? Math.Max(prev, d) : d;
@@ -213,10 +213,10 @@ namespace EtabsSolver.Design
       {
         string nm = pm.S(r, "UniqueName");
         ColSec c; if (!colByF.TryGetValue(nm, out c)) continue;
-        double per = Checks.TieAvs(c, true), pm2 = Checks.TieAvs(c, false);
+        double avsMajor = Checks.TieAvs(c, true), avsMinor = Checks.TieAvs(c, false);
         // When our ties give no Av/s, 9.99 is used so the column shows as failing against the
         // limit of 1.
-        double ratio = Math.Max(per > 0 ? pm.D(r, "VMajRebar", 0) * 1000 / per : 9.99, pm2 > 0 ? pm.D(r, "VMinRebar", 0) * 1000 / pm2 : 9.99);
+        double ratio = Math.Max(avsMajor > 0 ? pm.D(r, "VMajRebar", 0) * 1000 / avsMajor : 9.99, avsMinor > 0 ? pm.D(r, "VMinRebar", 0) * 1000 / avsMinor : 9.99);
         eCS[nm] = eCS.TryGetValue(nm, out double prev) ? Math.Max(prev, ratio) : ratio;
       }
       Row(md, "column shear: ETABS Av/s ÷ ties", eCS, pred.Where(x => x[0] == "colshear").ToDictionary(p => p[1], p => double.Parse(p[5], C)), 1.0);

@@ -199,7 +199,7 @@ namespace EtabsSolver.Design {
                 foreach (var r in g) { double P0 = -pf.D(r, "P", 0), M = pf.D(r, "M3", 0), len = Extent(P0, Math.Abs(M), A, I, pi.L, fc); if (M >= 0) left = Math.Max(left, len); else right = Math.Max(right, len); }
                 etabs[g.Key] = new[] { left, right };
             }
-            int need = 0, off = 0, matched = 0, agreeGood = 0, agreeTotal = 0; var offs = new List<string>(); var devs = new List<double>();
+            int need = 0, piers = 0, matched = 0, agreeGood = 0, agreeTotal = 0; var offs = new List<string>(); var devs = new List<double>();
             // Ordered by label, then from the top story down.
             foreach (var p in an.PierDefs.Where(x => !RW(x.Label)).OrderBy(x => x.Label).ThenByDescending(x => x.Zb)) {
                 PierInfo pi; if (!info.TryGetValue(p.Label + "|" + p.Story, out pi) || pi.L <= 0 || pi.t <= 0 || pi.Fc <= 0) continue;
@@ -212,7 +212,7 @@ namespace EtabsSolver.Design {
                     double len = Extent(P0, Math.Abs(M), A, I, pi.L, fc);
                     if (M >= 0) left = Math.Max(left, len); else right = Math.Max(right, len);
                 }
-                off++;
+                piers++;
                 if (left > 0 || right > 0) need++;
                 double[] er; var hasE = etabs.TryGetValue(p.Label + "|" + p.Story, out er);
                 // devs compares the larger of the two edge extents and is only added when either
@@ -221,7 +221,7 @@ namespace EtabsSolver.Design {
                 Csv.Add("boundary," + p.Story + "," + p.Label + ",left/right m," + (hasE ? er[0].ToString("0.00", C) + "/" + er[1].ToString("0.00", C) : "") + "," + left.ToString("0.00", C) + "/" + right.ToString("0.00", C) + ",L " + pi.L.ToString("0.00", C));
                 if (left > 0 || right > 0 || (hasE && (er[0] > 0 || er[1] > 0))) offs.Add(p.Label + "/" + p.Story + " " + left.ToString("0.00", C) + "/" + right.ToString("0.00", C) + (hasE ? " (ETABS forces " + er[0].ToString("0.00", C) + "/" + er[1].ToString("0.00", C) + ")" : ""));
             }
-            return "Boundary zone (boundaryzone plugin, stress method ACI 18.10.6.3, " + combos.Count + " combos" + (T["Shear Wall Design Load Combination Data"].Rows.Count > 0 ? " of the wall design" : " — no wall design combo table: the concrete design combos") + "): " + need + " of " + off + " shear piers need a special boundary element" + (offs.Count > 0 ? " — left/right m: " + string.Join("; ", offs) : "") + (matched > 0 ? ". Same rule on ETABS's 'Pier Forces': need / no need agrees on " + agreeGood + " of " + matched + (devs.Count > 0 ? ", larger edge ours − ETABS mean " + devs.Average().ToString("+0.00;-0.00", C) + " m, worst " + devs.OrderBy(Math.Abs).Last().ToString("+0.00;-0.00", C) + " m" : "") : "") + ".";
+            return "Boundary zone (boundaryzone plugin, stress method ACI 18.10.6.3, " + combos.Count + " combos" + (T["Shear Wall Design Load Combination Data"].Rows.Count > 0 ? " of the wall design" : " — no wall design combo table: the concrete design combos") + "): " + need + " of " + piers + " shear piers need a special boundary element" + (offs.Count > 0 ? " — left/right m: " + string.Join("; ", offs) : "") + (matched > 0 ? ". Same rule on ETABS's 'Pier Forces': need / no need agrees on " + agreeGood + " of " + matched + (devs.Count > 0 ? ", larger edge ours − ETABS mean " + devs.Average().ToString("+0.00;-0.00", C) + " m, worst " + devs.OrderBy(Math.Abs).Last().ToString("+0.00;-0.00", C) + " m" : "") : "") + ".";
         }
 
         // ---------- seismic case sets and scaling ----------
@@ -354,12 +354,12 @@ namespace EtabsSolver.Design {
         string Wall50(Analysis an0, Dictionary<string, CaseResult> res0, Dictionary<string, ShellElement> probes) {
             // Resets the outputs so a run that returns early leaves no stale values.
             Piers50.Clear(); PDeltaNote = null; Analyses50 = 0;
-            var cracked = (S.WallCrackMode ?? "auto").ToLowerInvariant();
+            var crackMode = (S.WallCrackMode ?? "auto").ToLowerInvariant();
             bool crack; string method;
             // The form value may be written with a zero-width non-joiner or with a plain space;
             // both spellings are matched.
-            if (cracked.StartsWith("crack") || cracked.Contains("ترک\u200Cخورده") || cracked.Contains("ترک خورده")) { crack = true; method = "cracked (form)"; }
-            else if (cracked.StartsWith("intact") || cracked.Contains("سالم")) { crack = false; method = "intact (form)"; }
+            if (crackMode.StartsWith("crack") || crackMode.Contains("ترک\u200Cخورده") || crackMode.Contains("ترک خورده")) { crack = true; method = "cracked (form)"; }
+            else if (crackMode.StartsWith("intact") || crackMode.Contains("سالم")) { crack = false; method = "intact (form)"; }
             else {
                 // automatic: the largest |S22| of the wall probes over the cases and
                 // combos against the wall shear capacity
@@ -389,11 +389,11 @@ namespace EtabsSolver.Design {
             // phase 1: frames hinged, columns and walls weakened
             var roles = BeamRoles.FromModel(M);
             var keep = new HashSet<string>(roles.Beams.Where(b => b.InWall || b.Marked).Select(b => b.Name));
-            var wallPointIds = new HashSet<Joint>(M.Areas.Where(IsShearWall).SelectMany(a => a.Points));
+            var wallJoints = new HashSet<Joint>(M.Areas.Where(IsShearWall).SelectMany(a => a.Points));
             var savedRel = new Dictionary<Frame, bool[][]>();
             var savedMod = new Dictionary<Frame, double[]>();
             var savedArea = new Dictionary<Area, double[]>();
-            int nHeads = 0, nKeep = 0, nOnWall = 0, nBlocks = 0;
+            int nHinged = 0, nKeep = 0, nOnWall = 0, nBlocks = 0;
             foreach (var f in M.Frames) {
                 if (f.IsLink) continue;
                 // NOUN sections and in-wall or marked beams keep their releases. Every other
@@ -405,10 +405,10 @@ namespace EtabsSolver.Design {
                     savedRel[f] = new[] { (bool[])f.RelI.Clone(), (bool[])f.RelJ.Clone() };
                     // Releases M2/M3 at both ends but torsion only at J. Releasing torsion at both
                     // ends as well would leave the member free to spin about its axis.
-                    f.RelI[4] = f.RelI[5] = true; f.RelJ[3] = f.RelJ[4] = f.RelJ[5] = true; nHeads++;
+                    f.RelI[4] = f.RelI[5] = true; f.RelJ[3] = f.RelJ[4] = f.RelJ[5] = true; nHinged++;
                 }
                 if (f.IsColumn) {
-                    var onWall = wallPointIds.Contains(f.I) || wallPointIds.Contains(f.J); if (onWall) nOnWall++;
+                    var onWall = wallJoints.Contains(f.I) || wallJoints.Contains(f.J); if (onWall) nOnWall++;
                     double mc = onWall ? kWall : 0.001;
                     savedMod[f] = f.Mod;
                     // Only the fifth and sixth modifiers are set: kWall for columns touching a
@@ -474,14 +474,14 @@ namespace EtabsSolver.Design {
             var combos = WallCombos();
             // fy is the largest over the column sections, 400 MPa when there are none.
             double fy = Dm.Col.Values.Select(s => s.Fy).DefaultIfEmpty(400).Max();
-            var notes = new List<string>(); int nthick = 0, nviol = 0;
+            var notes = new List<string>(); int nPiers = 0, nviol = 0;
             foreach (var p in an.PierDefs.Where(x => !RW(x.Label)).OrderBy(x => x.Label).ThenByDescending(x => x.Zb)) {
                 PierInfo pi; if (!info.TryGetValue(p.Label + "|" + p.Story, out pi) || pi.L <= 0 || pi.t <= 0 || pi.Fc <= 0) continue;
                 var rows = new List<double[]>();
                 for (int e = 0; e < 2; e++) rows.AddRange(PierRows(res, p, e, pi.Angle, combos));
-                // A pier with no force rows in these combos is skipped and not counted in nthick.
+                // A pier with no force rows in these combos is skipped and not counted in nPiers.
                 if (rows.Count == 0) continue;
-                nthick++;
+                nPiers++;
                 double Lmm = pi.L * 1000, tmm = pi.t * 1000;
                 // About one bar per 250 mm of length plus one, and at least 2 per face. Example: L
                 // 3 m gives 13 per face, 26 bars.
@@ -512,7 +512,7 @@ namespace EtabsSolver.Design {
                 Csv.Add("wall50," + (p.Story + "," + p.Label) + ",rho_req|V/Vmax,," + (double.IsInfinity(need) ? ">0.04" : need.ToString("0.0000", C)) + "|" + ratioV.ToString("0.00", C) + ",Pu " + pmax.ToString("0", C) + " Mu3 " + mmax.ToString("0", C));
                 notes.Add(p.Label + "/" + p.Story + " ρ " + (double.IsInfinity(need) ? "> 4 %" : (need * 100).ToString("0.00", C) + " %") + ", V/Vmax " + ratioV.ToString("0.00", C));
             }
-            return "shearwall50 (phase 1 model: " + nHeads + " frames hinged TJ M2 M3, " + nBlocks + " NOUN and " + nKeep + " in-wall / NONE / B1 kept, " + nOnWall + " columns on walls at I×" + kWall.ToString("0.##", C) + " and the rest ×0.001, walls ×" + kWall.ToString("0.##", C) + "; seismic ×" + S.Wall50Percent.ToString("0.##", C) + " on " + cases.Count + " cases; " + method + (PDeltaNote != null ? "; " + PDeltaNote : "") + (fixedN > 0 ? "; " + fixedN + " DOFs without stiffness held" : "") + "). Phase 2 is ETABS's own wall design (manual) — here the uniform reinforcement the 50 % forces need (our PMM, f'c of the pier, fy " + fy.ToString("0", C) + " MPa, ρ 0.25 … 4 %) and V ÷ 0.75·0.83√f'c·Acv: " + nviol + " of " + nthick + " piers over a limit (ρ > 4 % or shear)" + (notes.Count > 0 ? " — " + string.Join("; ", notes) : "") + ".";
+            return "shearwall50 (phase 1 model: " + nHinged + " frames hinged TJ M2 M3, " + nBlocks + " NOUN and " + nKeep + " in-wall / NONE / B1 kept, " + nOnWall + " columns on walls at I×" + kWall.ToString("0.##", C) + " and the rest ×0.001, walls ×" + kWall.ToString("0.##", C) + "; seismic ×" + S.Wall50Percent.ToString("0.##", C) + " on " + cases.Count + " cases; " + method + (PDeltaNote != null ? "; " + PDeltaNote : "") + (fixedN > 0 ? "; " + fixedN + " DOFs without stiffness held" : "") + "). Phase 2 is ETABS's own wall design (manual) — here the uniform reinforcement the 50 % forces need (our PMM, f'c of the pier, fy " + fy.ToString("0", C) + " MPa, ρ 0.25 … 4 %) and V ÷ 0.75·0.83√f'c·Acv: " + nviol + " of " + nPiers + " piers over a limit (ρ > 4 % or shear)" + (notes.Count > 0 ? " — " + string.Join("; ", notes) : "") + ".";
         }
 
     }
