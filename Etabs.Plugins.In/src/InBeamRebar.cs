@@ -60,12 +60,12 @@ public class InBeamRebar : IControl
             bool checkDims = ctx.GetBool("CheckDimensions", true);
             bool runDesignIfNeeded = ctx.GetBool("RunDesignIfNeeded", false);
 
-            double minAreaMm2 = 2.0 * InRebar.AreaMm2(12); // 226.19 mm2
-            double rhoMax = 0.025;   // 2.5% per IS 13920 Cl 6.2.2
-            double supportRatioMin = 0.50; // 50% per IS 13920 Cl 6.2.3
+            double minAreaMm2 = 2.0 * InRebar.AreaMm2(InDuctile.BeamMinContinuousBarDiaMm); // 226.19 mm2
+            double rhoMax = InDuctile.BeamMaxRho;   // 2.5% per IS 13920 Cl 6.2.2
+            double supportRatioMin = InDuctile.BeamMinPositiveToNegativeSupportRatio; // 50% per IS 13920 Cl 6.2.3
             double spanRatioMin = 0.25;    // 25% per IS 13920 Cl 6.2.4
 
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
             // Sections and material fc are read in N and mm, so Bw and Depth are in mm and fc is
             // in MPa. The finally block restores the caller's units on every path, including the
             // early return below.

@@ -57,17 +57,17 @@ public class InBoundaryZone : IControl
             // fck is floored at 20 MPa, so a zero or missing grade cannot make the stress ratio
             // divide by zero.
             double fckMpa = Math.Max(20.0, ctx.GetNumber("FckMpa", 30.0));
-            double triggerFactor = ctx.GetNumber("TriggerFactor", 0.2);
+            double triggerFactor = ctx.GetNumber("TriggerFactor", InDuctile.BoundaryElementStartStressFactor);
             // Non-positive factors fall back to 0.2 and 0.15, so both thresholds stay above zero.
-            if (triggerFactor <= 0.0) triggerFactor = 0.2;
-            double discontinueFactor = ctx.GetNumber("DiscontinueFactor", 0.15);
-            if (discontinueFactor <= 0.0) discontinueFactor = 0.15;
+            if (triggerFactor <= 0.0) triggerFactor = InDuctile.BoundaryElementStartStressFactor;
+            double discontinueFactor = ctx.GetNumber("DiscontinueFactor", InDuctile.BoundaryElementStopStressFactor);
+            if (discontinueFactor <= 0.0) discontinueFactor = InDuctile.BoundaryElementStopStressFactor;
             bool runAnalysisIfNeeded = ctx.GetBool("RunAnalysisIfNeeded", false);
 
             double triggerStressMpa = triggerFactor * fckMpa;
             double discontinueStressMpa = discontinueFactor * fckMpa;
 
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
             eUnits originalUnits = sap.GetPresentUnits();
             // Forces must arrive in kN and kN·m, because the kN->N and kNm->Nmm factors below
             // assume those units.

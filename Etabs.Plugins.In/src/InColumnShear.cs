@@ -114,7 +114,7 @@ public class InColumnShear : IControl
             // value is used for every column.
             double provArea = hoopLegs * hoopArea;
 
-            var sap = (cSapModel)ctx.Etabs.SapModel;
+            var sap = ctx.Etabs.SapModel;
             // Present units are changed twice below; the finally restores the user's units even if
             // a read throws.
             eUnits oldUnits = sap.GetPresentUnits();
@@ -212,8 +212,8 @@ public class InColumnShear : IControl
                 bool ashPass = provArea >= AshReq - 1.0;
 
                 // Cl. 7.3.4: Design column shear
-                double Mu = cf.MaxMomentKnM > 0.0 ? (2.8 * cf.MaxMomentKnM / (hClear / 1000.0)) : (1.4 * cf.MaxShearKn);
-                double VuDesign = Math.Max(cf.MaxShearKn, Mu);
+                double VuCapacity = cf.MaxMomentKnM > 0.0 ? (2.8 * cf.MaxMomentKnM / (hClear / 1000.0)) : (1.4 * cf.MaxShearKn);
+                double VuDesign = Math.Max(cf.MaxShearKn, VuCapacity);
 
                 // Shear Capacity Calculation
                 double dEff = Math.Max(100.0, dMax - cover - hoopDia - minLongDia * 0.5);
@@ -229,9 +229,9 @@ public class InColumnShear : IControl
 
                 // Total resistance is capped by the maximum shear-stress limit times b*d, whatever
                 // Vc + Vs comes to.
-                double VuCapacity = Math.Min(TauCMaxMpa(fck) * wMin * dEff / 1000.0, VcProv + VsProv);
+                double VCapacityProv = Math.Min(TauCMaxMpa(fck) * wMin * dEff / 1000.0, VcProv + VsProv);
                 // 0.5 kN slack for rounding.
-                bool shearPass = VuDesign <= VuCapacity + 0.5;
+                bool shearPass = VuDesign <= VCapacityProv + 0.5;
 
                 // Lap splices only in the clear length between the end confining zones
                 double spliceLenReq = Math.Max(InRebar.DevelopmentLengthCompressionMm(minLongDia, fck, userFy), 24.0 * minLongDia);
@@ -247,7 +247,7 @@ public class InColumnShear : IControl
                 if (!lapPass) failLap++;
 
                 var issues = new List<string>();
-                if (!shearPass) issues.Add(string.Format(inv, "Vu={0:0.0}kN > Vcap={1:0.0}kN", VuDesign, VuCapacity));
+                if (!shearPass) issues.Add(string.Format(inv, "Vu={0:0.0}kN > Vcap={1:0.0}kN", VuDesign, VCapacityProv));
                 if (!spacingPass) issues.Add(string.Format(inv, "s={0:0} > {1:0}mm", hoopSpacing, sMaxLo));
                 if (!ashPass) issues.Add(string.Format(inv, "Ash={0:0} < {1:0}mm2", provArea, AshReq));
                 if (!lapPass) issues.Add(string.Format(inv, "Mid-zone {0:0}mm < Lap {1:0}mm (use couplers)", LapZoneClear, spliceLenReq));
@@ -265,9 +265,9 @@ public class InColumnShear : IControl
                     ClearHeightMm = hClear,
                     FckMpa = fck,
                     VuAnalysisKn = cf.MaxShearKn,
-                    VuCapacityKn = Mu,
+                    VuCapacityKn = VuCapacity,
                     VuDesignKn = VuDesign,
-                    VCapacityProvKn = VuCapacity,
+                    VCapacityProvKn = VCapacityProv,
                     LoMm = Lo,
                     MaxHoopSpacingMm = sMaxLo,
                     AshReqMm2 = AshReq,
@@ -391,13 +391,13 @@ public class InColumnShear : IControl
                 for (int i = 0; i < nm.Length; i++)
                 {
                     string pn = nm[i];
-                    string ft = "", mat = "", fileName = "", color = "";
+                    string fileName = "", mat = "", notes = "", guid = "";
                     double t3 = 0.0, t2 = 0.0;
-                    int shape = 0;
+                    int color = 0;
 
                     // t3 becomes depth and t2 width. The circle is tried only when the rectangle
                     // query fails or gives a non-positive size; other shapes are never added.
-                    if (sap.PropFrame.GetRectangle(pn, ref ft, ref mat, ref t3, ref t2, ref shape, ref fileName, ref color) == 0 && t3 > 0.0 && t2 > 0.0)
+                    if (sap.PropFrame.GetRectangle(pn, ref fileName, ref mat, ref t3, ref t2, ref color, ref notes, ref guid) == 0 && t3 > 0.0 && t2 > 0.0)
                     {
                         double fck = defaultFck;
                         double matFck;
@@ -413,7 +413,7 @@ public class InColumnShear : IControl
                             FckMpa = fck
                         };
                     }
-                    else if (sap.PropFrame.GetCircle(pn, ref ft, ref mat, ref t3, ref shape, ref fileName, ref color) == 0 && t3 > 0.0)
+                    else if (sap.PropFrame.GetCircle(pn, ref fileName, ref mat, ref t3, ref color, ref notes, ref guid) == 0 && t3 > 0.0)
                     {
                         double fck = defaultFck;
                         double matFck;

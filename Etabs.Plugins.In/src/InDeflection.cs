@@ -83,7 +83,7 @@ public class InDeflection : IControl
             double kt = ComputeKtFig4(fsMpa, ptAssumed);
 
             // ETABS model extraction
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
             // Switching to N-mm makes section depths, coordinates and lengths come back in mm. The
             // finally block restores the user's units even if a read throws.
             eUnits prev = sap.GetPresentUnits();
@@ -271,15 +271,15 @@ public class InDeflection : IControl
     private static double ComputeKtFig4(double fsMpa, double ptPct)
     {
         double pt = Math.Max(0.15, Math.Min(3.0, ptPct));
-        double kt = 0.225 + 0.00322 * fsMpa - 0.625 * Math.Log10(1.0 / pt);
+        double ktDenominator = 0.225 + 0.00322 * fsMpa - 0.625 * Math.Log10(1.0 / pt);
         // A denominator at or below 0.1 would give 1/x of 10 or more, or an undefined value. The
         // 2.0 cap is returned directly. Fe 415 with pt 0.15 gives about 0.485, so 1/x is 2.06,
         // which is capped to 2.0.
-        if (kt <= 0.1) return 2.0;
-        double k = 1.0 / kt;
-        if (k < 0.7) k = 0.7;
-        if (k > 2.0) k = 2.0;
-        return k;
+        if (ktDenominator <= 0.1) return 2.0;
+        double kt = 1.0 / ktDenominator;
+        if (kt < 0.7) kt = 0.7;
+        if (kt > 2.0) kt = 2.0;
+        return kt;
     }
 
     private static double BasicLOverD(SupportType sup)

@@ -35,7 +35,7 @@ public class InDrift : IControl
         var c = CultureInfo.InvariantCulture;
         try
         {
-            var sap = (cSapModel)ctx.Etabs.SapModel;
+            var sap = ctx.Etabs.SapModel;
             var oldUnits = sap.GetPresentUnits();
             // Units are switched to kN and metres so that story heights read below come out in
             // metres. The finally block puts the user's units back even if analysis or reading

@@ -47,7 +47,7 @@ public class InFoundationDesign : IControl
 
         try
         {
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
 
             // Save original units since we will set to kN, m, C
             eUnits origUnits = sap.GetPresentUnits();
@@ -273,8 +273,8 @@ public class InFoundationDesign : IControl
         double maxMomentM = 0.5 * qUlsNetKpa * cantilever * cantilever;
 
         // Short side over long side, so the value is at most 1. Equal 450 mm defaults give 1.
-        double ksFactor = Math.Min(c1Mm, c2Mm) / Math.Max(c1Mm, c2Mm);
-        double tPerm = InConcrete.PermissiblePunchingStressMpa(fck, ksFactor);
+        double betaC = Math.Min(c1Mm, c2Mm) / Math.Max(c1Mm, c2Mm);
+        double tPerm = InConcrete.PermissiblePunchingStressMpa(fck, betaC);
 
         // Depth iteration: 12 iterations in 50mm increments
         double d = Math.Max(300.0, Math.Sqrt(maxMomentM * 1e6 / (0.133 * fck * 1000.0)) * 1.25);
@@ -283,7 +283,7 @@ public class InFoundationDesign : IControl
         double ratioPunch = 9.9;
         double ratioOneWay = 9.9;
         // Fixed allowable one-way shear stress, independent of steel ratio and fck.
-        double bestQu = 0.36;
+        double tauCAllow = 0.36;
 
         for (int i = 0; i < 12; i++)
         {
@@ -300,7 +300,7 @@ public class InFoundationDesign : IControl
             double Vu = qUlsNetKpa * shearArm; // Vu kN per meter width
             double vu = Vu * 1000.0 / (1000.0 * d); // N/mm2
             
-            ratioOneWay = vu / bestQu;
+            ratioOneWay = vu / tauCAllow;
 
             // Iteration aims for 0.95, leaving margin under the pass limit of 1.0.
             if (ratioPunch <= 0.95 && ratioOneWay <= 0.95)
@@ -335,7 +335,7 @@ public class InFoundationDesign : IControl
         // spacing must supply the steel needed.
         bool pass = ratioBearing <= 1.05 && ratioPunch <= 1.0 && ratioOneWay <= 1.0 && barA * 1000.0 / spacing >= areaNeed;
 
-        var dr = new DesignRow
+        return new DesignRow
         {
             JointId = r.JointId,
             Mark = "F" + idx.ToString(inv),
@@ -354,8 +354,6 @@ public class InFoundationDesign : IControl
             RebarCallout = string.Format(inv, "T{0}@{1} {2} {3}", barDia, spacing, "c/c", "B/W"),
             Pass = pass
         };
-
-        return dr;
     }
 
     private DesignRow DesignPileCap(SupportReaction r, int idx, double pSls, double pSeisSls, double pUls, double c1Mm, double c2Mm, double fck, double fy, int cvr, double pileDiaMm, double pileSafeCompKn, double pileSafeUpliftKn, double minSpacingMm, double seisMult)
@@ -412,8 +410,8 @@ public class InFoundationDesign : IControl
 
         // Starting effective depth
         double d = Math.Max(600.0, 1.5 * pileDiaMm);
-        double ksFactor = Math.Min(c1Mm, c2Mm) / Math.Max(c1Mm, c2Mm);
-        double tPerm = InConcrete.PermissiblePunchingStressMpa(fck, ksFactor);
+        double betaC = Math.Min(c1Mm, c2Mm) / Math.Max(c1Mm, c2Mm);
+        double tPerm = InConcrete.PermissiblePunchingStressMpa(fck, betaC);
 
         double ratioPunch = 9.9;
         double ratioOneWay = 9.9;
@@ -440,10 +438,10 @@ public class InFoundationDesign : IControl
             // Cap one-way shear from half the piles
             double vuOneWayKn = (pc / 2.0) * pUnit;
             // Shear from half the piles, spread over the full cap width B.
-            double vuTmtrs = vuOneWayKn * 1000.0 / (B_total * 1000.0 * d);
+            double tauV = vuOneWayKn * 1000.0 / (B_total * 1000.0 * d);
             
             // Fixed allowable one-way shear stress of 0.48 N/mm2.
-            ratioOneWay = vuTmtrs / 0.48;
+            ratioOneWay = tauV / 0.48;
 
             if (ratioPunch <= 0.95 && ratioOneWay <= 0.95)
                 break;
@@ -476,7 +474,7 @@ public class InFoundationDesign : IControl
 
         bool pass = ratioBearing <= 1.0 && ratioPunch <= 1.0 && ratioOneWay <= 1.0 && barA * 1000.0 / spacing >= areaNeed;
 
-        var dr = new DesignRow
+        return new DesignRow
         {
             JointId = r.JointId,
             Mark = "PC" + idx.ToString(inv),
@@ -495,8 +493,6 @@ public class InFoundationDesign : IControl
             RebarCallout = string.Format(inv, "T{0}@{1} {2} {3} BOT", barDia, spacing, "c/c", "B/W"),
             Pass = pass
         };
-
-        return dr;
     }
 
     // --- REACTIONS AND JSON HANDOFF ---

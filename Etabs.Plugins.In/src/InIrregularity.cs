@@ -23,7 +23,7 @@ public class InIrregularity : IControl
 
         try
         {
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
             // Units are captured before switching to kN-m-C and are put back in the finally block
             // even if a read throws. The metre-based limits below (0.15 m, 0.25 m, 15 m) depend on
             // the reads happening under these units.
@@ -81,18 +81,18 @@ public class InIrregularity : IControl
                 }
             }
             // Strict limit: 18 mm max over 12 mm average gives exactly 1.50, which passes.
-            bool hasTorsional = maxTorsionRatio > 1.5;
+            bool hasTorsional = maxTorsionRatio > InSeismic.TorsionDriftRatioLimit;
 
             // Re-entrant corner IS 1893:2016 Table 5(ii): projection > 15% of plan dimension
             double reentrantRatioPct = ctx.GetNumber("ReentrantRatioPct", 0.0);
             // User-entered percentage that defaults to 0, so absent input passes. For example, 20
             // gives 0.20 > 0.15, which is irregular.
-            bool hasReentrant = (reentrantRatioPct / 100.0) > 0.15;
+            bool hasReentrant = (reentrantRatioPct / 100.0) > InSeismic.ReentrantCornerRatioLimit;
 
             // Diaphragm opening IS 1893:2016 Table 5(iii): opening > 50% gross area
             double openingPct = ctx.GetNumber("DiaphragmOpeningPct", 0.0);
             // Same convention as above: 50 passes, 51 is irregular.
-            bool hasOpening = (openingPct / 100.0) > 0.50;
+            bool hasOpening = (openingPct / 100.0) > InSeismic.DiaphragmOpeningRatioLimit;
 
             // Out-of-plane offsets IS 1893:2016 Table 5(iv)
             bool hasOutOfPlane = ctx.GetBool("HasOutOfPlaneOffset", false);
@@ -117,9 +117,9 @@ public class InIrregularity : IControl
                 for (int i = 1; i < storyStiffTopDown.Count; i++)
                 {
                     StoryStiff cur = storyStiffTopDown[i];
-                    StoryStiff below = storyStiffTopDown[i - 1];
-                    CheckSoftStoreyDir(cur.Story, "X", cur.Kx, below.Kx, AvgAbove(storyStiffTopDown, i, true), softStoreyFlags);
-                    CheckSoftStoreyDir(cur.Story, "Y", cur.Ky, below.Ky, AvgAbove(storyStiffTopDown, i, false), softStoreyFlags);
+                    StoryStiff above = storyStiffTopDown[i - 1];
+                    CheckSoftStoreyDir(cur.Story, "X", cur.Kx, above.Kx, AvgAbove(storyStiffTopDown, i, true), softStoreyFlags);
+                    CheckSoftStoreyDir(cur.Story, "Y", cur.Ky, above.Ky, AvgAbove(storyStiffTopDown, i, false), softStoreyFlags);
                 }
             }
             bool hasSoftStorey = softStoreyFlags.Count > 0;
@@ -138,17 +138,18 @@ public class InIrregularity : IControl
                     // Zero-mass storeys are never flagged. The > 0.0 guards below also keep them
                     // out of the divisor.
                     if (m <= 0.0) continue;
+                    // The storey under the roof is not compared with the roof (IS 1893 leaves roofs out).
                     if (i > 1 && storyMassTopDown[i - 1].Mass > 0.0)
                     {
                         double ratioAbove = m / storyMassTopDown[i - 1].Mass;
-                        if (ratioAbove > 1.50)
+                        if (ratioAbove > InSeismic.MassIrregularityRatio)
                             massIrrFlags.Add(string.Format(inv, "{0} ({1:0}% of {2})",
                                 storyMassTopDown[i].Story, ratioAbove * 100.0, storyMassTopDown[i - 1].Story));
                     }
                     if (i + 1 < storyMassTopDown.Count && storyMassTopDown[i + 1].Mass > 0.0)
                     {
                         double ratioBelow = m / storyMassTopDown[i + 1].Mass;
-                        if (ratioBelow > 1.50)
+                        if (ratioBelow > InSeismic.MassIrregularityRatio)
                             massIrrFlags.Add(string.Format(inv, "{0} ({1:0}% of {2})",
                                 storyMassTopDown[i].Story, ratioBelow * 100.0, storyMassTopDown[i + 1].Story));
                     }
@@ -160,12 +161,12 @@ public class InIrregularity : IControl
             double verticalGeomRatio = ctx.GetNumber("VerticalGeomRatioPct", 100.0);
             // Defaults to 100, which passes. For example, 130 gives 1.30 > 1.25, which is
             // irregular.
-            bool hasVerticalGeom = (verticalGeomRatio / 100.0) > 1.25;
+            bool hasVerticalGeom = (verticalGeomRatio / 100.0) > InSeismic.VerticalGeomRatio;
 
             // 6(iv) Weak storey (in-plane discontinuity / capacity): < 80% of storey above
             double weakStoreyPct = ctx.GetNumber("WeakStoreyStrengthPct", 100.0);
             // Defaults to 100, which passes. Exactly 80 passes; anything below is weak.
-            bool hasWeakStorey = (weakStoreyPct / 100.0) < 0.80;
+            bool hasWeakStorey = (weakStoreyPct / 100.0) < InSeismic.WeakStoreyStrengthRatio;
 
             // 6(v) Floating / stub columns: computed geometrically in ScanFloatingColumns
             bool hasFloating = floatingCols.Count > 0;
@@ -292,7 +293,7 @@ public class InIrregularity : IControl
                         tr.Direction,
                         tr.CaseName,
                         tr.Ratio.ToString("0.00", inv),
-                        tr.Ratio > 1.5 ? "IRREGULAR (> 1.50)" : "PASS");
+                        tr.Ratio > InSeismic.TorsionDriftRatioLimit ? "IRREGULAR (> 1.50)" : "PASS");
                 }
                 result.AddTable(detailTable);
             }
@@ -394,10 +395,10 @@ public class InIrregularity : IControl
             // Fallback: read the stories from the model API, walking them in reverse.
             try
             {
-                double baseReso = 0; int n2 = 0; string[] names = null; double[] elev = null;
+                double baseElev = 0; int n2 = 0; string[] names = null; double[] elev = null;
                 double[] hts = null; bool[] isMaster = null; string[] similar = null;
                 bool[] splice = null; double[] spliceD = null; int[] color = null;
-                if (sap.Story.GetStories_2(ref baseReso, ref n2, ref names, ref elev, ref hts,
+                if (sap.Story.GetStories_2(ref baseElev, ref n2, ref names, ref elev, ref hts,
                         ref isMaster, ref similar, ref splice, ref spliceD, ref color) == 0
                     && names != null)
                 {
@@ -504,11 +505,11 @@ public class InIrregularity : IControl
         CultureInfo inv = CultureInfo.InvariantCulture;
         // Else-if gives at most one flag per storey and direction, and the 70% test takes
         // precedence. Example: 60 under 100 reads "60% < 70% adj".
-        if (kAbove > 0 && kCur < 0.70 * kAbove)
+        if (kAbove > 0 && kCur < InSeismic.SoftStoreyAdjRatio * kAbove)
         {
             flags.Add(string.Format(inv, "{0} ({1}: {2:0}% < 70% adj)", story, dir, (kCur / kAbove) * 100.0));
         }
-        else if (kAvg3 > 0 && kCur < 0.80 * kAvg3)
+        else if (kAvg3 > 0 && kCur < InSeismic.SoftStoreyAvg3Ratio * kAvg3)
         {
             flags.Add(string.Format(inv, "{0} ({1}: {2:0}% < 80% avg3)", story, dir, (kCur / kAvg3) * 100.0));
         }

@@ -35,7 +35,7 @@ public class InJointShear : IControl
             if (dcLimit <= 0.0) dcLimit = 1.0;
             bool runIfNeeded = ctx.GetBool("RunDesignIfNeeded", false);
 
-            cSapModel sm = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sm = ctx.Etabs.SapModel;
             string tableName;
 
             // 1) Locate / (optionally) generate the ETABS Concrete Joint Design Summary table.

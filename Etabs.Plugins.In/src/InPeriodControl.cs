@@ -130,8 +130,8 @@ public class InPeriodControl : global::Etabs.Sdk.IControl
             // Seismic weight W (form input overrides the model value)
             double wSc = seismicWeightKn;
             // A positive form weight overrides the model weight. With neither, W stays 0.
-            double scEtabs = ctx.GetNumber("SeismicWeightKn", 0);
-            if (scEtabs > 0) wSc = scEtabs;
+            double formWeightKn = ctx.GetNumber("SeismicWeightKn", 0);
+            if (formWeightKn > 0) wSc = formWeightKn;
 
             // Cl. 7.6.2 empirical period
             double taX = InSeismic.EmpiricalPeriodTa(hM, dxM, formula);
@@ -202,7 +202,7 @@ public class InPeriodControl : global::Etabs.Sdk.IControl
 
             rr.AddMessage(string.Format(inv,
                 "Building height h = {0:0.00} m ({1}); Formula = {2}; Modal modes read = {3}.",
-                hM, usedModel ? "ETABS Story Definitions" : "form input", (int)formula == (int)InPeriodFormula.BareRCFrame ? "0.075 * h^0.75 (Bare RC Frame)" : "0.09 * h / sqrt(d) (Infilled / Wall Frame)", modal.ModeCount));
+                hM, usedModel ? "ETABS Story Definitions" : "form input", formula == InPeriodFormula.BareRCFrame ? "0.075 * h^0.75 (Bare RC Frame)" : "0.09 * h / sqrt(d) (Infilled / Wall Frame)", modal.ModeCount));
             if (modal.HasMassRatios)
             {
                 rr.AddMessage(string.Format(inv,
@@ -211,7 +211,7 @@ public class InPeriodControl : global::Etabs.Sdk.IControl
                 // Mass ratios are fractions here and are multiplied by 100 only for display, so
                 // 0.90 is the 90 % threshold. Either direction below it downgrades Status, but the
                 // result stays Ok.
-                if (modal.SumUx < 0.90 || modal.SumUy < 0.90)
+                if (modal.SumUx < InSeismic.MinModalMassParticipation || modal.SumUy < InSeismic.MinModalMassParticipation)
                 {
                     rr.AddMessage("WARNING (IS 1893:2016 Cl. 7.7.5.2): Cumulative modal mass participation is below 90%. Increase the number of modes in ETABS.");
                     rr.Set("Status", "warning");
@@ -319,11 +319,11 @@ public class InPeriodControl : global::Etabs.Sdk.IControl
         try
         {
             double bot = 0; int nStories = 0; string[] names = null; double[] heights = null;
-            double[] elevs = null; bool[] similar = null; string[] similarTo = null;
+            double[] elevs = null; bool[] isMaster = null; string[] similarTo = null;
             bool[] splice = null; double[] spliceHeight = null; int[] color = null;
             // Only a 0 return with a non-empty heights array is accepted; an exception falls
             // through to the 0 result.
-            if (sap.Story.GetStories_2(ref bot, ref nStories, ref names, ref elevs, ref heights, ref similar, ref similarTo, ref splice, ref spliceHeight, ref color) == 0 && heights != null && heights.Length > 0)
+            if (sap.Story.GetStories_2(ref bot, ref nStories, ref names, ref elevs, ref heights, ref isMaster, ref similarTo, ref splice, ref spliceHeight, ref color) == 0 && heights != null && heights.Length > 0)
             {
                 double sum = 0;
                 for (int i = 0; i < heights.Length; i++) if (heights[i] > 0) sum += heights[i];
@@ -512,15 +512,15 @@ public class InPeriodControl : global::Etabs.Sdk.IControl
                 if (colMassX != null)
                 {
                     // Example: a summed mass of 1,000 kN-s^2/m becomes 9,806.65 kN of weight.
-                    double sumMassKn = 0.0;
+                    double sumMass = 0.0;
                     for (int r = 0; r < t.RowCount; r++)
                     {
                         // Absolute values stop opposite signs from cancelling story masses.
                         double massX = Math.Abs(t.GetNumber(r, colMassX));
-                        if (massX > 0) sumMassKn += massX;
+                        if (massX > 0) sumMass += massX;
                     }
                     // massX is in kN-s^2/m; convert to kN by multiplying by gravity (9.80665).
-                    if (sumMassKn > 0) return sumMassKn * 9.80665;
+                    if (sumMass > 0) return sumMass * 9.80665;
                 }
             }
         }

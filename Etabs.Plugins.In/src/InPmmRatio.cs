@@ -93,7 +93,7 @@ public class InPmmRatio : IControl
             var minAspectRatio = isSmrf ? 0.4 : 0.0;
 
             // ETABS Interface Pointer & Unit Scope
-            var sap = (cSapModel)ctx.Etabs.SapModel;
+            var sap = ctx.Etabs.SapModel;
             // The caller's units are saved and restored in the finally below. That restore also
             // runs on the early return for a missing table and on exceptions.
             var originalUnits = sap.GetPresentUnits();
@@ -538,12 +538,12 @@ public class InPmmRatio : IControl
             {
                 for (var i = 0; i < concNames.Length; i++)
                 {
-                    double f = 0.0, e = 0.0, w = 0.0, uc = 0.0, aPC = 0.0, sU = 0.0;
+                    double f = 0.0, strainAtFc = 0.0, fcsFactor = 0.0, strainUltimate = 0.0, frictionAngle = 0.0, dilatationalAngle = 0.0;
                     bool light = false;
-                    int lw = 0, ft = 0;
+                    int ssType = 0, ssHysType = 0;
                     // The fck read here is in N/mm², i.e. MPa, because the caller has already
                     // switched the model to N-mm units.
-                    if (sap.PropMaterial.GetOConcrete(concNames[i], ref f, ref light, ref w, ref lw, ref ft, ref e, ref uc, ref aPC, ref sU, 0.0) == 0 && f > 0.0)
+                    if (sap.PropMaterial.GetOConcrete(concNames[i], ref f, ref light, ref fcsFactor, ref ssType, ref ssHysType, ref strainAtFc, ref strainUltimate, ref frictionAngle, ref dilatationalAngle, 0.0) == 0 && f > 0.0)
                     {
                         concreteFcks[concNames[i]] = f;
                     }
@@ -563,15 +563,15 @@ public class InPmmRatio : IControl
                     var secName = frameNames[i];
                     var fileName = "";
                     var matProp = "";
-                    var notRheo = "";
-                    var material = "";
+                    var notes = "";
+                    var guid = "";
                     double h = 0.0, w = 0.0;
                     int nColor = 0;
 
                     // The rectangle query is tried first and the circle query only when it fails.
                     // Sections of any other shape get no entry, so their columns skip the axial,
                     // rho and dimension checks.
-                    if (sap.PropFrame.GetRectangle(secName, ref fileName, ref matProp, ref h, ref w, ref nColor, ref notRheo, ref material) == 0 && h > 0.0 && w > 0.0)
+                    if (sap.PropFrame.GetRectangle(secName, ref fileName, ref matProp, ref h, ref w, ref nColor, ref notes, ref guid) == 0 && h > 0.0 && w > 0.0)
                     {
                         var minD = Math.Min(w, h);
                         var maxD = Math.Max(w, h);
@@ -595,7 +595,7 @@ public class InPmmRatio : IControl
                             FckMpa      = fck
                         };
                     }
-                    else if (sap.PropFrame.GetCircle(secName, ref fileName, ref matProp, ref h, ref nColor, ref notRheo, ref material) == 0 && h > 0.0) // h = diameter
+                    else if (sap.PropFrame.GetCircle(secName, ref fileName, ref matProp, ref h, ref nColor, ref notes, ref guid) == 0 && h > 0.0) // h = diameter
                     {
                         var fck = defaultFck;
                         double matF;

@@ -57,7 +57,7 @@ public class InRebarLayout : IControl
             }
 
             // 4. Save current model units and switch to N-mm.
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
             eUnits savedUnits = sap.GetPresentUnits();
             // Section dimensions must come back in mm to match the cover, bar and spacing values.
             sap.SetPresentUnits(eUnits.N_mm_C);
@@ -406,21 +406,21 @@ public class InRebarLayout : IControl
             for (int i = 0; i < names.Length; i++)
             {
                 string name = names[i];
-                string matProp = "", colorStr = "", notes = "", guid = "";
+                string fileName = "", matProp = "", notes = "", guid = "";
                 double h = 0.0, b = 0.0;
                 int color = 0;
 
                 // Rectangle is tried first. h is section depth and b is width, both in mm because
                 // units were switched beforehand. A circle stores its diameter as both width and
                 // depth.
-                int ret = sap.PropFrame.GetRectangle(name, ref matProp, ref colorStr, ref h, ref b, ref color, ref notes, ref guid);
+                int ret = sap.PropFrame.GetRectangle(name, ref fileName, ref matProp, ref h, ref b, ref color, ref notes, ref guid);
                 if (ret == 0 && h > 0.0 && b > 0.0)
                 {
                     map[name] = new SectionGeom { Name = name, IsCircular = false, WidthMm = b, DepthMm = h };
                     continue;
                 }
 
-                ret = sap.PropFrame.GetCircle(name, ref matProp, ref colorStr, ref h, ref color, ref notes, ref guid);
+                ret = sap.PropFrame.GetCircle(name, ref fileName, ref matProp, ref h, ref color, ref notes, ref guid);
                 if (ret == 0 && h > 0.0)
                 {
                     map[name] = new SectionGeom { Name = name, IsCircular = true, WidthMm = h, DepthMm = h };

@@ -286,7 +286,7 @@ public class InReport : IControl {
 
         d.WindVbMs   = ctx.InputNumber("inWindVbMs", 0);
         // A zero or negative upstream value is treated as "not supplied" and falls back to the
-        // setting. The same rule applies to k4 at 266 and height at 286.
+        // setting. The same rule applies to k4 and to the height below.
         if (d.WindVbMs <= 0) d.WindVbMs = ctx.GetNumber("WindVbMs", 44.0);
         d.WindK1     = 1.0;
         d.WindK2     = 1.05;
@@ -321,7 +321,7 @@ public class InReport : IControl {
 
         d.HeightM = ctx.InputNumber("inHeightM", 0);
         if (d.HeightM <= 0) d.HeightM = d.Model.TotalHeightM;
-        d.IsTallBuilding = d.HeightM > 50.0;
+        d.IsTallBuilding = d.HeightM > InSeismic.TallBuildingThresholdM;
 
         InPeriodFormula formula = (d.Sfrs == InSfrsType.OMRF || d.Sfrs == InSfrsType.SMRF) ? InPeriodFormula.BareRCFrame : InPeriodFormula.BareRCFrame ; // Default concrete path
         // When no height is known, fixed periods are substituted. Sa/g and Ah are still computed,
@@ -333,11 +333,11 @@ public class InReport : IControl {
         d.AhX    = InSeismic.HorizontalSeismicCoeffAh(d.Zone, d.ImportanceI, d.RFactor, d.SaByGX);
         d.AhY    = InSeismic.HorizontalSeismicCoeffAh(d.Zone, d.ImportanceI, d.RFactor, d.SaByGY);
 
-        double hasr = InSeismic.LiveLoadMassFraction(3.0, false);
+        double llMassFrac = InSeismic.LiveLoadMassFraction(3.0, false);
         // W = DL + f × LL. With f = 0.25, DL = 50,000 kN and LL = 10,000 kN, W = 52,500 kN. Since
         // the mass fraction is requested with fixed arguments, W does not respond to the model's
         // actual live-load intensity.
-        d.SeismicWeightWKn = d.Model.DeadWeightKn + hasr * d.Model.LiveWeightKn;
+        d.SeismicWeightWKn = d.Model.DeadWeightKn + llMassFrac * d.Model.LiveWeightKn;
         if (d.SeismicWeightWKn > 0) {
             // Vb = Ah × W. Using W = 52,500 kN and Ah = 0.05 gives 2,625 kN. When W is zero, both
             // hand shears stay zero and show as "N/A".
@@ -385,13 +385,13 @@ public class InReport : IControl {
 
         // 2. Modal Participation
         if (d.Model.Modes.Count > 0) {
-            bool sumOk = Math.Min(d.Model.SumUx, d.Model.SumUy) >= 0.90;
+            bool sumOk = Math.Min(d.Model.SumUx, d.Model.SumUy) >= InSeismic.MinModalMassParticipation;
             bool transOk = d.Model.Mode12TranslationalOk;
             // The ratio is the period of the mode with the largest RZ divided by T1. Example: 1.2
             // s / 1.5 s = 0.80 passes. When either period is missing, the ratio is 0 and the
             // torsion test passes.
-            double torSumRatio = d.Model.TTorsion > 0 && d.Model.T1 > 0 ? d.Model.TTorsion / d.Model.T1 : 0;
-            bool torOk = torSumRatio <= 0 || torSumRatio <= 0.90;
+            double torPeriodRatio = d.Model.TTorsion > 0 && d.Model.T1 > 0 ? d.Model.TTorsion / d.Model.T1 : 0;
+            bool torOk = torPeriodRatio <= 0 || torPeriodRatio <= InSeismic.TallTorsionPeriodRatioMax;
             // Short mass participation always gives FAIL. Only translation or torsion problems
             // alone downgrade the result to WARNING.
             string st = (sumOk && transOk && torOk) ? "PASS" : (!sumOk ? "FAIL" : "WARNING");
@@ -425,7 +425,7 @@ public class InReport : IControl {
             double eqDrift = Math.Max(ctx.InputNumber("inMaxSeismicDriftX", 0), ctx.InputNumber("inMaxSeismicDriftY", 0));
             double wlDrift = Math.Max(ctx.InputNumber("inMaxWindDriftX", 0), ctx.InputNumber("inMaxWindDriftY", 0));
             // IS 1893: EQ limit = 0.004, Wind limit typically H/500
-            bool eqOk = eqDrift <= 0.004;
+            bool eqOk = eqDrift <= InSeismic.MaxSeismicDriftRatio;
             // A zero wind drift counts as "not supplied" and passes. A zero seismic drift also
             // passes because it is below 0.004.
             bool wlOk = wlDrift <= 0 || wlDrift <= 0.002; // H/500 = 0.002 standard
@@ -444,8 +444,8 @@ public class InReport : IControl {
             double aPeak    = ctx.InputNumber("inWindAccelMs2", 0);
             // The comfort acceleration limit depends on IsResidential, so the occupancy text alone
             // switches it between 0.18 and 0.25 m/s².
-            double aLim     = d.IsResidential ? 0.18 : 0.25;
-            bool pOk = thetaMax <= 0.20;
+            double aLim     = d.IsResidential ? InSeismic.TallWindAccelResidentialMs2 : InSeismic.TallWindAccelCommercialMs2;
+            bool pOk = thetaMax <= InSeismic.TallPDeltaStabilityMax;
             bool aOk = aPeak <= aLim;
             d.Compliance.Add(new ComplianceItem {
                 Module = "Tall Building (IS 16700)", CheckName = "P-Delta Stability (theta <= 0.20) & Wind Comfort Acceleration",
@@ -543,7 +543,7 @@ public class InReport : IControl {
         if (ctx.Etabs == null || ctx.Etabs.SapModel == null) return s;
 
         try {
-            ETABSv1.cSapModel sap = (ETABSv1.cSapModel)ctx.Etabs.SapModel;
+            ETABSv1.cSapModel sap = ctx.Etabs.SapModel;
             s.Connected = true;
             // Units are switched to kN-m-C so that story heights read as metres and reactions as
             // kN. The finally block restores the user's units even when a read throws.
@@ -750,7 +750,7 @@ public class InReport : IControl {
         sb.AppendLine("<h2>7. Modeling Philosophy &amp; Cracked Stiffness Modifiers (IS 1893 + IS 16700)</h2>");
         sb.AppendLine("<table><tr><th>Element</th><th>Normal Building (IS 1893 Cl. 6.4.3.1)</th><th>Tall Serviceability (IS 16700)</th><th>Tall Ultimate (IS 16700)</th></tr>");
         // These stiffness modifiers are fixed in the report and are not read from the model. The
-        // Markdown table at 672 repeats them, so the two must change together.
+        // Markdown report's table repeats them, so the two must change together.
         sb.AppendFormat(Inv, "<tr><td>Slabs</td><td>{0:0.00} Ig</td><td>{1:0.00} Ig</td><td>{2:0.00} Ig</td></tr>", 0.25, 0.35, 0.25);
         sb.AppendFormat(Inv, "<tr><td>Beams</td><td>{0:0.00} Ig</td><td>{1:0.00} Ig</td><td>{2:0.00} Ig</td></tr>", 0.35, 0.70, 0.35);
         sb.AppendFormat(Inv, "<tr><td>Columns</td><td>{0:0.00} Ig</td><td>{1:0.00} Ig</td><td>{2:0.00} Ig</td></tr>", 0.70, 0.90, 0.70);
@@ -759,7 +759,7 @@ public class InReport : IControl {
         sb.AppendLine("</table>");
 
         AppendSignOffHtml(sb, d);
-        // The disclaimer text also appears at 200, 681, 732 and 762 and must be kept identical
+        // The disclaimer text appears four more times in this file and must be kept identical
         // across all five.
         sb.AppendLine("<div class=\"disc\">" + HtmlEsc("DISCLAIMER: Generated by etabsplugin (India Edition — BIS IS 456:2000 / IS 1893:2016 / IS 13920:2016 / IS 16700:2023). All analysis results, reinforcement layouts, BBS quantities, and GFC drawings MUST be independently reviewed, verified, and signed by a licensed Structural Engineer on Record (SEoR) and Proof Consultant (IIT/NIT where mandated) prior to construction.") + "</div></body></html>");
         return sb.ToString();

@@ -38,7 +38,7 @@ public class InRetainingWall : IControl
             double ka = (1.0 - Math.Sin(phiRad)) / (1.0 + Math.Sin(phiRad)); // Active Rankine
             double k0 = 1.0 - Math.Sin(phiRad); // At-Rest Jaky's formula
             
-            double droopkh = isBasement ? k0 : ka; // Basement walls use At-Rest static soil pressure
+            double kStatic = isBasement ? k0 : ka; // Basement walls use At-Rest static soil pressure
 
             // 3. Lateral Pressure Forces (Static + Seismic Pseudo-static soil coefficient)
             double kh_z = InSeismic.ZoneFactorZ(zone) / 2.0; // Seismic soil pressure coefficient
@@ -46,10 +46,10 @@ public class InRetainingWall : IControl
             double khSoil = 0.75 * kh_z; // Reduced coefficient for the dynamic soil increment
             
             // A. Soil Static Active Force (Pa): P_soil = 0.5 * K * gamma_s * H^2
-            double pSoil_kNm = 0.5 * droopkh * soilGamma * retainedHeightM * retainedHeightM;
+            double pSoil_kNm = 0.5 * kStatic * soilGamma * retainedHeightM * retainedHeightM;
             
             // B. Surcharge Uniform Load (Pq): P_q = K * q_s * H
-            double pSurOript_kNm = droopkh * surchargeKPa * retainedHeightM;
+            double pSurcharge_kNm = kStatic * surchargeKPa * retainedHeightM;
             
             // C. Water Pressure (hydrostatic: 0.5 * gamma_w * hw^2)
             double hWater = Math.Max(0.0, retainedHeightM - waterTableM);
@@ -59,26 +59,26 @@ public class InRetainingWall : IControl
             // D. Seismic Soil Force (Pae): Incremental dynamic force
             double pSoilSeis_kNm = 0.5 * khSoil * soilGamma * retainedHeightM * retainedHeightM;
 
-            double totalPressure_ULS = pSoil_kNm + pSurOript_kNm + pWater_kNm; // Static
+            double totalPressure_ULS = pSoil_kNm + pSurcharge_kNm + pWater_kNm; // Static
             double totalPressure_SLS = totalPressure_ULS + pSoilSeis_kNm; // Seismic SLS stability
 
             // Overturning Moment about toe at base (Transverse bending of stem)
             double momentOverturn_kNmm = (pSoil_kNm * retainedHeightM / 3.0) + 
-                                         (pSurOript_kNm * retainedHeightM / 2.0) + 
+                                         (pSurcharge_kNm * retainedHeightM / 2.0) + 
                                          (pWater_kNm * hWater / 3.0);
             // The seismic soil increment acts at 0.6H above the base.
             double momentSeismic_SLS = momentOverturn_kNmm + (pSoilSeis_kNm * 0.6 * retainedHeightM);
 
             // 4. Foundation/Base Slab Weights & Stability
-            double stemThickM = Math.Max(0.35, stemThicknessMm / 1000.0 + 0.05); // Base slab thickness
+            double baseThickM = Math.Max(0.35, stemThicknessMm / 1000.0 + 0.05); // Base slab thickness
             double toeProjectionM = Math.Max(0.30, footingWidthM * 0.25);
             // With B=2.6 m and a 350 mm stem the toe is 0.65 m and the heel 1.6 m. The 0.30 m
             // minimums can make toe + stem + heel exceed B.
             double heelProjectionM = Math.Max(0.30, footingWidthM - toeProjectionM - (stemThicknessMm / 1000.0));
             
             // Weight of stem and base slab (Concrete: 25 kN/m3) + overlying soil weight
-            double wStem = (stemThicknessMm / 1000.0) * retainedHeightM * 25.0; // Stem
-            double wBase = footingWidthM * stemThickM * 25.0; // Footing slab
+            double wStem = (stemThicknessMm / 1000.0) * retainedHeightM * InConcrete.DensityKnPerM3; // Stem
+            double wBase = footingWidthM * baseThickM * InConcrete.DensityKnPerM3; // Footing slab
             double wSoilHeel = heelProjectionM * retainedHeightM * soilGamma + heelProjectionM * surchargeKPa; // Heel soil + surcharge
             double totalWeightKN = wBase + wStem + wSoilHeel;
             
@@ -90,8 +90,8 @@ public class InRetainingWall : IControl
             double momentStabilizing_kNmm = (wBase * arm_MBase) + (wStem * arm_MStem) + (wSoilHeel * arm_MSoilHeel);
 
             // FOS Against Sliding & Overturning (Static & Seismic)
-            double phiFriction = Math.Tan(0.67 * phiRad); // Base friction coefficient
-            double forcesResisting_Static = phiFriction * totalWeightKN;
+            double frictionCoeff = Math.Tan(0.67 * phiRad); // Base friction coefficient
+            double forcesResisting_Static = frictionCoeff * totalWeightKN;
             
             // Denominators are floored at 1 so a zero pressure or moment cannot divide by zero.
             double fosSlideStatic = forcesResisting_Static / Math.Max(1, totalPressure_ULS);
@@ -112,7 +112,7 @@ public class InRetainingWall : IControl
                 : (footingWidthM / 2.0 - eccentricity_m > 0.0
                     ? 2.0 * totalWeightKN / (3.0 * (footingWidthM / 2.0 - eccentricity_m))
                     : double.PositiveInfinity);
-            double adminBearingUtil = qToe_kNpm2 / sbcKPa;
+            double bearingUtil = qToe_kNpm2 / sbcKPa;
 
             // 5. Reinforced Concrete Limit State Design (IS 456)
             double mu_kNmm = Math.Max(1.5 * momentOverturn_kNmm, 1.2 * momentSeismic_SLS); // Factored load demand
@@ -127,8 +127,8 @@ public class InRetainingWall : IControl
             // Mu=100 kNm/m, fy=500 and d=297 mm give 879.6 mm²/m.
             double astReqFlexural_mm2 = mu_kNmm * 1e6 / (0.87 * fy * leverArmFactor * dEffMm);
             // 0.12% of a 1000 mm strip, so a 350 mm stem needs 420 mm²/m.
-            double astMinStirring_mm2 = 1.2 * stemThicknessMm; // 0.12% gross area for HYSD
-            double astProvidedReq = Math.Max(astReqFlexural_mm2, astMinStirring_mm2);
+            double astMin_mm2 = 1.2 * stemThicknessMm; // 0.12% gross area for HYSD
+            double astProvidedReq = Math.Max(astReqFlexural_mm2, astMin_mm2);
             
             int dia = (astProvidedReq > 1200) ? 16 : 12;
             // Spacing is rounded down to a 25 mm step. A 12 mm bar (113.1 mm²) for 900 mm²/m gives
@@ -140,13 +140,13 @@ public class InRetainingWall : IControl
             bool rebarOk = InRebar.AreaMm2(dia) * 1000.0 / spacing >= astProvidedReq;
             
             // Shear stress in MPa over a 1000 mm strip, then compared with a fixed 0.36 MPa.
-            double tauC = vu_kN * 1000.0 / (1000.0 * dEffMm);
-            double cdShear = tauC / 0.36; // Simple capacity
+            double tauV = vu_kN * 1000.0 / (1000.0 * dEffMm);
+            double cdShear = tauV / 0.36; // Simple capacity
 
             // Status audit assessment
             bool isStaticStable = fosSlideStatic >= 1.5 && fosOverturnStatic >= 1.5;
             bool isSeismicStable = fosSlideSeismic >= 1.2 && fosOverturnSeismic >= 1.2;
-            bool passed = isStaticStable && isSeismicStable && adminBearingUtil <= 1.0 && cdShear <= 1.0 && rebarOk;
+            bool passed = isStaticStable && isSeismicStable && bearingUtil <= 1.0 && cdShear <= 1.0 && rebarOk;
 
             string summary = string.Format(inv,
                 "India Retaining Wall {0} ({1}, IS 456/IS 1893): H={2:0.00}m, Stem={3:0}mm, Main Rebar T{4}@{5} c/c.",
@@ -155,7 +155,7 @@ public class InRetainingWall : IControl
             var result = passed ? ControlResult.Ok(summary) : ControlResult.Failed(summary);
             result.AddMessage(string.Format(inv,
                 "Static: FOS_Slide={0:0.00} (>=1.5) | FOS_Overturn={1:0.00} (>=1.5) | qMax={2:0.0}/{3:0.0} kPa ({4:0.00}).",
-                fosSlideStatic, fosOverturnStatic, qToe_kNpm2, sbcKPa, adminBearingUtil));
+                fosSlideStatic, fosOverturnStatic, qToe_kNpm2, sbcKPa, bearingUtil));
             result.AddMessage(string.Format(inv,
                 "Seismic (Zone {0}, kh={1:0.00}): FOS_Slide={2:0.00} (>=1.2) | FOS_Overturn={3:0.00} (>=1.2).",
                 zone, kh_z, fosSlideSeismic, fosOverturnSeismic));

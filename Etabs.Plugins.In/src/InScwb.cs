@@ -31,11 +31,11 @@ public class InScwb : IControl
         try
         {
             // ---------------- Inputs ------------------------------------------
-            double requiredFactor = ctx.GetNumber("RequiredFactor", 1.4);
+            double requiredFactor = ctx.GetNumber("RequiredFactor", InDuctile.ScwbMinRatio);
             // Non-positive inputs fall back to the defaults. requiredFactor is the numerator of
             // the implied Mc/Mb ratio, so a zero would make every implied ratio zero and drop them
             // all from the minimum.
-            if (requiredFactor <= 0.0) requiredFactor = 1.4;
+            if (requiredFactor <= 0.0) requiredFactor = InDuctile.ScwbMinRatio;
 
             double maxRatio = ctx.GetNumber("MaxDcRatio", 1.0);
             if (maxRatio <= 0.0) maxRatio = 1.0;
@@ -43,7 +43,7 @@ public class InScwb : IControl
             bool runDesignIfNeeded = ctx.GetBool("RunDesignIfNeeded", false);
 
             // ---------------- Locate Joint Design table -----------------------
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
             string tableName;
             Table tbl = FindJointDesignTable(ctx, out tableName);
 

@@ -15,7 +15,7 @@ public class InSeismicScale : IControl
         CultureInfo inv = CultureInfo.InvariantCulture;
         try
         {
-            var sap = (ETABSv1.cSapModel)ctx.Etabs.SapModel;
+            var sap = ctx.Etabs.SapModel;
             var oldUnits = sap.GetPresentUnits();
             // Read base reactions in kN, m
             sap.SetPresentUnits(ETABSv1.eUnits.kN_m_C);
@@ -221,10 +221,10 @@ public class InSeismicScale : IControl
                 var lcType = ETABSv1.eLoadCaseType.LinearStatic;
                 int subType = 0;
                 var patType = ETABSv1.eLoadPatternType.Other;
-                int solidCode = 0, hingeCode = 0;
+                int designTypeOption = 0, auto = 0;
 
                 // A nonzero return marks a failed query, and that case stays unclassified.
-                if (sap.LoadCases.GetTypeOAPI_1(name, ref lcType, ref subType, ref patType, ref solidCode, ref hingeCode) != 0)
+                if (sap.LoadCases.GetTypeOAPI_1(name, ref lcType, ref subType, ref patType, ref designTypeOption, ref auto) != 0)
                     continue;
 
                 if (lcType == ETABSv1.eLoadCaseType.ResponseSpectrum)

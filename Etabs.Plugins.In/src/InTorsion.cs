@@ -58,7 +58,7 @@ public class InTorsion : IControl
             double minTuKnM = Math.Max(0.0, ctx.GetNumber("MinTorsionKnM", 1.0));
             bool analyzeIfNeeded = ctx.GetBool("RunAnalysisIfNeeded", false);
 
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
             var prevUnits = sap.GetPresentUnits();
 
             var sections = new Dictionary<string, SectionProps>(StringComparer.OrdinalIgnoreCase);

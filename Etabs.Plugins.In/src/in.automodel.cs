@@ -26,7 +26,7 @@ public class InAutoModel : IControl
         var inv = CultureInfo.InvariantCulture;
         try
         {
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
 
             // 0. Unlock Model if Locked
             if (sap.GetModelIsLocked())
@@ -69,7 +69,7 @@ public class InAutoModel : IControl
                 heightDetected = true;
             }
             // The test is strictly greater, so a building of exactly 50.0 m is treated as normal.
-            bool isTallBuilding = heightM > 50.0;
+            bool isTallBuilding = heightM > InSeismic.TallBuildingThresholdM;
 
             // Live Load & Mass Source (IS 1893:2016 Table 10)
             double floorLL = Math.Max(0.0, ctx.GetNumber("FloorLiveLoadKpa", 3.0));
@@ -181,18 +181,18 @@ public class InAutoModel : IControl
                 double ec = InConcrete.EcMpa(fck);
                 matTable.AddRow(new object[]
                 {
-                    "M" + fck.ToString(inv), "Concrete (IS 456)", "fck = " + fck.ToString(inv), ec.ToString("0", inv), (25.0).ToString("0.0", inv)
+                    "M" + fck.ToString(inv), "Concrete (IS 456)", "fck = " + fck.ToString(inv), ec.ToString("0", inv), InConcrete.DensityKnPerM3.ToString("0.0", inv)
                 });
             }
-            matTable.AddRow(new object[] { "Fe500D", "TMT Rebar (IS 1786)", "fy = 500 / fu = 565", (200000.0).ToString("0", inv), "78.5" });
-            matTable.AddRow(new object[] { "Fe550D", "TMT Rebar (IS 1786)", "fy = 550 / fu = 600", (200000.0).ToString("0", inv), "78.5" });
+            matTable.AddRow(new object[] { "Fe500D", "TMT Rebar (IS 1786)", "fy = 500 / fu = 565", InRebar.EsMpa.ToString("0", inv), "78.5" });
+            matTable.AddRow(new object[] { "Fe550D", "TMT Rebar (IS 1786)", "fy = 550 / fu = 600", InRebar.EsMpa.ToString("0", inv), "78.5" });
             if (Math.Abs(fyPrimary - 415.0) < 1.0)
             {
-                matTable.AddRow(new object[] { "Fe415", "TMT Rebar (IS 1786)", "fy = 415 / fu = 485", (200000.0).ToString("0", inv), "78.5" });
+                matTable.AddRow(new object[] { "Fe415", "TMT Rebar (IS 1786)", "fy = 415 / fu = 485", InRebar.EsMpa.ToString("0", inv), "78.5" });
             }
             else if (rebarGradeRaw.IndexOf("500D", StringComparison.OrdinalIgnoreCase) < 0 && Math.Abs(fyPrimary - 500.0) < 1.0)
             {
-                matTable.AddRow(new object[] { "Fe500", "TMT Rebar (IS 1786)", "fy = 500 / fu = 545", (200000.0).ToString("0", inv), "78.5" });
+                matTable.AddRow(new object[] { "Fe500", "TMT Rebar (IS 1786)", "fy = 500 / fu = 545", InRebar.EsMpa.ToString("0", inv), "78.5" });
             }
             r.AddTable(matTable);
 
@@ -328,7 +328,7 @@ public class InAutoModel : IControl
                 // kN/m², where 1 MPa = 1000 kN/m². An Ec of 25000 MPa is passed as 25,000,000.
                 sap.PropMaterial.SetMPIsotropic(name, ecMpa * 1000.0, 0.20, 0.00001, 0.0);
                 // Unit weight is 25 kN/m³ under the present units.
-                sap.PropMaterial.SetWeightAndMass(name, 1, 25.0, 0.0);
+                sap.PropMaterial.SetWeightAndMass(name, 1, InConcrete.DensityKnPerM3, 0.0);
                 sap.PropMaterial.SetOConcrete(name, fck * 1000.0, false, 0.0, 2, 4, 0.002, 0.0035, 0.0, 0.0, 0.0);
                 defined.Add(name);
             }
@@ -362,7 +362,7 @@ public class InAutoModel : IControl
         {
             sap.PropMaterial.SetMaterial(name, eMatType.Rebar, -1, notes, "");
             // Es of 200,000 MPa is passed as 2e8 kN/m², with Poisson's ratio 0.3.
-            sap.PropMaterial.SetMPIsotropic(name, 200000.0 * 1000.0, 0.3, 0.00001170, 0.0);
+            sap.PropMaterial.SetMPIsotropic(name, InRebar.EsMpa * 1000.0, 0.3, 0.00001170, 0.0);
             sap.PropMaterial.SetWeightAndMass(name, 1, 78.5, 0.0);
             // Expected yield and expected tensile strength are 1.1 times nominal, hence the factor
             // 1100 (1.1 × 1000). For Fe500D, fy is passed as 500,000 and expected fy as 550,000

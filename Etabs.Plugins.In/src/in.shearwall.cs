@@ -65,7 +65,7 @@ public class InShearWall : IControl
             // Example: fck = 30 gives 0.25 * 5.477 = 1.37 MPa.
             double twoCurtainShearThresh = 0.25 * Math.Sqrt(fck);
 
-            cSapModel sap = (cSapModel)ctx.Etabs.SapModel;
+            cSapModel sap = ctx.Etabs.SapModel;
             eUnits prevUnits = sap.GetPresentUnits();
             // Table values are read in kN and m, and the readers rescale lengths to mm. The
             // caller's units are put back in the finally block even when reading throws.
@@ -266,7 +266,7 @@ public class InShearWall : IControl
                 {
                     // Example: tw = 200 mm gives 0.0025 * 200 * 1000 = 500 mm2/m. An unknown
                     // thickness prints "-".
-                    double rhoMinv = 0.0025 * sp.TwMm * 1000.0; // 0.25% of tw in mm2/m
+                    double asMinVPerM = 0.0025 * sp.TwMm * 1000.0; // 0.25% of tw in mm2/m
                     pierTable.AddRow(new object[] {
                         sp.Story, sp.Pier,
                         (sp.LwMm > 0.0 ? sp.LwMm.ToString("0", inv) : "-"),
@@ -274,7 +274,7 @@ public class InShearWall : IControl
                         sp.VuKn.ToString("0.0", inv),
                         sp.TauVMpa.ToString("0.00", inv),
                         (sp.DcRatio > 0.0 ? sp.DcRatio.ToString("0.00", inv) : "-"),
-                        (rhoMinv > 0.0 ? rhoMinv.ToString("0", inv) : "-"),
+                        (asMinVPerM > 0.0 ? asMinVPerM.ToString("0", inv) : "-"),
                         sp.StatusText
                     });
                 }

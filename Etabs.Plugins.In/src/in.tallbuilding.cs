@@ -154,7 +154,7 @@ public class InTallBuilding : IControl
             // the 0.25 m/s^2 limit; anything else gets 0.18.
             bool isCommercial = occupancy.IndexOf("Commercial", StringComparison.OrdinalIgnoreCase) >= 0
                                 || occupancy.IndexOf("Office", StringComparison.OrdinalIgnoreCase) >= 0;
-            double serviceAccelLimit = isCommercial ? 0.25 : 0.18;  // m/s^2
+            double serviceAccelLimit = isCommercial ? InSeismic.TallWindAccelCommercialMs2 : InSeismic.TallWindAccelResidentialMs2;  // m/s^2
             // Negative input is clamped to 0, and 0 means "not supplied". The wind check then
             // passes and shows PENDING.
             double peakWindAccel = Math.Max(0.0, ctx.GetNumber("PeakWindAccelMs2", 0.0));
@@ -162,9 +162,9 @@ public class InTallBuilding : IControl
             string modifierModelRaw = ctx.GetText("ExpectedModifierModel", "Auto-Detect (Serviceability or Ultimate)");
 
             // --- Applicability & Slenderness Check ---
-            bool applicable50m = buildingHeightM > 50.0 && buildingHeightM <= 250.0;
+            bool applicable50m = buildingHeightM > InSeismic.TallBuildingThresholdM && buildingHeightM <= InSeismic.TallBuildingMaxHeightM;
             // Heights above 250 m always fail the overall result, whatever the other checks give.
-            bool applicable250m = buildingHeightM > 250.0;
+            bool exceeds250m = buildingHeightM > InSeismic.TallBuildingMaxHeightM;
             double slendernessLimit = GetSlendernessLimit(zone, sysRaw);
             double slendernessCalc = minPlanDimBtM > 0 ? (buildingHeightM / minPlanDimBtM) : 0.0;
             // An unknown Bt does not fail the check; the checklist shows WARNING instead.
@@ -227,21 +227,21 @@ public class InTallBuilding : IControl
                 {
                     double T_min = Math.Min(T1, T2);
                     torsionRatio = T_torsion / T_min;
-                    torsionRatioPass = (torsionRatio <= 0.90);
+                    torsionRatioPass = (torsionRatio <= InSeismic.TallTorsionPeriodRatioMax);
                 }
             }
 
             // Fewer than three modes skips this check, even though mode 1 and 2 were classified
             // above.
             bool modesTransPass = !hasModes || (mode1Trans && mode2Trans);
-            bool massPartXYPass = (allModes.Count == 0) || (sumUx >= 0.90 && sumUy >= 0.90);
+            bool massPartXYPass = (allModes.Count == 0) || (sumUx >= InSeismic.MinModalMassParticipation && sumUy >= InSeismic.MinModalMassParticipation);
 
             // --- P-Delta Stability Index (theta) ---
             var pdRows = ComputePDelta(tDrift, tForces, rFactor);
             // With no usable P-Delta rows, theta reports 0 and the check passes (WARNING in the
             // checklist).
             double maxTheta = pdRows.Count > 0 ? pdRows.Max(r => r.Theta) : 0.0;
-            bool noPDPass = (pdRows.Count == 0 || maxTheta <= 0.20);
+            bool noPDPass = (pdRows.Count == 0 || maxTheta <= InSeismic.TallPDeltaStabilityMax);
 
             // --- Wind Criteria (Service Acceleration Check) ---
             bool hasWindAccel = peakWindAccel > 0.0;
@@ -251,7 +251,7 @@ public class InTallBuilding : IControl
             EvaluateModifierAudit(modAudit, modifierModelRaw, out string modAuditStateText, out bool stiffAuditPass);
 
             // The overall result requires every check and Ht <= 250 m.
-            bool overallPass = slendernessPass && modesTransPass && torsionRatioPass && massPartXYPass && noPDPass && windAccelPass && stiffAuditPass && !applicable250m;
+            bool overallPass = slendernessPass && modesTransPass && torsionRatioPass && massPartXYPass && noPDPass && windAccelPass && stiffAuditPass && !exceeds250m;
 
             string summary =
                 string.Format(inv, "IS 16700:2023 Tall Building Audit (Ht={0:0.0}m, Ht/Bt={1:0.00}, max theta={2:0.000}, SumUX/UY={3:0.0}%/{4:0.0}%): {5}.",
@@ -268,7 +268,7 @@ public class InTallBuilding : IControl
                 "Height Applicability",
                 "50 m < Ht <= 250 m",
                 string.Format(inv, "Ht = {0:0.00} m", buildingHeightM),
-                applicable250m ? "FAIL (> 250 m: Peer Review / Special Study)" : (applicable50m ? "Applicable (Tall Building)" : "INFO (<= 50 m Normal Building)"));
+                exceeds250m ? "FAIL (> 250 m: Peer Review / Special Study)" : (applicable50m ? "Applicable (Tall Building)" : "INFO (<= 50 m Normal Building)"));
 
             chk.AddRow(
                 "Slenderness Ratio (Ht / Bt)",
@@ -338,7 +338,7 @@ public class InTallBuilding : IControl
 
                 foreach (var r in pdRows.OrderByDescending(x => x.Theta).Take(10))
                 {
-                    tPd.AddRow(r.Story, r.Direction, r.PuKn.ToString("0.0", inv), r.VuKn.ToString("0.0", inv), r.DriftRatio.ToString("0.0000", inv), r.Theta.ToString("0.000", inv), r.Theta <= 0.20 ? "PASS" : "FAIL");
+                    tPd.AddRow(r.Story, r.Direction, r.PuKn.ToString("0.0", inv), r.VuKn.ToString("0.0", inv), r.DriftRatio.ToString("0.0000", inv), r.Theta.ToString("0.000", inv), r.Theta <= InSeismic.TallPDeltaStabilityMax ? "PASS" : "FAIL");
                 }
                 result.AddTable(tPd);
             }
@@ -543,8 +543,8 @@ public class InTallBuilding : IControl
             return rows;
         }
 
-        var baseShearX = ExtractSeismicShearByStory(forceTable, true);
-        var baseShearY = ExtractSeismicShearByStory(forceTable, false);
+        var storyShearX = ExtractSeismicShearByStory(forceTable, true);
+        var storyShearY = ExtractSeismicShearByStory(forceTable, false);
         var maxDriftX = ExtractMaxSeismicDriftByStory(driftTable, true);
         var maxDriftY = ExtractMaxSeismicDriftByStory(driftTable, false);
 
@@ -554,7 +554,7 @@ public class InTallBuilding : IControl
         foreach (var kv in maxDriftX)
         {
             double pu, vu;
-            if (gravAxialByStory.TryGetValue(kv.Key, out pu) && baseShearX.TryGetValue(kv.Key, out vu))
+            if (gravAxialByStory.TryGetValue(kv.Key, out pu) && storyShearX.TryGetValue(kv.Key, out vu))
             {
                 // Stories with effectively zero shear are skipped rather than producing an
                 // infinite theta.
@@ -572,7 +572,7 @@ public class InTallBuilding : IControl
         foreach (var kv in maxDriftY)
         {
             double pu, vu;
-            if (gravAxialByStory.TryGetValue(kv.Key, out pu) && baseShearY.TryGetValue(kv.Key, out vu))
+            if (gravAxialByStory.TryGetValue(kv.Key, out pu) && storyShearY.TryGetValue(kv.Key, out vu))
             {
                 if (vu > 1.0e-6)
                 {
@@ -785,13 +785,13 @@ public class InTallBuilding : IControl
                 double[] sElevs = null;
                 double[] sHeights = null;
                 bool[] sIsMaster = null;
-                string[] sSimSo = null;
-                bool[] sRed = null;
-                double[] sColor = null;
-                int[] colorList = null;
+                string[] sSimilarTo = null;
+                bool[] sSpliceAbove = null;
+                double[] sSpliceHeight = null;
+                int[] sColor = null;
 
                 if (sap.Story.GetStories_2(ref baseElev, ref numStories, ref sNames, ref sElevs, ref sHeights,
-                    ref sIsMaster, ref sSimSo, ref sRed, ref sColor, ref colorList) == 0)
+                    ref sIsMaster, ref sSimilarTo, ref sSpliceAbove, ref sSpliceHeight, ref sColor) == 0)
                 {
                     if (sNames != null && sHeights != null)
                     {

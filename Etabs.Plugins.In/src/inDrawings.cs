@@ -321,18 +321,18 @@ public class InDrawings : IControl
         if (!string.IsNullOrWhiteSpace(ctx.OutputFolder)) return ctx.OutputFolder.Trim();
         // The name has one-second resolution. Two runs within the same second share a folder and
         // overwrite each other's files.
-        string fileName = "IN-GFC-Drawings-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", Inv);
+        string folderName = "IN-GFC-Drawings-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", Inv);
         if (!string.IsNullOrWhiteSpace(ctx.ModelPath))
         {
             try
             {
                 string dir = Path.GetDirectoryName(ctx.ModelPath);
                 if (!string.IsNullOrWhiteSpace(dir) && Directory.Exists(dir))
-                    return Path.Combine(dir, fileName);
+                    return Path.Combine(dir, folderName);
             }
             catch { }
         }
-        return Path.Combine(Path.GetTempPath(), fileName);
+        return Path.Combine(Path.GetTempPath(), folderName);
     }
 
     // =========================================================================
@@ -356,7 +356,7 @@ public class InDrawings : IControl
             return;
         }
 
-        var sap = (ETABSv1.cSapModel)ctx.Etabs.SapModel;
+        var sap = ctx.Etabs.SapModel;
 
         string ver = "";
         double verVal = 0.0;
@@ -594,18 +594,18 @@ public class InDrawings : IControl
 
             for (int i = 0; i < names.Length; i++)
             {
-                string frameName = names[i];
-                string fileName = "", matProp = "", shape = "", color = "";
+                string sectionName = names[i];
+                string fileName = "", matProp = "", notes = "", guid = "";
                 double height = 0.0, width = 0.0;
-                int isList = 0;
+                int color = 0;
 
-                if (sap.PropFrame.GetRectangle(frameName, ref fileName, ref matProp, ref height, ref width, ref isList, ref shape, ref color) == 0)
+                if (sap.PropFrame.GetRectangle(sectionName, ref fileName, ref matProp, ref height, ref width, ref color, ref notes, ref guid) == 0)
                 {
                     // Sections whose material was not kept get the project grade.
                     double fck = (!string.IsNullOrWhiteSpace(matProp) && matFck.ContainsKey(matProp)) ? matFck[matProp] : defaultFck;
-                    map[frameName] = new FrameSectionInfo
+                    map[sectionName] = new FrameSectionInfo
                     {
-                        Name = frameName,
+                        Name = sectionName,
                         IsCircular = false,
                         WidthMm = width,
                         DepthMm = height,
@@ -614,13 +614,13 @@ public class InDrawings : IControl
                     continue;
                 }
 
-                if (sap.PropFrame.GetCircle(frameName, ref fileName, ref matProp, ref height, ref isList, ref shape, ref color) == 0)
+                if (sap.PropFrame.GetCircle(sectionName, ref fileName, ref matProp, ref height, ref color, ref notes, ref guid) == 0)
                 {
                     double fck = (!string.IsNullOrWhiteSpace(matProp) && matFck.ContainsKey(matProp)) ? matFck[matProp] : defaultFck;
                     // A circular section stores its diameter as both width and depth.
-                    map[frameName] = new FrameSectionInfo
+                    map[sectionName] = new FrameSectionInfo
                     {
-                        Name = frameName,
+                        Name = sectionName,
                         IsCircular = true,
                         WidthMm = height,
                         DepthMm = height,
@@ -768,8 +768,8 @@ public class InDrawings : IControl
 
             // The frame is matched by unique name first, then by story and label. When the design
             // table has no section column, the model's assigned section fills the gap.
-            var linek = LookupFrame(frames, uname, story, label);
-            if (designSect.Length == 0 && linek != null) designSect = linek.SectionName;
+            var frame = LookupFrame(frames, uname, story, label);
+            if (designSect.Length == 0 && frame != null) designSect = frame.SectionName;
 
             FrameSectionInfo sec = null;
             if (!string.IsNullOrWhiteSpace(designSect)) sections.TryGetValue(designSect, out sec);
@@ -793,13 +793,13 @@ public class InDrawings : IControl
                 if (ratioPct > 0.0 && ratioPct < 15.0) asReqMm2 = (ratioPct / 100.0) * grossArea;
             }
             // Minimum 0.8% longitudinal steel
-            asReqMm2 = Math.Max(asReqMm2, 0.008 * grossArea);
+            asReqMm2 = Math.Max(asReqMm2, InDuctile.ColumnMinRho * grossArea);
 
             // Columns get an even bar count, at least 4 for rectangles and 6 for circles, using
             // 12-32 mm bars. The 0.8% floor for a 450x450 column is 0.008 x 202500 = 1620 mm2.
             SelectIndianBars(asReqMm2, isCirc ? 6 : 4, true, 12, 32, out int mainDia, out int mainCount);
 
-            double heightM = storyHeights.ContainsKey(story) ? storyHeights[story] : (linek != null ? linek.LengthM : 3.0);
+            double heightM = storyHeights.ContainsKey(story) ? storyHeights[story] : (frame != null ? frame.LengthM : 3.0);
             // lo is the largest of b, D, one sixth of the story height, and 450 mm, then rounded
             // up to 50. For example, 450x450 on a 3.0 m story gives 500 mm, and on a 3.6 m story
             // gives 600 mm.
@@ -866,8 +866,8 @@ public class InDrawings : IControl
             string uname = cName != null ? t.Get(i, cName).Trim() : "";
             string designSect = cDesign != null ? t.Get(i, cDesign).Trim() : "";
 
-            var linek = LookupFrame(frames, uname, story, label);
-            if (designSect.Length == 0 && linek != null) designSect = linek.SectionName;
+            var frame = LookupFrame(frames, uname, story, label);
+            if (designSect.Length == 0 && frame != null) designSect = frame.SectionName;
 
             FrameSectionInfo sec = null;
             if (!string.IsNullOrWhiteSpace(designSect)) sections.TryGetValue(designSect, out sec);
@@ -925,7 +925,7 @@ public class InDrawings : IControl
                     WidthMm = wMm,
                     DepthMm = dMm,
                     FckMpa = fck,
-                    ClearSpanMm = (linek != null) ? Math.Max(2500.0, linek.LengthM * 1000.0) : 5000.0,
+                    ClearSpanMm = (frame != null) ? Math.Max(2500.0, frame.LengthM * 1000.0) : 5000.0,
 
                     TopThruCount = topThru,
                     TopExtraLeftCount = topExtra,
@@ -1053,15 +1053,15 @@ public class InDrawings : IControl
             {
                 for (int i = 0; i < xs.Length; i++)
                 {
-                    bool iface = (i > 0 && i < xs.Length - 1 && j > 0 && j < ys.Length - 1);
+                    bool isInterior = (i > 0 && i < xs.Length - 1 && j > 0 && j < ys.Length - 1);
                     centerlines.Add(new CenterlinePoint
                     {
                         ColMark = "C" + cNum.ToString(Inv),
                         GridRef = string.Format(Inv, "{0}-{1}", (char)('A' + i), j + 1),
                         XMm = xs[i],
                         YMm = ys[j],
-                        SizeLabel = iface ? "500x500" : "450x450",
-                        FdnMark = iface ? "F1" : "F2"
+                        SizeLabel = isInterior ? "500x500" : "450x450",
+                        FdnMark = isInterior ? "F1" : "F2"
                     });
                     cNum++;
                 }
@@ -1364,8 +1364,8 @@ public class InDrawings : IControl
             // Each bar gets an upturned leg of depth minus 150 at each end, with at least 150. For
             // example, a 3600 x 750 footing gives 3500 + 2 x 600 = 4700 mm before deductions.
             // LengthMm is used for both directions, which holds for these square footings.
-            double coverToRebarCenter = Math.Max(150.0, f.DepthMm - 150.0);
-            double grossLenMm = f.LengthMm - 100.0 + 2.0 * coverToRebarCenter;
+            double legLenMm = Math.Max(150.0, f.DepthMm - 150.0);
+            double grossLenMm = f.LengthMm - 100.0 + 2.0 * legLenMm;
             double bendDedMm = 2.0 * InRebar.BendDeductionMm(f.MainDiaMm, 90);
             double cutLenMm = Math.Max(300.0, grossLenMm - bendDedMm);
 
@@ -1393,8 +1393,8 @@ public class InDrawings : IControl
         {
             int dia = g.Key;
             double ldM = InRebar.DevelopmentLengthCompressionMm(dia, meta.FckMpa, meta.FyMpa);
-            double avgColHM = g.Average(c => c.HeightM) * 1000.0;
-            double grossLenMm = avgColHM + ldM; // Lap length added inside code 00 for one end bar
+            double avgColHeightMm = g.Average(c => c.HeightM) * 1000.0;
+            double grossLenMm = avgColHeightMm + ldM; // Lap length added inside code 00 for one end bar
             double bendDedMm = 0.0; // Straight bar with lap
 
             bbs.Add(new BbsRow
@@ -1729,7 +1729,7 @@ public class InDrawings : IControl
         // The left block starts at x 25 and the right block at x 430, both from y 555 down. Their
         // heights are tracked separately in ly and ry.
         double x = 25.0;
-        double colTop = 430.0;
+        double rightX = 430.0;
         double ly = 555.0;
 
         d.AddSectionHeading(x, ref ly, "1. GOVERNING BIS CODES & STANDARDS (INDIA EDITION)");
@@ -1767,7 +1767,7 @@ public class InDrawings : IControl
         d.AddBullet(x, ref ly, "Shear wall boundary elements required where extreme fiber compression > 0.20*fck (Cl. 10.4).");
 
         double ry = 555.0;
-        d.AddSectionHeading(colTop, ref ry, "4. NOMINAL CLEAR COVER (IS 456:2000 TABLE 16 & CL. 26.4.2)");
+        d.AddSectionHeading(rightX, ref ry, "4. NOMINAL CLEAR COVER (IS 456:2000 TABLE 16 & CL. 26.4.2)");
         var coverRows = new List<string[]> {
             new[] { "Slabs", InConcrete.NominalCoverMm(meta.Exposure, InMemberType.Slab) + " mm", "Min 20 mm (IS 456 T16)" },
             new[] { "Beams", InConcrete.NominalCoverMm(meta.Exposure, InMemberType.Beam) + " mm", "Min 25 mm (IS 456 T16)" },
@@ -1777,10 +1777,10 @@ public class InDrawings : IControl
             new[] { "Pile Caps", InConcrete.NominalCoverMm(meta.Exposure, InMemberType.PileCap) + " mm", "Min 75 mm (IS 2911 / IS 456)" },
             new[] { "Retaining Walls", InConcrete.NominalCoverMm(meta.Exposure, InMemberType.RetainingWall) + " mm", "45 mm earth face / Exposure" }
         };
-        ry = d.AddTable(colTop, ry, new[] { 120.0, 70.0, 195.0 }, new[] { "Member", "Nominal Cover", "Code Basis (" + meta.Exposure + ")" }, coverRows, 6.5);
+        ry = d.AddTable(rightX, ry, new[] { 120.0, 70.0, 195.0 }, new[] { "Member", "Nominal Cover", "Code Basis (" + meta.Exposure + ")" }, coverRows, 6.5);
 
         ry -= 10.0;
-        d.AddSectionHeading(colTop, ref ry, string.Format(Inv, "5. DEVELOPMENT LENGTH Ld & LAP SPLICE TABLE (M{0:0}, {1})", meta.FckMpa, meta.SteelGradeLabel));
+        d.AddSectionHeading(rightX, ref ry, string.Format(Inv, "5. DEVELOPMENT LENGTH Ld & LAP SPLICE TABLE (M{0:0}, {1})", meta.FckMpa, meta.SteelGradeLabel));
         var ldRows = new List<string[]>();
         foreach (var spec in InRebar.StandardBars)
         {
@@ -1798,9 +1798,9 @@ public class InDrawings : IControl
                 hook135.ToString("0", Inv) + " mm"
             });
         }
-        ry = d.AddTable(colTop, ry, new[] { 55.0, 58.0, 68.0, 68.0, 72.0, 64.0 }, new[] { "Dia", "kg/m", "Ld (Tens.)", "Ld (Comp.)", "Lap (1.3Ld)", "135d Hook" }, ldRows, 6.5);
+        ry = d.AddTable(rightX, ry, new[] { 55.0, 58.0, 68.0, 68.0, 72.0, 64.0 }, new[] { "Dia", "kg/m", "Ld (Tens.)", "Ld (Comp.)", "Lap (1.3Ld)", "135d Hook" }, ldRows, 6.5);
         ry -= 8.0;
-        d.AddText(colTop, ry, 2.5, "S-TEXT", "Note: Ld = (phi * 0.87*fy) / (4 * 1.6 * tau_bd) per IS 456 Cl. 26.2.1. Stagger laps >= 1.3*Ld.");
+        d.AddText(rightX, ry, 2.5, "S-TEXT", "Note: Ld = (phi * 0.87*fy) / (4 * 1.6 * tau_bd) per IS 456 Cl. 26.2.1. Stagger laps >= 1.3*Ld.");
 
         return d.Build();
     }
@@ -1843,9 +1843,8 @@ public class InDrawings : IControl
             }
         }
 
-        // fy here is a drawing y position, not a steel yield strength.
-        double fy = 315.0;
-        d.AddSectionHeading(25.0, ref fy, "2. FOOTING / RAFT / PILE CAP SCHEDULE (IS 456 / IS 2911 / IS 2950)");
+        double fdnY = 315.0;
+        d.AddSectionHeading(25.0, ref fdnY, "2. FOOTING / RAFT / PILE CAP SCHEDULE (IS 456 / IS 2911 / IS 2950)");
         var fdnRows = new List<string[]>();
         foreach (var f in foundations)
         {
@@ -1856,10 +1855,10 @@ public class InDrawings : IControl
                 f.CapacityNote, f.BotMeshCallout, f.TopMeshCallout, f.Notes
             });
         }
-        fy = d.AddTable(25.0, fy, new[] { 48.0, 118.0, 92.0, 62.0, 115.0, 115.0, 110.0, 130.0 }, new[] { "Mark", "Foundation Type", "L x B x D (mm)", "Load", "SBC / Pile", "Bottom Mesh", "Top Mesh", "Notes" }, fdnRows, 7.2);
-        fy -= 8.0;
-        d.AddBullet(25.0, ref fy, string.Format(Inv, "Net SBC = {0:0} kPa (allow +25% for seismic on non-liquefiable Type I/II soil per IS 1893 Table 1).", meta.SbcKpa));
-        d.AddBullet(25.0, ref fy, string.Format(Inv, "Bored cast-in-situ piles (if adopted): Dia {0:0} mm, Safe Capacity {1:0} kN, Min Spacing = 3.0D ({2:0} mm) per IS 2911.", meta.PileDiaMm, meta.PileCapacityKn, InFoundation.MinPileSpacingMm(meta.PileDiaMm, false)));
+        fdnY = d.AddTable(25.0, fdnY, new[] { 48.0, 118.0, 92.0, 62.0, 115.0, 115.0, 110.0, 130.0 }, new[] { "Mark", "Foundation Type", "L x B x D (mm)", "Load", "SBC / Pile", "Bottom Mesh", "Top Mesh", "Notes" }, fdnRows, 7.2);
+        fdnY -= 8.0;
+        d.AddBullet(25.0, ref fdnY, string.Format(Inv, "Net SBC = {0:0} kPa (allow +25% for seismic on non-liquefiable Type I/II soil per IS 1893 Table 1).", meta.SbcKpa));
+        d.AddBullet(25.0, ref fdnY, string.Format(Inv, "Bored cast-in-situ piles (if adopted): Dia {0:0} mm, Safe Capacity {1:0} kN, Min Spacing = 3.0D ({2:0} mm) per IS 2911.", meta.PileDiaMm, meta.PileCapacityKn, InFoundation.MinPileSpacingMm(meta.PileDiaMm, false)));
 
         return d.Build();
     }
