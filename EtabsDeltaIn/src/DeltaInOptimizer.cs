@@ -182,7 +182,7 @@ namespace EtabsDeltaIn
             // weight, at 25 kN per m³. A candidate with 10 m³ less concrete is 250 kN lighter.
             // Footing concrete is not included.
             double extraConcreteM3 = superstructureVol - refVol;
-            double weightKn = pack.InWeightKn + extraConcreteM3 * 25.0;
+            double weightKn = pack.InWeightKn + extraConcreteM3 * InConcrete.DensityKnPerM3;
             // This floor also applies when the state equals the reference, so shearFactor is 1 for
             // the baseline only when pack.InWeightKn is at least 5000.
             if (weightKn < 5000.0) weightKn = 5000.0;
@@ -223,8 +223,8 @@ namespace EtabsDeltaIn
                 VuElasticKn = 135.0 * shearFactor,
                 IsDuctile = seismic.DuctileDetailingMandatory
             };
-            double colProvPuKn;
-            var colCheck = DeltaInChecks.CheckColumn(col, out colProvPuKn);
+            double colMcKnm;
+            var colCheck = DeltaInChecks.CheckColumn(col, out colMcKnm);
 
             var beam = new InBeamCheckInput
             {
@@ -244,7 +244,7 @@ namespace EtabsDeltaIn
             };
             double mProvNeg, mProvPos;
             var beamCheck = DeltaInChecks.CheckBeam(beam, out mProvNeg, out mProvPos);
-            var scwb = DeltaInChecks.CheckScwb("J-INT", 2.0 * colProvPuKn, mProvNeg + mProvPos);
+            var scwb = DeltaInChecks.CheckScwb("J-INT", 2.0 * colMcKnm, mProvNeg + mProvPos);
 
             var joint = new InJointCheckInput
             {
@@ -356,12 +356,12 @@ namespace EtabsDeltaIn
         /// </summary>
         private static double StiffnessProxy(InDesignState st)
         {
-            double fckRef = InConcrete.EcMpa(30.0);
-            double ecKv = InConcrete.EcMpa(st.FckMpa) / fckRef;
+            double ecRefMpa = InConcrete.EcMpa(30.0);
+            double ecRatio = InConcrete.EcMpa(st.FckMpa) / ecRefMpa;
             double iCol = st.ColWidthMm * Math.Pow(st.ColDepthMm, 3) / 12.0;
             double iBeam = st.BeamWidthMm * Math.Pow(st.BeamDepthMm, 3) / 12.0;
             double iWall = st.WallThicknessMm * Math.Pow(st.WallLengthMm, 3) / 12.0;
-            return ecKv * (0.45 * iCol + 0.35 * iBeam + 0.0008 * iWall);
+            return ecRatio * (0.45 * iCol + 0.35 * iBeam + 0.0008 * iWall);
         }
 
         /// <summary>
@@ -588,8 +588,8 @@ namespace EtabsDeltaIn
             // This is the volume of one baseline footing. Footing deltas use plain plan ×
             // thickness volume with 0.56% steel rather than the DeltaInFoundation quantities, so
             // this row need not equal the difference between the evaluated totals.
-            double bArea = b.FootingSizeM * b.FootingSizeM * (b.FootingThickMm / 1000.0);
-            double dVolF = (o.FootingCount * o.FootingSizeM * o.FootingSizeM * (o.FootingThickMm / 1000.0)) - o.FootingCount * bArea;
+            double bFootingVolM3 = b.FootingSizeM * b.FootingSizeM * (b.FootingThickMm / 1000.0);
+            double dVolF = (o.FootingCount * o.FootingSizeM * o.FootingSizeM * (o.FootingThickMm / 1000.0)) - o.FootingCount * bFootingVolM3;
             double dRebarF = dVolF * 0.0056 * 7.85;
             changes.Add(new InSectionChange
             {

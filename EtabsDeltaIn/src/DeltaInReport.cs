@@ -188,9 +188,9 @@ namespace EtabsDeltaIn
             // Footnote & Disclaimer Footers
             sb.AppendLine("  <footer>");
             sb.AppendLine(string.Format("    <div>Unit rates: {0}/m&sup3; (RMC M{1:0}), {2}/MT ({3}) &bull; ", FmtInr(res.Rates.ConcreteInrPerM3), c.State.FckMpa, FmtInr(res.Rates.RebarInrPerTonne), HtmlEsc(c.State.SteelGrade)));
-            // Both partial safety factors are literals here, not read from res. The Ec figure
-            // comes from InConcrete.EcMpa at the optimized fck.
-            sb.AppendLine(string.Format("    Partial safety factors: &gamma;mc = {0:0.00}, &gamma;ms = {1:0.00} (IS 456:2000 Cl. 36.4.2) &bull; Ec = 5000&radic;fck = {2:#,##0} MPa.</div>", 1.50, 1.15, Etabs.Plugins.In.InConcrete.EcMpa(c.State.FckMpa)));
+            // Both partial safety factors are the library's constants, not read from res. The Ec
+            // figure comes from InConcrete.EcMpa at the optimized fck.
+            sb.AppendLine(string.Format("    Partial safety factors: &gamma;mc = {0:0.00}, &gamma;ms = {1:0.00} (IS 456:2000 Cl. 36.4.2) &bull; Ec = 5000&radic;fck = {2:#,##0} MPa.</div>", InConcrete.GammaMc, InRebar.GammaMs, Etabs.Plugins.In.InConcrete.EcMpa(c.State.FckMpa)));
             sb.AppendLine("    <div>Proof-Checking Authority (" + HtmlEsc(seisOpt.MunicipalName) + "): " + HtmlEsc(seisOpt.ProofCheckingAuthority) + ".</div>");
             // The whole disclaimer passes through HtmlEsc, so any future edit that adds & or <
             // still renders as text.

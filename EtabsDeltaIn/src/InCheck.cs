@@ -157,21 +157,21 @@ namespace EtabsDeltaIn
             double rho = ag > 0.0 ? asBars / ag : 0.0;
             // The 1e-6 tolerance lets a bar layout that lands exactly on 0.8% or 4% pass despite
             // rounding.
-            bool rhoOk = rho >= 0.008 - 1e-6 && rho <= 0.040 + 1e-6;
+            bool rhoOk = rho >= Com.InDuctile.ColumnMinRho - 1e-6 && rho <= Com.InDuctile.ColumnMaxRho + 1e-6;
 
             double b = Math.Min(inp.WidthMm, inp.DepthMm);
             double h = Math.Max(inp.WidthMm, inp.DepthMm);
             double ratio = h > 1e-6 ? b / h : 1.0;
             // Ductile columns need a short side of at least 300 mm and a short/long ratio of at
             // least 0.4. Non-ductile columns always pass this test.
-            bool sectionOk = !inp.IsDuctile || (b >= 300.0 - 1e-6 && ratio >= 0.4 - 1e-6);
+            bool sectionOk = !inp.IsDuctile || (b >= Com.InDuctile.ColumnMinDimMm - 1e-6 && ratio >= Com.InDuctile.ColumnMinAspectRatio - 1e-6);
 
             // Depth less cover, 8 mm and half a bar. For example, 500 depth, 40 cover and 20 bars
             // give dEff 442 and dPrime 58.
             double dEff = inp.DepthMm - inp.CoverMm - 8.0 - 0.5 * inp.BarDiaMm;
             double dPrime = inp.CoverMm + 8.0 + 0.5 * inp.BarDiaMm;
 
-            double fyd = inp.FyMpa / 1.15;
+            double fyd = inp.FyMpa / Com.InRebar.GammaMs;
 
             // Pure axial capacity in kN. For example, a 500x500 M30 column with As 3770 gives 2955
             // + 1263, about 4218 kN.
@@ -180,7 +180,7 @@ namespace EtabsDeltaIn
             double axialRatio = inp.PuKn * 1000.0 / Math.Max(1.0, ag * inp.FckMpa);
             // This is a D/C value, not a flag: Pu/(Ag*fck) over 0.4. For non-ductile columns it is
             // 0, so it never governs.
-            double axialRatioOk = inp.IsDuctile ? axialRatio / 0.4 : 0.0;
+            double axialRatioDc = inp.IsDuctile ? axialRatio / Com.InDuctile.ColumnMaxAxialStressFactor : 0.0;
 
             // Balanced-point estimate: the concrete block at xu,max gives axial force pt0 (kN) and
             // moment m0. Half the bars are taken as tension steel and half as compression steel.
@@ -234,12 +234,12 @@ namespace EtabsDeltaIn
 
             double rhoDc = 0.0;
             // A column with no steel gives 0.008/1e-6 = 8000, which dominates the worst ratio.
-            if (rho < 0.008) rhoDc = 0.008 / Math.Max(rho, 1e-6);
-            else if (rho > 0.040) rhoDc = rho / 0.040;
+            if (rho < Com.InDuctile.ColumnMinRho) rhoDc = Com.InDuctile.ColumnMinRho / Math.Max(rho, 1e-6);
+            else if (rho > Com.InDuctile.ColumnMaxRho) rhoDc = rho / Com.InDuctile.ColumnMaxRho;
 
             // A failed section-shape test is reported as a fixed D/C of 1.25.
             double sectionDc = sectionOk ? 0.0 : 1.25;
-            double worst = Math.Max(pmmDc, axialRatioOk);
+            double worst = Math.Max(pmmDc, axialRatioDc);
             worst = Math.Max(worst, rhoDc);
             worst = Math.Max(worst, sectionDc);
             // Passed is computed independently of worst, from the individual limits.
@@ -273,11 +273,11 @@ namespace EtabsDeltaIn
             double asMax = Math.Max(asTop, asBot);
             double rho = inp.WidthMm * d > 0.0 ? asMax / (inp.WidthMm * d) : 0.0;
             double rhoMin = Com.InDuctile.BeamMinRho(inp.FckMpa, inp.FyMpa);
-            double rhoMax = 0.025;
+            double rhoMax = Com.InDuctile.BeamMaxRho;
             // Ductile beams need width of at least 200 mm and b/D of at least 0.3.
-            bool sectionOk = !inp.IsDuctile || (inp.WidthMm >= 200.0 - 1e-6 && (inp.WidthMm / Math.Max(1.0, inp.DepthMm)) >= 0.3 - 1e-6);
+            bool sectionOk = !inp.IsDuctile || (inp.WidthMm >= Com.InDuctile.BeamMinWidthMm - 1e-6 && (inp.WidthMm / Math.Max(1.0, inp.DepthMm)) >= Com.InDuctile.BeamMinWidthToDepthRatio - 1e-6);
 
-            double fyd = inp.FyMpa / 1.15;
+            double fyd = inp.FyMpa / Com.InRebar.GammaMs;
             double xuMax = XuMaxByD(inp.FyMpa) * d;
 
             // Singly reinforced moment capacity. For example, b 300, d 552, M30, Fe500 and As 1257
@@ -287,8 +287,7 @@ namespace EtabsDeltaIn
             {
                 double xu = fyd * asMm2 / Math.Max(1.0, 0.36 * inp.FckMpa * inp.WidthMm);
                 if (xu <= xuMax) return fyd * asMm2 * (d - 0.42 * xu) / 1e6;
-                double mu1 = 0.36 * inp.FckMpa * inp.WidthMm * xuMax * (d - 0.42 * xuMax) / 1e6;
-                return mu1;
+                return 0.36 * inp.FckMpa * inp.WidthMm * xuMax * (d - 0.42 * xuMax) / 1e6;
             }
 
             mbHogKnm = CalcMoment(asTop);
@@ -298,7 +297,7 @@ namespace EtabsDeltaIn
 
             // Ductile beams need bottom steel of at least half the top steel. This test feeds
             // sectionDc, not rhoDc.
-            bool botTopOk = !inp.IsDuctile || asBot >= 0.5 * asTop - 1e-6;
+            bool botTopOk = !inp.IsDuctile || asBot >= Com.InDuctile.BeamMinPositiveToNegativeSupportRatio * asTop - 1e-6;
             double ptPercent = 100.0 * asMax / Math.Max(1.0, inp.WidthMm * d);
             double tauC = DesignShearStressTauC(inp.FckMpa, ptPercent);
             double tauCmax = MaxShearStressTauCMax(inp.FckMpa);
@@ -343,7 +342,7 @@ namespace EtabsDeltaIn
         /// </summary>
         public static InCheckResult CheckScwb(string jointName, double sumColMomentKnm, double sumBeamMomentKnm)
         {
-            double reqCol = 1.4 * sumBeamMomentKnm;
+            double reqCol = Com.InDuctile.ScwbMinRatio * sumBeamMomentKnm;
             // A zero column sum gives 9.99, and so does a zero beam sum for the displayed ratio.
             double dc = sumColMomentKnm > 1e-6 ? reqCol / sumColMomentKnm : 9.99;
             double ratio = sumBeamMomentKnm > 1e-6 ? sumColMomentKnm / sumBeamMomentKnm : 9.99;
@@ -404,7 +403,7 @@ namespace EtabsDeltaIn
             double pt = 100.0 * (0.5 * asLong) / Math.Max(1.0, col.WidthMm * dEff);
             double tauC = DesignShearStressTauC(col.FckMpa, pt);
             double tauCmax = MaxShearStressTauCMax(col.FckMpa);
-            double fywd = col.FyMpa / 1.15;
+            double fywd = col.FyMpa / Com.InRebar.GammaMs;
             double vc = tauC * col.WidthMm * dEff / 1000.0;
             double vs = fywd * tieAsvMm2 * dEff / Math.Max(50.0, tieSpacingMm) / 1000.0;
             double vcap = Math.Min(vc + vs, tauCmax * col.WidthMm * dEff / 1000.0);
@@ -434,18 +433,18 @@ namespace EtabsDeltaIn
             double rho = 100.0 * w.VerticalRho;
             double tauC = DesignShearStressTauC(w.FckMpa, rho);
             double tauCmax = MaxShearStressTauCMax(w.FckMpa);
-            double fyd = w.FyMpa / 1.15;
+            double fyd = w.FyMpa / Com.InRebar.GammaMs;
 
-            double vcDem = tauC * w.ThicknessMm * lw / 1000.0;
+            double vc = tauC * w.ThicknessMm * lw / 1000.0;
             // Horizontal steel contribution fyd*rho_h*t*lw, so spacing does not enter.
             double vsHor = fyd * w.HorizontalRho * w.ThicknessMm * lw / 1000.0;
-            double vuCap = Math.Min(vcDem + vsHor, tauCmax * w.ThicknessMm * lw / 1000.0);
+            double vuCap = Math.Min(vc + vsHor, tauCmax * w.ThicknessMm * lw / 1000.0);
 
             bool minRhoOk = w.ThicknessMm >= 150.0 && w.HorizontalRho >= 0.0025 && w.VerticalRho >= 0.0025;
             double dc = vuCap > 1e-6 ? Math.Abs(w.VuKn) / vuCap : 9.99;
             // Failing the thickness or minimum-steel test raises the reported D/C to at least
             // 1.25.
-            double minDemand = minRhoOk ? dc : Math.Max(dc, 1.25);
+            double reportedDc = minRhoOk ? dc : Math.Max(dc, 1.25);
 
             return new InCheckResult
             {
@@ -454,7 +453,7 @@ namespace EtabsDeltaIn
                 Member = w.Name,
                 Demand = Math.Abs(w.VuKn),
                 Capacity = vuCap,
-                DcRatio = minDemand,
+                DcRatio = reportedDc,
                 Passed = dc <= 1.0 && minRhoOk,
                 Summary = string.Format("Shear wall {0} ({1:0}x{2:0} mm, M{3:0}): Vu={4:0} kN <= Vu_cap={5:0} kN (D/C={6:0.00}).",
                     w.Name, w.LengthMm, w.ThicknessMm, w.FckMpa, w.VuKn, vuCap, dc)
@@ -474,7 +473,7 @@ namespace EtabsDeltaIn
             double sigmaBend = (Math.Abs(w.MuKnm) * 1e6) * (0.5 * w.LengthMm) / Math.Max(1.0, i);
             double sigmaC = sigmaAxial + sigmaBend;
 
-            double beThreshold = 0.2 * w.FckMpa;
+            double beThreshold = Com.InDuctile.BoundaryElementStartStressFactor * w.FckMpa;
             // Without confinement the limit equals the 0.2*fck threshold, so any stress needing a
             // boundary element also fails on stress.
             double beLimit = (w.HasBoundaryConfinement ? 0.45 : 0.2) * w.FckMpa;

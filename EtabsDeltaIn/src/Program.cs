@@ -297,7 +297,7 @@ namespace EtabsDeltaIn
             }, out columnCapacityKnm).Passed && columnCapacityKnm > 200d;
             Assert(columnOk, "IS 456 Cl. 39 & IS 13920 Cl. 7 Column PMM");
 
-            double beamMomentCapacity, beamShearCapacity;
+            double beamHogCapacityKnm, beamSagCapacityKnm;
             bool beamOk = DeltaInChecks.CheckBeam(new InBeamCheckInput
             {
                 WidthMm = 300d,
@@ -309,10 +309,10 @@ namespace EtabsDeltaIn
                 FyMpa = 500d,
                 MuKnm = 200d,
                 VuKn = 160d
-            }, out beamMomentCapacity, out beamShearCapacity).Passed && beamMomentCapacity > beamShearCapacity;
+            }, out beamHogCapacityKnm, out beamSagCapacityKnm).Passed && beamHogCapacityKnm > beamSagCapacityKnm;
             Assert(beamOk, "IS 456 Cl. 38/40 & IS 13920 Cl. 6 Beam flexure & shear");
 
-            Assert(DeltaInChecks.CheckScwb("J1", 2d * columnCapacityKnm, beamMomentCapacity + beamShearCapacity).Passed, "IS 13920:2016 Cl. 7.2.1 SCWB Sum(Mc) >= 1.4*Sum(Mb)");
+            Assert(DeltaInChecks.CheckScwb("J1", 2d * columnCapacityKnm, beamHogCapacityKnm + beamSagCapacityKnm).Passed, "IS 13920:2016 Cl. 7.2.1 SCWB Sum(Mc) >= 1.4*Sum(Mb)");
             Assert(DeltaInChecks.CheckJointShear(new InJointCheckInput
             {
                 ColWidthMm = 550d,

@@ -1,5 +1,5 @@
 // A plain stand-in for the ETABS API (ETABSv1), serving a model saved as table CSVs:
-// the open model. Its tables are the CSV files of the model folder (015's naming and reader);
+// the open model. Its tables are the CSV files of the model folder (EtabsSolver's naming and reader);
 // its objects are read from those tables when the model opens and live in memory from then on,
 // so the setters whose values a call reads back change them for the run and never write the
 // files. Files hold kN and m; units.csv beside them (Table,Field,Units) names the units of each
