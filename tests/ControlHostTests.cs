@@ -20,6 +20,14 @@ namespace Tests
             string json = File.ReadAllText(Path.Combine(outDir, "safe-in-handoff.json"));
             Assert.Equal(10, json.Split("\"joint\"").Length - 1);
             Assert.Contains("\"joint\": \"5\", \"x_m\": 5.000, \"y_m\": 5.000", json);
+
+            // without a service combination the service load is Dead + Live (324.9 + 45.4 kN at joint 1)
+            var model = ModelDir.CopyModel("host-fnd-nosls");
+            var reactions = Path.Combine(model, "tables", "Joint_Reactions.csv");
+            File.WriteAllLines(reactions, File.ReadAllLines(reactions).Where(l => !l.Contains(",SERV1,")));
+            Assert.Equal(0, Host.Main(new[] { model, "InFoundationDesign", "--out", outDir, "SbcKpa=200" }));
+            string support1 = File.ReadAllLines(Path.Combine(outDir, "safe-in-handoff.json")).Single(l => l.Contains("\"joint\": \"1\","));
+            Assert.Contains("\"pSls_kN\": 370.4,", support1);
         }
 
         [Fact]

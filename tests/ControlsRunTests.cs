@@ -69,7 +69,10 @@ namespace Tests
                 Assert.True(File.Exists(Path.Combine(outDir, f + ".html")));
                 Assert.True(File.Exists(Path.Combine(outDir, f + ".md")));
             }
-            Assert.Contains("T1=0.67s", File.ReadAllText(Path.Combine(outDir, "IN-ProofCheck-IIT-Package.md")));
+            string proof = File.ReadAllText(Path.Combine(outDir, "IN-ProofCheck-IIT-Package.md"));
+            Assert.Contains("T1=0.67s", proof);
+            // the default dual system takes the wall formula: 0.09 × 9.6 / √20
+            Assert.Contains("X-Dir: Ta=0.193s", proof);
         }
 
         [Fact]

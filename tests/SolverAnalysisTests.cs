@@ -189,6 +189,36 @@ namespace Tests
         }
 
         [Fact]
+        public void LinearEdgeTies_SolveAChainOfTiedJoints()
+        {
+            // (2,3) lies on the lower wall's top edge and (2,4.5) on the edge (2,3)-(2,6) above it;
+            // the upper walls come first, so (2,4.5)'s tie is met before (2,3)'s
+            var m = Storey(3, out _);
+            m.Stories.Add(new Story { Name = "S2", Elev = 6, Height = 3, Index = 2 });
+            m.AreaProps["W"] = new AreaProp { Name = "W", Type = "Wall", Thickness = 0.2, Modeling = "Shell-Thin", Mat = "C" };
+            Joint J(double x, double z) => m.JointList.FirstOrDefault(j => j.X == x && j.Z == z) ?? Add(m, "" + m.JointList.Count, x, z);
+            void Wall(string story, params double[] xz) => m.Areas.Add(new Area { Name = "W" + m.Areas.Count, Kind = "Wall", Story = story, Prop = m.AreaProps["W"],
+                Points = Enumerable.Range(0, 4).Select(k => J(xz[2 * k], xz[2 * k + 1])).ToList() });
+            Wall("S2", 0, 3, 2, 3, 2, 6, 0, 6);
+            Wall("S2", 2, 3, 4, 3, 4, 4.5, 2, 4.5);
+            Wall("S2", 2, 4.5, 4, 4.5, 4, 6, 2, 6);
+            Wall("S1", 0, 0, 4, 0, 4, 3, 0, 3);
+            bool cubic = Analysis.TieCubic, beams = Analysis.TieBeams;
+            Analysis.TieCubic = Analysis.TieBeams = false;
+            try
+            {
+                var an = new Analysis(m, new SolverOptions { PDelta = false, Shells = true }); an.Prepare();
+                // ux(2,4.5) = ½·ux(2,6) + ¼·ux(0,3) + ¼·ux(4,3)
+                var ux = an.Expr[6 * J(2, 4.5).Index].ToDictionary(t => t.Eq, t => t.C);
+                Assert.Equal(3, ux.Count);
+                Assert.Equal(0.5, ux[an.Expr[6 * J(2, 6).Index].Single().Eq], 12);
+                Assert.Equal(0.25, ux[an.Expr[6 * J(0, 3).Index].Single().Eq], 12);
+                Assert.Equal(0.25, ux[an.Expr[6 * J(4, 3).Index].Single().Eq], 12);
+            }
+            finally { Analysis.TieCubic = cubic; Analysis.TieBeams = beams; }
+        }
+
+        [Fact]
         public void Modal_CantileverWithSelfMass_GivesClosedFormPeriods()
         {
             // the column's self mass goes half to each end; the top half swings on the tip flexibility

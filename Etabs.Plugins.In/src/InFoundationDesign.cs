@@ -21,6 +21,7 @@ public class InFoundationDesign : IControl
         public double MaxUlsFzKn; // Factored compression
         public double MaxUlsMxKnM, MaxUlsMyKnM;
         public double MaxSlsMxKnM, MaxSlsMyKnM;
+        public double DeadLiveFzKn, DeadLiveMxKnM, DeadLiveMyKnM; // Dead + live cases (service load without a service combo)
         public string GoverningCombo;
     }
 
@@ -541,9 +542,11 @@ public class InFoundationDesign : IControl
                     string cu = (combo ?? "").ToUpperInvariant();
                     // Service rows are those whose case name contains SLS or SERV, or is exactly
                     // DEAD or DL. Every other row counts as ultimate. The seismic/wind test only
-                    // splits service rows.
+                    // splits service rows. The DEAD/DL and LIVE/LL cases are also summed, and that
+                    // sum is a service load too.
                     bool isSLS = cu.Contains("SLS") || cu.Contains("SERV") || cu == "DEAD" || cu == "DL";
                     bool isSeis = cu.Contains("EQ") || cu.Contains("RS") || cu.Contains("SPEC") || cu.Contains("WL") || cu.Contains("WIND");
+                    if (cu == "DEAD" || cu == "DL" || cu == "LIVE" || cu == "LL") { sr.DeadLiveFzKn += fz; sr.DeadLiveMxKnM += mx; sr.DeadLiveMyKnM += my; }
 
                     if (isSLS)
                     {
@@ -583,6 +586,7 @@ public class InFoundationDesign : IControl
         foreach (var sr in map.Values)
         {
             if (sr.MinSlsFzKn == double.MaxValue) sr.MinSlsFzKn = 0.0;
+            if (sr.DeadLiveFzKn > sr.MaxSlsFzKn) { sr.MaxSlsFzKn = sr.DeadLiveFzKn; sr.MaxSlsMxKnM = sr.DeadLiveMxKnM; sr.MaxSlsMyKnM = sr.DeadLiveMyKnM; }
         }
 
         // Heaviest first, so mark 1 goes to the largest reaction.

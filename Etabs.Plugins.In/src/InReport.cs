@@ -323,7 +323,7 @@ public class InReport : IControl {
         if (d.HeightM <= 0) d.HeightM = d.Model.TotalHeightM;
         d.IsTallBuilding = d.HeightM > InSeismic.TallBuildingThresholdM;
 
-        InPeriodFormula formula = (d.Sfrs == InSfrsType.OMRF || d.Sfrs == InSfrsType.SMRF) ? InPeriodFormula.BareRCFrame : InPeriodFormula.BareRCFrame ; // Default concrete path
+        InPeriodFormula formula = (d.Sfrs == InSfrsType.OMRF || d.Sfrs == InSfrsType.SMRF) ? InPeriodFormula.BareRCFrame : InPeriodFormula.InfilledOrShearWallFrame;
         // When no height is known, fixed periods are substituted. Sa/g and Ah are still computed,
         // but they are not tied to the building.
         d.TaX = d.HeightM > 0 ? InSeismic.EmpiricalPeriodTa(d.HeightM, d.BaseDimXM, formula) : 0.65;

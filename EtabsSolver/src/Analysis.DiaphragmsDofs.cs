@@ -303,7 +303,7 @@ namespace EtabsSolver
                 }
             }
             // tied joints: dofs = combination of the two edge joints
-            if (TieCubic && tied.Keys.Any(k => tied.ContainsKey(tied[k].Item1.Index) || tied.ContainsKey(tied[k].Item2.Index)))
+            if (tied.Keys.Any(k => tied.ContainsKey(tied[k].Item1.Index) || tied.ContainsKey(tied[k].Item2.Index)))
             {
                 SolveTieChains(tied);
             }
