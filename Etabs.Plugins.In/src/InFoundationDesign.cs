@@ -544,9 +544,10 @@ public class InFoundationDesign : IControl
                     // DEAD or DL. Every other row counts as ultimate. The seismic/wind test only
                     // splits service rows. The DEAD/DL and LIVE/LL cases are also summed, and that
                     // sum is a service load too.
-                    bool isSLS = cu.Contains("SLS") || cu.Contains("SERV") || cu == "DEAD" || cu == "DL";
+                    bool isDead = cu == "DEAD" || cu == "DL";
+                    bool isSLS = cu.Contains("SLS") || cu.Contains("SERV") || isDead;
                     bool isSeis = cu.Contains("EQ") || cu.Contains("RS") || cu.Contains("SPEC") || cu.Contains("WL") || cu.Contains("WIND");
-                    if (cu == "DEAD" || cu == "DL" || cu == "LIVE" || cu == "LL") { sr.DeadLiveFzKn += fz; sr.DeadLiveMxKnM += mx; sr.DeadLiveMyKnM += my; }
+                    if (isDead || cu == "LIVE" || cu == "LL") { sr.DeadLiveFzKn += fz; sr.DeadLiveMxKnM += mx; sr.DeadLiveMyKnM += my; }
 
                     if (isSLS)
                     {

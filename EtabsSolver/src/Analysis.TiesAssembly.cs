@@ -29,9 +29,9 @@ namespace EtabsSolver
                 int id = cs / 6, c = cs % 6;
 
                 var t = tied[id];
-                var q = CubicTie(t.Item1, t.Item2, t.Item3);
+                var q = TieCubic ? CubicTie(t.Item1, t.Item2, t.Item3) : new double[6, 12];
                 // linear ties: DOF c follows the same DOF of the edge ends, weighted 1 − tq and tq
-                if (!TieCubic) { q = new double[6, 12]; q[c, c] = 1 - t.Item3; q[c, 6 + c] = t.Item3; }
+                if (!TieCubic) { q[c, c] = 1 - t.Item3; q[c, 6 + c] = t.Item3; }
                 ch[i] = new Dictionary<int, double>();
                 for (int w = 0; w < 2; w++)
                 {
